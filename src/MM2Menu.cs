@@ -717,10 +717,10 @@ namespace Moonmail2
                     if (card.Contains(Event.current.mousePosition))
                         Fill(card, new Color(Aqua.r, Aqua.g, Aqua.b, 0.12f));
                     GUI.SetNextControlName("carrier" + index);
-                    bool priorEnabled = GUI.enabled;
+                    bool priorCard = GUI.enabled;
                     GUI.enabled = available[index];
                     if (GUI.Button(card, GUIContent.none, GUIStyle.none)) { Select(kind); GUI.FocusControl("carrier" + index); }
-                    GUI.enabled = priorEnabled;
+                    GUI.enabled = priorCard;
                     Texture2D pv = previews[index];
                     if (pv) GUI.DrawTexture(new Rect(x + 8, y + 6, 118, 154), pv, ScaleMode.ScaleToFit);
                     GUI.Label(new Rect(x + 132, y + 35, cardW - 160, 34), kind.ToString(), nameStyle);

@@ -1,0 +1,236 @@
+// Stand-in for the Unity engine: legacy Input, touches, the on-screen keyboard and the Input System, fed by the host.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Delete = 127,
+        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
+        KeypadPeriod = 266, KeypadDivide, KeypadMultiply, KeypadMinus, KeypadPlus, KeypadEnter, KeypadEquals,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        Mouse0 = 323, Mouse1, Mouse2,
+    }
+
+    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
+
+    public partial struct Touch
+    {
+        public int fingerId { get; set; }
+        public Vector2 position { get; set; }
+        public Vector2 deltaPosition { get; set; }
+        public int tapCount { get; set; }
+        public TouchPhase phase { get; set; }
+    }
+
+    public static partial class Input
+    {
+        internal static readonly HashSet<KeyCode> live = new HashSet<KeyCode>(), pendingDown = new HashSet<KeyCode>(), pendingUp = new HashSet<KeyCode>();
+        static HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        internal static readonly List<Touch> liveTouches = new List<Touch>();
+        static Touch[] frameTouches = new Touch[0];
+        internal static string pendingString = "";
+        internal static Vector2 mouse;
+
+        public static bool GetKey(KeyCode key) => held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        // Screen pixels, origin at the bottom left.
+        public static Vector3 mousePosition { get; private set; }
+        public static string inputString { get; private set; } = "";
+        public static Touch[] touches => (Touch[])frameTouches.Clone();
+        public static int touchCount => frameTouches.Length;
+        public static Touch GetTouch(int index) => frameTouches[index];
+        public static bool simulateMouseWithTouches { get; set; } = true;
+
+        internal static void BeginFrame()
+        {
+            held = new HashSet<KeyCode>(live);
+            down = new HashSet<KeyCode>(pendingDown);
+            up = new HashSet<KeyCode>(pendingUp);
+            pendingDown.Clear(); pendingUp.Clear();
+            inputString = pendingString; pendingString = "";
+            frameTouches = liveTouches.ToArray();
+            mousePosition = new Vector3(mouse.x, Screen.height - mouse.y, 0f);
+            InputSystem.ButtonControl.frame = Time.frameCount;
+        }
+
+        // Ended and canceled touches leave after their frame; the others stand still until moved.
+        internal static void EndFrame()
+        {
+            liveTouches.RemoveAll(t => t.phase == TouchPhase.Ended || t.phase == TouchPhase.Canceled);
+            for (int i = 0; i < liveTouches.Count; i++)
+            {
+                Touch t = liveTouches[i];
+                t.phase = TouchPhase.Stationary; t.deltaPosition = Vector2.zero;
+                liveTouches[i] = t;
+            }
+        }
+
+        internal static void Reset()
+        {
+            live.Clear(); pendingDown.Clear(); pendingUp.Clear(); held.Clear(); down.Clear(); up.Clear();
+            liveTouches.Clear(); frameTouches = new Touch[0]; pendingString = ""; inputString = "";
+            mouse = Vector2.zero; mousePosition = Vector3.zero; simulateMouseWithTouches = true;
+        }
+    }
+
+    public enum TouchScreenKeyboardType { Default, ASCIICapable, NumbersAndPunctuation, URL, NumberPad, PhonePad, NamePhonePad, EmailAddress }
+
+    public partial class TouchScreenKeyboard
+    {
+        public enum Status { Visible, Done, Canceled, LostFocus }
+        internal static TouchScreenKeyboard open;
+        bool shown;
+        int limit;
+        string content;
+
+        public static bool isSupported => Application.platform == RuntimePlatform.IPhonePlayer
+            || Application.platform == RuntimePlatform.Android || Application.platform == RuntimePlatform.tvOS;
+        public static bool hideInput { get; set; }
+        public static bool visible => open != null && open.shown;
+        public static TouchScreenKeyboard Open(string text, TouchScreenKeyboardType keyboardType = TouchScreenKeyboardType.Default,
+            bool autocorrection = true, bool multiline = false, bool secure = false, bool alert = false, string textPlaceholder = "", int characterLimit = 0)
+        {
+            if (open != null && open.shown) open.Close(Status.LostFocus);
+            open = new TouchScreenKeyboard { content = text ?? "", limit = characterLimit, shown = true, status = Status.Visible };
+            return open;
+        }
+        public string text
+        {
+            get => content;
+            set => content = limit > 0 && value != null && value.Length > limit ? value.Substring(0, limit) : value ?? "";
+        }
+        public Status status { get; private set; }
+        public bool active
+        {
+            get => shown;
+            set { if (!value && shown) Close(Status.LostFocus); else if (value) shown = true; }
+        }
+        internal void Close(Status how)
+        {
+            shown = false;
+            if (status == Status.Visible) status = how;
+            if (open == this) open = null;
+        }
+    }
+}
+
+namespace UnityEngine.InputSystem.Utilities
+{
+    public partial struct ReadOnlyArray<T> : IReadOnlyList<T>
+    {
+        readonly T[] items;
+        public ReadOnlyArray(T[] array) { items = array ?? new T[0]; }
+        public int Count => items?.Length ?? 0;
+        public T this[int index] => items[index];
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(items ?? new T[0])).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
+
+namespace UnityEngine.InputSystem
+{
+    using UnityEngine.InputSystem.Utilities;
+
+    public partial class InputControl { }
+
+    // A button the host presses and releases between frames; "this frame" means the next frame run.
+    public partial class ButtonControl : InputControl
+    {
+        internal static int frame;
+        internal bool held;
+        int downFrame = -1, upFrame = -1;
+        public virtual bool isPressed => held;
+        public virtual bool wasPressedThisFrame => downFrame == frame;
+        public virtual bool wasReleasedThisFrame => upFrame == frame;
+        internal void Set(bool pressed)
+        {
+            if (pressed == held) return;
+            held = pressed;
+            if (pressed) downFrame = Time.frameCount + 1; else upFrame = Time.frameCount + 1;
+        }
+    }
+
+    public partial class KeyControl : ButtonControl
+    {
+        public KeyControl(KeyCode code) { keyCode = code; }
+        public KeyCode keyCode { get; }
+        public override bool isPressed => Input.GetKey(keyCode);
+        public override bool wasPressedThisFrame => Input.GetKeyDown(keyCode);
+        public override bool wasReleasedThisFrame => Input.GetKeyUp(keyCode);
+    }
+
+    public partial class Vector2Control : InputControl
+    {
+        internal Vector2 value;
+        public Vector2 ReadValue() => value;
+    }
+
+    public partial class StickControl : Vector2Control { }
+
+    public partial class DpadControl : Vector2Control
+    {
+        public ButtonControl up { get; } = new ButtonControl();
+        public ButtonControl down { get; } = new ButtonControl();
+        public ButtonControl left { get; } = new ButtonControl();
+        public ButtonControl right { get; } = new ButtonControl();
+    }
+
+    public partial class InputDevice : InputControl
+    {
+        public bool added { get; internal set; } = true;
+    }
+
+    public partial class Pointer : InputDevice
+    {
+        public Vector2Control position { get; } = new Vector2Control();
+    }
+
+    public partial class Mouse : Pointer
+    {
+        internal static readonly Mouse device = new Mouse();
+        // No mouse on phones and TV boxes: the HUD takes its touch path there.
+        public static Mouse current => Application.isMobilePlatform || Application.platform == RuntimePlatform.tvOS ? null : device;
+        public ButtonControl leftButton { get; } = new ButtonControl();
+        public ButtonControl rightButton { get; } = new ButtonControl();
+        public ButtonControl middleButton { get; } = new ButtonControl();
+    }
+
+    public partial class Keyboard : InputDevice
+    {
+        internal static readonly Keyboard device = new Keyboard();
+        public static Keyboard current => Application.isMobilePlatform || Application.platform == RuntimePlatform.tvOS ? null : device;
+        readonly Dictionary<KeyCode, KeyControl> keys = new Dictionary<KeyCode, KeyControl>();
+        public KeyControl this[KeyCode key] { get { if (!keys.TryGetValue(key, out KeyControl k)) keys[key] = k = new KeyControl(key); return k; } }
+        public KeyControl aKey => this[KeyCode.A];
+        public KeyControl dKey => this[KeyCode.D];
+        public KeyControl spaceKey => this[KeyCode.Space];
+        public KeyControl enterKey => this[KeyCode.Return];
+        public KeyControl escapeKey => this[KeyCode.Escape];
+    }
+
+    public partial class Gamepad : InputDevice
+    {
+        internal static readonly Gamepad device = new Gamepad();
+        public static ReadOnlyArray<Gamepad> all => new ReadOnlyArray<Gamepad>(new[] { device });
+        public static Gamepad current => device;
+        public StickControl leftStick { get; } = new StickControl();
+        public DpadControl dpad { get; } = new DpadControl();
+        public ButtonControl buttonSouth { get; } = new ButtonControl();
+        public ButtonControl buttonEast { get; } = new ButtonControl();
+        public ButtonControl buttonWest { get; } = new ButtonControl();
+        public ButtonControl buttonNorth { get; } = new ButtonControl();
+        public ButtonControl startButton { get; } = new ButtonControl();
+        public ButtonControl selectButton { get; } = new ButtonControl();
+    }
+}
