@@ -27,7 +27,7 @@ namespace Moonmail2
             MM2ArenaSuiteData data = MM2ArenaSuiteData.For(cellId);
             if (data == null)
             {
-                error = "There is no suite cell " + (cellId ?? "") + ".";
+                error = "There is no suite cell " + cellId + ".";
                 return null;
             }
             MM2SpacingOption o = MM2Spacing.Active;
@@ -167,7 +167,7 @@ namespace Moonmail2
 
     public static class MM2BoulderGeometry
     {
-        const float CenterX = 24f, CenterY = 4f, Radius = 4f, Slice = 0.5f;
+        private const float CenterX = 24f, CenterY = 4f, Radius = 4f, Slice = 0.5f;
 
         /// <summary>
         /// A round boulder resting on the floor, as horizontal slices half a unit tall; its narrow
@@ -175,7 +175,7 @@ namespace Moonmail2
         /// </summary>
         internal static readonly Rect[] Solids = Build();
 
-        static Rect[] Build()
+        private static Rect[] Build()
         {
             var solids = new List<Rect> { new Rect(0f, -8f, 48f, 8f) };
             for (float y = CenterY - Radius; y < CenterY + Radius - 0.01f; y += Slice)
@@ -248,10 +248,10 @@ namespace Moonmail2
             Solids = solids;
         }
 
-        static Rect R(float x0, float y0, float x1, float y1) { return new Rect(x0, y0, x1 - x0, y1 - y0); }
+        private static Rect R(float x0, float y0, float x1, float y1) { return new Rect(x0, y0, x1 - x0, y1 - y0); }
 
         // A plain floor with gentle steps (0.25 high, walkable) and a low central mound as cover.
-        static MM2ArenaSuiteData Standard(string arena, int v)
+        private static MM2ArenaSuiteData Standard(string arena, int v)
         {
             float h = 1f + 0.25f * v;
             return new MM2ArenaSuiteData(arena + "--CLASS", arena, new[]
@@ -263,7 +263,7 @@ namespace Moonmail2
         }
 
         // A stepped central ridge between two gentle team floors.
-        static MM2ArenaSuiteData Ridge(string arena, int v)
+        private static MM2ArenaSuiteData Ridge(string arena, int v)
         {
             return new MM2ArenaSuiteData(arena + "--ALQ", arena, new[]
             {
@@ -272,7 +272,7 @@ namespace Moonmail2
             });
         }
 
-        static readonly MM2ArenaSuiteData[] Cells =
+        private static readonly MM2ArenaSuiteData[] Cells =
         {
             Standard("tranquility", 0), Ridge("tranquility", 0), Standard("tycho", 2), Ridge("tycho", 1),
             Standard("copernicus", 1), Ridge("copernicus", 0),
@@ -307,7 +307,7 @@ namespace Moonmail2
         /// </summary>
         public static readonly SpawnFitTable CompactSpawnFits = FitCompact();
 
-        static SpawnFitTable FitCompact()
+        private static SpawnFitTable FitCompact()
         {
             var fits = new Dictionary<string, Spawn[]>();
             foreach (MM2ArenaSuiteData cell in Cells)

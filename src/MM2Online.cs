@@ -16,6 +16,7 @@ namespace Moonmail2
 
         // How long a close may take before the socket is simply aborted.
         private const int CloseGraceMilliseconds = 5000;
+        private const string ClosedHere = "This game closed the connection.";
 
         private readonly object gate = new object();
         private readonly ConcurrentQueue<string> inbox = new ConcurrentQueue<string>();
@@ -25,7 +26,6 @@ namespace Moonmail2
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
         private volatile Phase state = Phase.Idle;
         private volatile string closeReason = "";
-        private const string ClosedHere = "This game closed the connection.";
         private string closeWord = "closed";
         private volatile bool closedHere;
         private long lastReceiveTicks = DateTime.UtcNow.Ticks;
@@ -368,6 +368,7 @@ namespace Moonmail2
         {
             if (Application.platform != RuntimePlatform.OSXPlayer)
                 return false;
+            // On macOS the share sheet would open here, through the plugin this build lacks.
             return false;
         }
     }

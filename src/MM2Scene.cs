@@ -72,7 +72,7 @@ namespace Moonmail2
         public MM2HeightfieldTerrain Terrain { get; private set; }
         public MM2LayeredArena Suite { get; private set; }
         // No approved layout ships in this build.
-        public MM2LayeredArena ApprovedLayouts { get; private set; }
+        public MM2LayeredArena ApprovedLayouts { get; }
         public MM2LayeredArena Boulder { get; private set; }
         public MM2LayeredArena Layered { get; private set; }
         public MM2TurquoiseDestruction Destruction { get; private set; }

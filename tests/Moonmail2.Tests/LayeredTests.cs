@@ -71,12 +71,12 @@ namespace Moonmail2.Tests
         static bool AimAt(MM2Duel duel, float x0, float x1, float y0, float y1)
         {
             const float step = 1f / 120f;
-            for (float a = 10f; a <= 80f; a += 1f)
-                for (float p = 30f; p <= 100f; p += 0.5f)
+            for (float a = 10f; a <= 45f; a += 1f)
+                for (float p = 40f; p <= 100f; p += 1f)
                 {
                     duel.SetAim(a, p);
                     Vector2 o = duel.MuzzlePosition, v = duel.LaunchVelocity;
-                    for (float t = 0f; t < 4f; t += step)
+                    for (float t = 0f; t < 2.5f; t += step)
                     {
                         Vector2 from = MM2Ballistics.Position(o, v, t, duel.Wind), to = MM2Ballistics.Position(o, v, t + step, duel.Wind);
                         bool near = false;

@@ -61,7 +61,7 @@ namespace Moonmail2.Tests
             Assert.Equal(1, online.LocalSide);
             Assert.Equal(one.YourCode, online.YourCode);
             // Player two's own room was released, and the paired room is off the list.
-            Until(() => ListedCodes(null).Length == 0, "the rooms to leave the list");
+            Until(() => ListedCodes().Length == 0, "the rooms to leave the list");
         }
 
         [Fact]
@@ -147,7 +147,9 @@ namespace Moonmail2.Tests
             Player.Click("Start a Room");
             MM2OnlineSession online = two.GetComponent<MM2OnlineSession>();
             Until(() => online.YourCode.Length > 0, "the room");
-            online.JoinRoom("ABCDE-FGHJK");
+            Player.Click("Their code");
+            Player.Type("ABCDE-FGHJK");
+            Player.Tap(KeyCode.Return);
             Until(() => !online.Busy, "the refusal");
             Player.Frame();
             Assert.Contains("No open room has that code.", Player.ScreenText());
@@ -196,7 +198,7 @@ namespace Moonmail2.Tests
             TestGame.Start();
             MM2OnlineSession one = PlayerOne(out _);
             Until(() => one.YourCode.Length > 0, "the room");
-            Until(() => ListedCodes(null).Length == 1, "the hello");
+            Until(() => ListedCodes().Length == 1, "the hello");
             MM2RoomDirectory directory = new GameObject("directory").AddComponent<MM2RoomDirectory>();
             float wait;
             directory.Apply(200, Get(MM2OnlineConfig.OpenRooms(origin, MM2OnlineProtocol.Build, 1, null)), false, out wait);
@@ -223,9 +225,9 @@ namespace Moonmail2.Tests
             return session;
         }
 
-        string[] ListedCodes(string exclude)
+        string[] ListedCodes()
         {
-            string body = Get(MM2OnlineConfig.OpenRooms(origin, MM2OnlineProtocol.Build, 1, exclude));
+            string body = Get(MM2OnlineConfig.OpenRooms(origin, MM2OnlineProtocol.Build, 1, null));
             MM2OpenRoomList list = JsonUtility.FromJson<MM2OpenRoomList>(body);
             return list.rooms.Select(r => r.code).ToArray();
         }

@@ -70,6 +70,29 @@ namespace Moonmail2.Tests
         }
 
         [Fact]
+        public void BackLeavesTheMatchAndExitToHomeWaitsForItsRelease()
+        {
+            GameObject game = TestGame.Start(RuntimePlatform.tvOS);
+            MM2Menu menu = game.GetComponent<MM2Menu>();
+            MM2RemoteDriver driver = game.GetComponent<MM2RemoteDriver>();
+            Assert.True(driver.ExitToHome);
+            menu.OpenOnePlayer();
+            menu.PickCrew(CarrierKind.Post);
+            menu.PickCrew(CarrierKind.Cargo);
+            Player.Frames(60);
+            Assert.Equal(MM2Menu.Page.Playing, menu.Current);
+            Assert.False(driver.ExitToHome);
+
+            Player.PadHold("East");
+            Player.Frames(3);
+            Assert.Equal(MM2Menu.Page.Main, menu.Current);
+            Assert.False(driver.ExitToHome);
+            Player.PadRelease("East");
+            Player.Frame();
+            Assert.True(driver.ExitToHome);
+        }
+
+        [Fact]
         public void AHeldDirectionStepsAtOnceRepeatsAfterTheDelayAndClampsOnTheGear()
         {
             MM2Menu menu = TestGame.Start(RuntimePlatform.tvOS).GetComponent<MM2Menu>();

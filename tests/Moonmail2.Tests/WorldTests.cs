@@ -47,6 +47,26 @@ namespace Moonmail2.Tests
             duel.SetAim(45f, bestPower);
         }
 
+        [Theory]
+        [InlineData("farside", MM2TerrainKind.Ridge, "farside", MM2TerrainKind.Ridge)]
+        // Retired from Tycho: the start falls back to Classic Plain / Standard.
+        [InlineData("tycho", MM2TerrainKind.TwinBulwarks, "classic", MM2TerrainKind.Standard)]
+        public void TheStartRestoresTheSavedArenaAndTerrain(string saved, MM2TerrainKind terrain, string arena, MM2TerrainKind played)
+        {
+            Player.Reset();
+            PlayerPrefs.SetString("Moonmail2.Arena.v1", saved);
+            PlayerPrefs.SetInt("mm2.terrain.approved.v1", (int)terrain);
+            var game = new GameObject("Moonmail2");
+            game.AddComponent<MM2Game>();
+            Player.Frames(2);
+            MM2Scene scene = game.GetComponent<MM2Scene>();
+            Assert.Equal(arena, scene.ArenaId);
+            Assert.Equal(played, scene.SelectedTerrain);
+            Assert.Equal(arena, game.GetComponent<MM2Menu>().SelectedArenaId);
+            Assert.Equal(played == MM2TerrainKind.Ridge, scene.Terrain.ApprovedRidge);
+            AssertStanding(game.GetComponent<MM2Duel>(), scene.Terrain);
+        }
+
         [Fact]
         public void AShotCarvesACraterTheCarrierDropsInAndRRestoresGroundAndCarriers()
         {
