@@ -23,7 +23,6 @@ namespace Moonmail2
         private Vector3 rootOffset;
         private MM2Duel.AimSnapshot captured;
         private LineRenderer arc;
-        private Material arcMaterial;
         private readonly Vector3[] arcPoints = new Vector3[ArcPoints];
 
         /// <summary>
@@ -78,11 +77,12 @@ namespace Moonmail2
             // The duel skips its own guide refresh while this component is enabled.
             duel.RefreshAimGuide();
             int used = held && armed ? duel.ForecastOriginalDragArc(arcPoints, 0f) : 0;
-            if (used < 2 || (arc == null && !CreateArc()))
+            if (used < 2)
             {
                 HideArc();
                 return;
             }
+            if (arc == null) CreateArc();
             arc.positionCount = used;
             for (int i = 0; i < used; i++) arc.SetPosition(i, arcPoints[i]);
             arc.enabled = true;
@@ -97,7 +97,6 @@ namespace Moonmail2
         void OnDestroy()
         {
             if (arc != null) Destroy(arc.gameObject);
-            if (arcMaterial != null) Destroy(arcMaterial);
         }
 
         /// <summary>
@@ -191,21 +190,16 @@ namespace Moonmail2
             if (arc != null) arc.enabled = false;
         }
 
-        private bool CreateArc()
+        private void CreateArc()
         {
-            Shader shader = Shader.Find("Universal Render Pipeline/Unlit");
-            if (shader == null) return false;
-            arcMaterial = new Material(shader) { name = "MM2 drag arc" };
-            arcMaterial.SetColor("_BaseColor", new Color(1f, 0.78f, 0.52f));
             var line = new GameObject("Drag arc");
             line.transform.SetParent(transform, false);
             arc = line.AddComponent<LineRenderer>();
-            arc.sharedMaterial = arcMaterial;
+            arc.sharedMaterial = MM2Meshes.Paint(new Color(1f, 0.78f, 0.52f));
             arc.useWorldSpace = true;
             arc.startWidth = arc.endWidth = 0.06f;
             arc.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             arc.receiveShadows = false;
-            return true;
         }
     }
 
@@ -264,24 +258,16 @@ namespace Moonmail2
 
     /// <summary>
     /// Optional aim-guide diagnostics: the duel reports each late guide refresh when this
-    /// component is present. Nothing in the game adds it.
+    /// component is present. Nothing in the game adds it or reads a report, so it keeps none.
     /// </summary>
     [DisallowMultipleComponent]
     public sealed class MM2ControlTelemetry : MonoBehaviour
     {
-        public int GuideRefreshes { get; private set; }
-        public int GuideTraces { get; private set; }
-        public long GuideTraceTicks { get; private set; }
-
         /// <summary>
         /// elapsedTicks are Stopwatch ticks spent tracing; 0 when the cached guide was kept.
         /// </summary>
         public void GuideLate(bool traced, long elapsedTicks, int visibleDashes, Vector2 velocity)
         {
-            GuideRefreshes++;
-            if (!traced) return;
-            GuideTraces++;
-            GuideTraceTicks += elapsedTicks;
         }
     }
 }

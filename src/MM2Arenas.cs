@@ -99,21 +99,16 @@ namespace Moonmail2
             new[] { TK.Standard, TK.TwinBulwarks, TK.Ridge, TK.Ledges, TK.Boulder },
             new[] { TK.Standard, TK.TwinBulwarks, TK.Ridge, TK.Boulder },
         };
-        // Kinds that were on an arena's roster and have been retired there, in PublicIds order.
-        static readonly MM2TerrainKind[][] RetiredKinds =
-        {
-            new TK[0], new TK[0], new[] { TK.TwinBulwarks }, new TK[0], new TK[0], new TK[0],
-        };
+        public static bool Public(MM2TerrainKind kind) => Array.IndexOf(PublicKinds, kind) >= 0;
 
-        static bool Listed(MM2TerrainKind[][] table, string arenaId, MM2TerrainKind kind)
+        public static bool Offered(string arenaId, MM2TerrainKind kind)
         {
             int a = Array.IndexOf(MM2ArenaCatalog.PublicIds, arenaId);
-            return a >= 0 && Array.IndexOf(table[a], kind) >= 0;
+            return a >= 0 && Array.IndexOf(OfferedKinds[a], kind) >= 0;
         }
 
-        public static bool Public(MM2TerrainKind kind) => Array.IndexOf(PublicKinds, kind) >= 0;
-        public static bool Offered(string arenaId, MM2TerrainKind kind) => Listed(OfferedKinds, arenaId, kind);
-        public static bool RosterRetired(string arenaId, MM2TerrainKind kind) => Listed(RetiredKinds, arenaId, kind);
+        // The one kind retired from an arena's roster: Twin Bulwarks on Tycho Rim.
+        public static bool RosterRetired(string arenaId, MM2TerrainKind kind) => arenaId == "tycho" && kind == TK.TwinBulwarks;
 
         // Offered and loadable, so both online seats can build the same match.
         public static bool Supported(string arenaId, MM2TerrainKind kind)

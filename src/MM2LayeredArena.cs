@@ -14,7 +14,6 @@ namespace Moonmail2
         private readonly MM2SpacingOption option;
         private GameObject root;
         private Mesh mesh;
-        private Material material;
         private MM2LayeredTerrain shown;
         private int shownVersion;
 
@@ -64,17 +63,9 @@ namespace Moonmail2
             ResetTerrain();
             root = new GameObject("MM2 layered solid " + (data.CellId ?? data.ArenaId));
             if (parent != null) root.transform.SetParent(parent, false);
-            MeshFilter filter = root.AddComponent<MeshFilter>();
-            MeshRenderer renderer = root.AddComponent<MeshRenderer>();
-            Shader shader = Shader.Find("Universal Render Pipeline/Unlit");
-            if (shader != null)
-            {
-                material = new Material(shader) { name = "MM2 layered solid" };
-                material.SetColor("_BaseColor", theme.Light);
-                renderer.sharedMaterial = material;
-            }
+            root.AddComponent<MeshRenderer>().sharedMaterial = MM2Meshes.Paint(theme.Light);
             mesh = new Mesh { name = "MM2 layered solid" };
-            filter.sharedMesh = mesh;
+            root.AddComponent<MeshFilter>().sharedMesh = mesh;
             SyncMesh();
         }
 
@@ -136,10 +127,8 @@ namespace Moonmail2
         {
             if (root != null) UnityEngine.Object.Destroy(root);
             if (mesh != null) UnityEngine.Object.Destroy(mesh);
-            if (material != null) UnityEngine.Object.Destroy(material);
             root = null;
             mesh = null;
-            material = null;
         }
     }
 
@@ -234,8 +223,6 @@ namespace Moonmail2
 
         // The platform cut narrows the empty middle between the teams' inner nominal spawns.
         private const float MiddleStart = 14f, MiddleEnd = 34f;
-        // The solid is drawn in simulation space, so presented points sit where they are.
-        private const float PresentationOffset = 0f;
 
         public readonly string CellId;
         public readonly string ArenaId;
@@ -348,11 +335,12 @@ namespace Moonmail2
         }
 
         /// <summary>
-        /// A simulation point in the presented solid's space: x kept, y shifted by the offset.
+        /// A simulation point in the presented solid's space. The solid is drawn in simulation
+        /// space, so the point keeps its place.
         /// </summary>
         public Vector3 Project(float x, float y, float z)
         {
-            return new Vector3(x, y + PresentationOffset, z);
+            return new Vector3(x, y, z);
         }
     }
 }

@@ -1077,7 +1077,7 @@ namespace Moonmail2
             if (joinCode.Length == 0) { error = "Type your friend's code first."; return; }
             // Both codes are compared after sanitizing, so typing your own code in another case or
             // with separators is still refused.
-            if (joinCode == online.YourCode)
+            if (joinCode == Sanitize(online.YourCode))
             { error = "That is your own code. Enter your friend's code."; return; }
             error = "";
             online.JoinRoom(joinCode);

@@ -35,7 +35,7 @@ namespace Moonmail2
 
         public static bool Finite(float v)
         {
-            return !float.IsNaN(v) && !float.IsInfinity(v);
+            return float.IsFinite(v);
         }
 
         /// <summary>

@@ -36,13 +36,9 @@ namespace UnityEngine
 
     public partial class GUIContent
     {
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(Texture image) { this.image = image; }
-        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
         public static GUIContent none { get; } = new GUIContent("");
         public string text { get; set; } = "";
-        public Texture image { get; set; }
     }
 
     public partial class RectOffset
@@ -70,51 +66,42 @@ namespace UnityEngine
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
-            name = other.name; font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle;
-            alignment = other.alignment; wordWrap = other.wordWrap; clipping = other.clipping; richText = other.richText;
-            padding = other.padding.Copy(); margin = other.margin.Copy(); border = other.border.Copy();
+            font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle;
+            alignment = other.alignment; wordWrap = other.wordWrap; clipping = other.clipping;
+            padding = other.padding.Copy(); margin = other.margin.Copy();
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
         }
-        public static GUIStyle none { get; } = new GUIStyle { name = "none" };
-        public string name { get; set; } = "";
+        public static GUIStyle none { get; } = new GUIStyle();
         public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
         public TextClipping clipping { get; set; }
-        public bool richText { get; set; } = true;
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
-        public RectOffset border { get; set; } = new RectOffset();
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyleState hover { get; set; } = new GUIStyleState();
         public GUIStyleState active { get; set; } = new GUIStyleState();
         public GUIStyleState focused { get; set; } = new GUIStyleState();
 
-        int Size => fontSize > 0 ? fontSize : font != null && font.fontSize > 0 ? font.fontSize : 13;
+        int Size => fontSize > 0 ? fontSize : 13;
         float CharWidth => Size * (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.58f : 0.52f);
-        public float lineHeight => (float)Math.Round(Size * 1.2f);
+        float LineHeight => (float)Math.Round(Size * 1.2f);
 
         // Text size estimated from the font size: a fixed average character width and line height.
         public Vector2 CalcSize(GUIContent content)
         {
-            string text = content?.text ?? "";
-            string[] lines = text.Split('\n');
-            float w = lines.Max(l => l.Length) * CharWidth, h = lines.Length * lineHeight;
-            if (text.Length == 0 && content?.image != null) { w = content.image.width; h = content.image.height; }
+            string[] lines = (content?.text ?? "").Split('\n');
+            float w = lines.Max(l => l.Length) * CharWidth, h = lines.Length * LineHeight;
             return new Vector2((float)Math.Ceiling(w) + padding.horizontal, h + padding.vertical);
         }
-        public override string ToString() => name;
     }
 
     public partial class GUISkin : Object
     {
-        public Font font { get; set; }
-        public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true, padding = new RectOffset(2, 2, 1, 2) };
-        public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4) };
-        public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4) };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield", padding = new RectOffset(3, 3, 3, 3), clipping = TextClipping.Clip };
+        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true, padding = new RectOffset(2, 2, 1, 2) };
+        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4) };
     }
 
     public static partial class GUIUtility
@@ -128,7 +115,6 @@ namespace UnityEngine
         public static string systemCopyBuffer { get; set; } = "";
 
         public static int GetControlID(FocusType focus) => GetControlID(0, focus);
-        public static int GetControlID(int hint, FocusType focus, Rect position) => GetControlID(hint, focus);
         // IDs go by call order within each behaviour's OnGUI, so they match across the passes of a frame.
         public static int GetControlID(int hint, FocusType focus)
         {
@@ -162,12 +148,10 @@ namespace UnityEngine
         public static Color backgroundColor { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
-        public static int depth { get; set; }
 
         internal static void Begin(MonoBehaviour b)
         {
-            owner = b; controls = 0; depth = b?.guiDepth ?? 0; changed = false;
+            owner = b; controls = 0;
             matrix = Matrix4x4.identity; color = backgroundColor = contentColor = Color.white; enabled = true;
             clips.Clear();
             clip = new Clip { visible = new Rect(-1e7f, -1e7f, 2e7f, 2e7f) };
@@ -207,35 +191,24 @@ namespace UnityEngine
         }
         public static void EndScrollView() => Pop();
 
-        public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
-        public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("Label", content.text, content.image, position);
-
-        public static void Box(Rect position, string text) => Box(position, new GUIContent(text), skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Box(position, new GUIContent(text), style);
-        public static void Box(Rect position, GUIContent content, GUIStyle style)
-        {
-            GUIUtility.GetControlID(FocusType.Passive);
-            Record("Box", content.text, content.image, position);
-        }
+        public static void Label(Rect position, string text, GUIStyle style) => Record("Label", text, null, position);
 
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect)
-            => DrawTexture(position, image, scaleMode, alphaBlend, imageAspect, color, 0f, 0f);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode)
+            => DrawTexture(position, image, scaleMode, true, 0f, color, 0f, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius)
         {
             if (image == null) { Debug.LogError("Argument null: image"); return; }
             Record("Texture", "", image, position);
         }
 
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
-        // True once: on the MouseUp inside the rect after a MouseDown on it (or Space/Return while it holds focus).
-        public static bool Button(Rect position, GUIContent content, GUIStyle style)
+        public static bool Button(Rect position, string text, GUIStyle style) => Press(position, text, false);
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => Press(position, content.text, false);
+        public static bool RepeatButton(Rect position, string text, GUIStyle style) => Press(position, text, true);
+
+        // A button is true once: on the MouseUp inside the rect after a MouseDown on it (or Space/Return while it
+        // holds focus). A repeat button is also true on each Repaint while that press is held inside it.
+        static bool Press(Rect position, string text, bool repeat)
         {
             int id = GUIUtility.GetControlID(FocusType.Passive);
             Event e = Event.current;
@@ -245,51 +218,25 @@ namespace UnityEngine
                     if (enabled && Hit(position, e)) { GUIUtility.hotControl = id; e.Use(); }
                     return false;
                 case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id) e.Use();
+                    if (!repeat && GUIUtility.hotControl == id) e.Use();
                     return false;
                 case EventType.MouseUp:
                     if (GUIUtility.hotControl != id) return false;
                     GUIUtility.hotControl = 0;
                     e.Use();
-                    if (!enabled || !Hit(position, e)) return false;
-                    changed = true;
-                    return true;
+                    return enabled && Hit(position, e);
                 case EventType.KeyDown:
-                    if (!enabled || GUIUtility.keyboardControl != id
+                    if (repeat || !enabled || GUIUtility.keyboardControl != id
                         || e.keyCode != KeyCode.Space && e.keyCode != KeyCode.Return && e.keyCode != KeyCode.KeypadEnter) return false;
                     e.Use();
-                    changed = true;
                     return true;
                 case EventType.Repaint:
-                    Record("Button", content.text, content.image, position);
-                    return false;
-            }
-            return false;
-        }
-
-        public static bool RepeatButton(Rect position, string text, GUIStyle style)
-        {
-            int id = GUIUtility.GetControlID(FocusType.Passive);
-            Event e = Event.current;
-            switch (e.type)
-            {
-                case EventType.MouseDown:
-                    if (enabled && Hit(position, e)) { GUIUtility.hotControl = id; e.Use(); }
-                    return false;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl != id) return false;
-                    GUIUtility.hotControl = 0; e.Use();
-                    return enabled && Hit(position, e);
-                case EventType.Repaint:
                     Record("Button", text, null, position);
-                    return GUIUtility.hotControl == id && Hit(position, e);
+                    return repeat && GUIUtility.hotControl == id && Hit(position, e);
             }
             return false;
         }
 
-        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
-        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
         // Takes typed characters and Backspace while it holds keyboard focus; a click inside focuses it.
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
@@ -310,12 +257,12 @@ namespace UnityEngine
                     if (e.keyCode == KeyCode.Backspace)
                     {
                         if (text.Length > 0) text = text.Substring(0, text.Length - 1);
-                        e.Use(); changed = true;
+                        e.Use();
                     }
                     else if (e.character != '\0' && !char.IsControl(e.character))
                     {
                         if (maxLength < 0 || text.Length < maxLength) text += e.character;
-                        e.Use(); changed = true;
+                        e.Use();
                     }
                     break;
                 case EventType.Repaint:

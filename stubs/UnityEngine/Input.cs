@@ -1,8 +1,5 @@
 // Stand-in for the Unity engine: legacy Input, touches, the on-screen keyboard and the Input System, fed by the host.
-using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -24,30 +21,18 @@ namespace UnityEngine
     {
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 deltaPosition { get; set; }
-        public int tapCount { get; set; }
         public TouchPhase phase { get; set; }
     }
 
     public static partial class Input
     {
-        internal static readonly HashSet<KeyCode> live = new HashSet<KeyCode>(), pendingDown = new HashSet<KeyCode>(), pendingUp = new HashSet<KeyCode>();
-        static HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> live = new HashSet<KeyCode>(), pendingDown = new HashSet<KeyCode>();
+        static HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         internal static readonly List<Touch> liveTouches = new List<Touch>();
         static Touch[] frameTouches = new Touch[0];
-        internal static string pendingString = "";
-        internal static Vector2 mouse;
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        // Screen pixels, origin at the bottom left.
-        public static Vector3 mousePosition { get; private set; }
-        public static string inputString { get; private set; } = "";
-        public static Touch[] touches => (Touch[])frameTouches.Clone();
         public static int touchCount => frameTouches.Length;
         public static Touch GetTouch(int index) => frameTouches[index];
         public static bool simulateMouseWithTouches { get; set; } = true;
@@ -56,12 +41,8 @@ namespace UnityEngine
         {
             held = new HashSet<KeyCode>(live);
             down = new HashSet<KeyCode>(pendingDown);
-            up = new HashSet<KeyCode>(pendingUp);
-            pendingDown.Clear(); pendingUp.Clear();
-            inputString = pendingString; pendingString = "";
+            pendingDown.Clear();
             frameTouches = liveTouches.ToArray();
-            mousePosition = new Vector3(mouse.x, Screen.height - mouse.y, 0f);
-            InputSystem.ButtonControl.frame = Time.frameCount;
         }
 
         // Ended and canceled touches leave after their frame; the others stand still until moved.
@@ -71,20 +52,20 @@ namespace UnityEngine
             for (int i = 0; i < liveTouches.Count; i++)
             {
                 Touch t = liveTouches[i];
-                t.phase = TouchPhase.Stationary; t.deltaPosition = Vector2.zero;
+                t.phase = TouchPhase.Stationary;
                 liveTouches[i] = t;
             }
         }
 
         internal static void Reset()
         {
-            live.Clear(); pendingDown.Clear(); pendingUp.Clear(); held.Clear(); down.Clear(); up.Clear();
-            liveTouches.Clear(); frameTouches = new Touch[0]; pendingString = ""; inputString = "";
-            mouse = Vector2.zero; mousePosition = Vector3.zero; simulateMouseWithTouches = true;
+            live.Clear(); pendingDown.Clear(); held.Clear(); down.Clear();
+            liveTouches.Clear(); frameTouches = new Touch[0];
+            simulateMouseWithTouches = true;
         }
     }
 
-    public enum TouchScreenKeyboardType { Default, ASCIICapable, NumbersAndPunctuation, URL, NumberPad, PhonePad, NamePhonePad, EmailAddress }
+    public enum TouchScreenKeyboardType { Default, ASCIICapable }
 
     public partial class TouchScreenKeyboard
     {
@@ -97,7 +78,6 @@ namespace UnityEngine
         public static bool isSupported => Application.platform == RuntimePlatform.IPhonePlayer
             || Application.platform == RuntimePlatform.Android || Application.platform == RuntimePlatform.tvOS;
         public static bool hideInput { get; set; }
-        public static bool visible => open != null && open.shown;
         public static TouchScreenKeyboard Open(string text, TouchScreenKeyboardType keyboardType = TouchScreenKeyboardType.Default,
             bool autocorrection = true, bool multiline = false, bool secure = false, bool alert = false, string textPlaceholder = "", int characterLimit = 0)
         {
@@ -127,14 +107,12 @@ namespace UnityEngine
 
 namespace UnityEngine.InputSystem.Utilities
 {
-    public partial struct ReadOnlyArray<T> : IReadOnlyList<T>
+    public partial struct ReadOnlyArray<T>
     {
         readonly T[] items;
         public ReadOnlyArray(T[] array) { items = array ?? new T[0]; }
         public int Count => items?.Length ?? 0;
         public T this[int index] => items[index];
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(items ?? new T[0])).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
 
@@ -144,30 +122,19 @@ namespace UnityEngine.InputSystem
 
     public partial class InputControl { }
 
-    // A button the host presses and releases between frames; "this frame" means the next frame run.
+    // A button the host presses and releases between frames.
     public partial class ButtonControl : InputControl
     {
-        internal static int frame;
-        internal bool held;
-        int downFrame = -1, upFrame = -1;
+        bool held;
         public virtual bool isPressed => held;
-        public virtual bool wasPressedThisFrame => downFrame == frame;
-        public virtual bool wasReleasedThisFrame => upFrame == frame;
-        internal void Set(bool pressed)
-        {
-            if (pressed == held) return;
-            held = pressed;
-            if (pressed) downFrame = Time.frameCount + 1; else upFrame = Time.frameCount + 1;
-        }
+        internal void Set(bool pressed) => held = pressed;
     }
 
     public partial class KeyControl : ButtonControl
     {
-        public KeyControl(KeyCode code) { keyCode = code; }
-        public KeyCode keyCode { get; }
-        public override bool isPressed => Input.GetKey(keyCode);
-        public override bool wasPressedThisFrame => Input.GetKeyDown(keyCode);
-        public override bool wasReleasedThisFrame => Input.GetKeyUp(keyCode);
+        readonly KeyCode key;
+        public KeyControl(KeyCode code) { key = code; }
+        public override bool isPressed => Input.GetKey(key);
     }
 
     public partial class Vector2Control : InputControl
@@ -203,20 +170,14 @@ namespace UnityEngine.InputSystem
         public static Mouse current => Application.isMobilePlatform || Application.platform == RuntimePlatform.tvOS ? null : device;
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
-        public ButtonControl middleButton { get; } = new ButtonControl();
     }
 
     public partial class Keyboard : InputDevice
     {
         internal static readonly Keyboard device = new Keyboard();
         public static Keyboard current => Application.isMobilePlatform || Application.platform == RuntimePlatform.tvOS ? null : device;
-        readonly Dictionary<KeyCode, KeyControl> keys = new Dictionary<KeyCode, KeyControl>();
-        public KeyControl this[KeyCode key] { get { if (!keys.TryGetValue(key, out KeyControl k)) keys[key] = k = new KeyControl(key); return k; } }
-        public KeyControl aKey => this[KeyCode.A];
-        public KeyControl dKey => this[KeyCode.D];
-        public KeyControl spaceKey => this[KeyCode.Space];
-        public KeyControl enterKey => this[KeyCode.Return];
-        public KeyControl escapeKey => this[KeyCode.Escape];
+        public KeyControl aKey { get; } = new KeyControl(KeyCode.A);
+        public KeyControl dKey { get; } = new KeyControl(KeyCode.D);
     }
 
     public partial class Gamepad : InputDevice

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: objects, components, hierarchy and the message loop.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -16,9 +15,6 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class DisallowMultipleComponent : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed partial class SerializeField : Attribute { }
 
     public partial class Object
     {
@@ -42,28 +38,14 @@ namespace UnityEngine
         public override int GetHashCode() => id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void Destroy(Object obj, float t) { if (obj) Runtime.Doom(obj, t); }
-        public static void DestroyImmediate(Object obj) { if (obj) Runtime.Kill(obj); }
+        public static void Destroy(Object obj) { if (obj) Runtime.Doom(obj); }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, (Transform)null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        public static GameObject Instantiate(GameObject original) => Instantiate(original, null);
+        public static GameObject Instantiate(GameObject original, Transform parent)
         {
             if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject source = original as GameObject ?? (original as Component)?.go;
-            if (source is null)
-            {
-                Object copy = (Object)original.MemberwiseClone();
-                copy.id = System.Threading.Interlocked.Increment(ref lastId);
-                copy.Cloned();
-                copy.name = original.name + "(Clone)";
-                return (T)copy;
-            }
-            GameObject clone = source.CloneTree(parent, true);
-            if (original is GameObject) return (T)(Object)clone;
-            return (T)(Object)clone.components[source.components.IndexOf((Component)(Object)original)];
+            return original.CloneTree(parent, true);
         }
-        internal virtual void Cloned() { }
     }
 
     public sealed partial class GameObject : Object
@@ -71,7 +53,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool active = true, asset;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false) { }
         internal GameObject(string name, bool asset)
         {
@@ -83,7 +64,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent is null || transform.parent.go.activeInHierarchy);
@@ -103,23 +83,15 @@ namespace UnityEngine
             if (c is MonoBehaviour b) Runtime.behaviours.Add(b);
         }
 
-        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Type type)
+        public T AddComponent<T>() where T : Component
         {
-            var c = (Component)Activator.CreateInstance(type, true);
+            var c = (T)Activator.CreateInstance(typeof(T), true);
             Attach(c);
             Runtime.Sync(c);
             return c;
         }
 
         public T GetComponent<T>() { foreach (Component c in components) if (c is T t) return t; return default; }
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            GetComponentsInChildren(includeInactive, list);
-            return list.ToArray();
-        }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
@@ -139,7 +111,6 @@ namespace UnityEngine
             copy.transform.SetParent(parent, false);
             copy.transform.localPosition = transform.localPosition;
             copy.transform.localRotation = transform.localRotation;
-            copy.transform.localScale = transform.localScale;
             for (int i = 1; i < components.Count; i++)
             {
                 Component from = components[i];
@@ -158,13 +129,10 @@ namespace UnityEngine
     {
         internal GameObject go;
         internal bool awoken, enabledCalled, started;
-        internal int guiDepth, guiSlot;
+        internal int guiSlot;
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public T[] GetComponents<T>() => go.GetComponents<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => go.GetComponentsInChildren(includeInactive, results);
     }
 
     public partial class Behaviour : Component
@@ -183,20 +151,17 @@ namespace UnityEngine
         public bool useGUILayout { get; set; } = true;
     }
 
-    public partial class Transform : Component, IEnumerable
+    // Nothing scales an object, so every scale is one and the transform keeps none.
+    public partial class Transform : Component
     {
-        Vector3 localPos, localScl = Vector3.one;
+        Vector3 localPos;
         Quaternion localRot = Quaternion.identity;
         Transform parentT;
         internal readonly List<Transform> children = new List<Transform>();
 
         public Vector3 localPosition { get => localPos; set => localPos = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value; }
-        public Vector3 localScale { get => localScl; set => localScl = value; }
-        public Transform parent { get => parentT; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+        public Transform parent => parentT;
 
         // A root returns exactly the floats written: no round trip through matrices.
         public Vector3 position
@@ -209,38 +174,27 @@ namespace UnityEngine
             get => parentT is null ? localRot : parentT.rotation * localRot;
             set => localRot = parentT is null ? value : Quaternion.Inverse(parentT.rotation) * value;
         }
-        public Vector3 lossyScale => parentT is null ? localScl : Vector3.Scale(parentT.lossyScale, localScl);
         public Vector3 forward => rotation * Vector3.forward;
-        public Matrix4x4 localToWorldMatrix => parentT is null ? Matrix4x4.TRS(localPos, localRot, localScl)
-            : parentT.localToWorldMatrix * Matrix4x4.TRS(localPos, localRot, localScl);
+        public Matrix4x4 localToWorldMatrix => parentT is null ? Matrix4x4.TRS(localPos, localRot, Vector3.one)
+            : parentT.localToWorldMatrix * Matrix4x4.TRS(localPos, localRot, Vector3.one);
 
         public Vector3 TransformPoint(Vector3 p)
         {
-            Vector3 w = localRot * Vector3.Scale(p, localScl) + localPos;
+            Vector3 w = localRot * p + localPos;
             return parentT is null ? w : parentT.TransformPoint(w);
         }
         public Vector3 InverseTransformPoint(Vector3 p)
-        {
-            Vector3 q = Quaternion.Inverse(localRot) * ((parentT is null ? p : parentT.InverseTransformPoint(p)) - localPos);
-            return new Vector3(Div(q.x, localScl.x), Div(q.y, localScl.y), Div(q.z, localScl.z));
-        }
-        static float Div(float a, float b) => b == 0f ? 0f : a / b;
+            => Quaternion.Inverse(localRot) * ((parentT is null ? p : parentT.InverseTransformPoint(p)) - localPos);
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (!parent) parent = null;
             for (Transform t = parent; t is not null; t = t.parentT) if (t == this) return;
-            Vector3 wp = position, ws = lossyScale; Quaternion wr = rotation;
+            Vector3 wp = position; Quaternion wr = rotation;
             parentT?.children.Remove(this);
             parentT = parent;
             parentT?.children.Add(this);
-            if (worldPositionStays)
-            {
-                position = wp; rotation = wr;
-                Vector3 ps = parentT is null ? Vector3.one : parentT.lossyScale;
-                localScl = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
-            }
+            if (worldPositionStays) { position = wp; rotation = wr; }
             Runtime.Sync(go);
         }
         internal void Detach() { parentT?.children.Remove(this); parentT = null; }
@@ -250,7 +204,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
-        static readonly List<KeyValuePair<Object, float>> doomed = new List<KeyValuePair<Object, float>>();
+        static readonly List<Object> doomed = new List<Object>();
         static readonly Dictionary<Type, MethodInfo[]> messages = new Dictionary<Type, MethodInfo[]>();
         static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
         internal enum Msg { Awake, Start, Update, LateUpdate, OnGUI, OnEnable, OnDisable, OnDestroy, OnApplicationFocus, OnApplicationPause, OnApplicationQuit }
@@ -301,7 +255,7 @@ namespace UnityEngine
             foreach (Transform t in go.transform.children.ToArray()) Sync(t.go);
         }
 
-        internal static void Doom(Object o, float delay) => doomed.Add(new KeyValuePair<Object, float>(o, delay <= 0f ? float.NegativeInfinity : Time.time + delay));
+        internal static void Doom(Object o) => doomed.Add(o);
 
         internal static void Kill(Object o)
         {
@@ -344,7 +298,7 @@ namespace UnityEngine
                 bool engine = t.Assembly == typeof(Object).Assembly;
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!engine && (f.IsInitOnly || !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null)) continue;
+                    if (!engine && (f.IsInitOnly || !f.IsPublic)) continue;
                     object v = f.GetValue(from);
                     f.SetValue(to, engine && v is Array a ? a.Clone() : v);
                 }
@@ -372,14 +326,11 @@ namespace UnityEngine
             {
                 e.screenMouse = e.isMouse ? e.screenMouse : Player.mouse;
                 Event.current = e;
-                // Input goes to the topmost (lowest depth) first; painting starts at the bottom.
-                IEnumerable<MonoBehaviour> order = e.type == EventType.Repaint ? gui.OrderByDescending(b => b.guiDepth) : gui.OrderBy(b => b.guiDepth);
-                foreach (MonoBehaviour b in order)
+                foreach (MonoBehaviour b in gui)
                 {
                     if (!b.started || !b.isActiveAndEnabled || e.type == EventType.Layout && !b.useGUILayout) continue;
                     GUI.Begin(b);
                     Call(b, Msg.OnGUI);
-                    b.guiDepth = GUI.depth;
                 }
             }
             Event.current = null;
@@ -388,12 +339,11 @@ namespace UnityEngine
 
         internal static void EndFrame()
         {
-            for (int round = 0; round < 8; round++)
+            for (int round = 0; round < 8 && doomed.Count > 0; round++)
             {
-                var due = doomed.Where(d => d.Value <= Time.time).ToList();
-                if (due.Count == 0) break;
-                doomed.RemoveAll(d => d.Value <= Time.time);
-                foreach (var d in due) Kill(d.Key);
+                var due = doomed.ToList();
+                doomed.Clear();
+                foreach (Object o in due) Kill(o);
             }
         }
 

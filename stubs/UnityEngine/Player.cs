@@ -43,7 +43,7 @@ namespace UnityEngine
             Time.Reset();
             GUIUtility.Reset();
             GUI.skin = new GUISkin();
-            foreach (Gamepad p in Gamepad.all) PadState(p, false);
+            PadState(Gamepad.current, false);
             Mouse.device.leftButton.Set(false); Mouse.device.rightButton.Set(false);
             drawing = new List<DrawnItem>(); drawn = new List<DrawnItem>();
             events.Clear();
@@ -56,7 +56,7 @@ namespace UnityEngine
             Screen.width = 1440; Screen.height = 900;
             TouchScreenKeyboard.open = null;
             TouchScreenKeyboard.hideInput = false;
-            AudioListener.volume = 1f; AudioListener.pause = false;
+            AudioListener.volume = 1f;
         }
 
         static void PadState(Gamepad p, bool pressed)
@@ -102,7 +102,6 @@ namespace UnityEngine
         public static void KeyUp(KeyCode key)
         {
             if (!Input.live.Remove(key)) return;
-            Input.pendingUp.Add(key);
             events.Add(new Event { type = EventType.KeyUp, keyCode = key, screenMouse = mouse });
         }
 
@@ -113,19 +112,13 @@ namespace UnityEngine
         {
             TouchScreenKeyboard k = TouchScreenKeyboard.open;
             if (k != null && k.active) k.text += text;
-            else
-            {
-                Input.pendingString += text;
-                foreach (char c in text) events.Add(new Event { type = EventType.KeyDown, character = c, screenMouse = mouse });
-            }
+            else foreach (char c in text) events.Add(new Event { type = EventType.KeyDown, character = c, screenMouse = mouse });
             Frame();
         }
 
         static void Pointer(float x, float y)
         {
-            Vector2 to = new Vector2(x, y);
-            mouse = to;
-            Input.mouse = to;
+            mouse = new Vector2(x, y);
             Mouse.device.position.value = new Vector2(x, Screen.height - y);
         }
 
@@ -151,7 +144,7 @@ namespace UnityEngine
         public static void MouseUp(float x, float y, int button = 0)
         {
             Pointer(x, y);
-            if (Input.live.Remove(KeyCode.Mouse0 + button)) Input.pendingUp.Add(KeyCode.Mouse0 + button);
+            Input.live.Remove(KeyCode.Mouse0 + button);
             MouseButton(button).Set(false);
             events.Add(new Event { type = EventType.MouseUp, button = button, screenMouse = mouse });
             Frame();
@@ -175,8 +168,7 @@ namespace UnityEngine
         {
             Vector2 at = new Vector2(x, Screen.height - y);
             int index = Input.liveTouches.FindIndex(t => t.fingerId == id);
-            Touch touch = index >= 0 ? Input.liveTouches[index] : new Touch { fingerId = id, tapCount = 1, position = at };
-            touch.deltaPosition = at - touch.position;
+            Touch touch = index >= 0 ? Input.liveTouches[index] : new Touch { fingerId = id };
             touch.position = at;
             touch.phase = phase;
             if (index >= 0) Input.liveTouches[index] = touch; else Input.liveTouches.Add(touch);
@@ -187,7 +179,7 @@ namespace UnityEngine
                 if (Input.simulateMouseWithTouches)
                 {
                     if (phase == TouchPhase.Began && Input.live.Add(KeyCode.Mouse0)) Input.pendingDown.Add(KeyCode.Mouse0);
-                    if (end && Input.live.Remove(KeyCode.Mouse0)) Input.pendingUp.Add(KeyCode.Mouse0);
+                    if (end) Input.live.Remove(KeyCode.Mouse0);
                 }
                 EventType type = phase == TouchPhase.Began ? EventType.MouseDown : end ? EventType.MouseUp : EventType.MouseDrag;
                 if (phase != TouchPhase.Stationary) events.Add(new Event { type = type, screenMouse = mouse });
@@ -254,7 +246,7 @@ namespace UnityEngine
                 sb.Append(' ', depth * 2).Append(t.gameObject.name)
                   .AppendFormat(CultureInfo.InvariantCulture, " ({0:0.##}, {1:0.##}, {2:0.##})", p.x, p.y, p.z)
                   .AppendLine(t.gameObject.activeSelf ? "" : " [inactive]");
-                foreach (Transform c in t) Walk(c, depth + 1);
+                foreach (Transform c in t.children) Walk(c, depth + 1);
             }
             foreach (GameObject root in new SceneManagement.Scene(1).GetRootGameObjects()) Walk(root.transform, 0);
             return sb.ToString();

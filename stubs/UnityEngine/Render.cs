@@ -9,15 +9,14 @@ namespace UnityEngine
     public partial class Camera : Behaviour
     {
         Rect viewport = new Rect(0, 0, 1, 1);
-        float fixedAspect = -1f;
+        // Every camera the game makes is orthographic, so only that projection is modelled.
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public int cullingMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get => viewport; set => viewport = value; }
-        public float aspect { get => fixedAspect > 0f ? fixedAspect : pixelRect.height > 0 ? pixelRect.width / pixelRect.height : 1f; set => fixedAspect = value; }
+        public float aspect => pixelRect.height > 0 ? pixelRect.width / pixelRect.height : 1f;
         public Rect pixelRect
         {
             get
@@ -27,20 +26,13 @@ namespace UnityEngine
                 float y0 = Mathf.Clamp01(viewport.yMin) * h, y1 = Mathf.Clamp01(viewport.yMax) * h;
                 return new Rect(x0, y0, x1 - x0, y1 - y0);
             }
-            set
-            {
-                float w = targetTexture ? targetTexture.width : Screen.width, h = targetTexture ? targetTexture.height : Screen.height;
-                viewport = new Rect(value.x / w, value.y / h, value.width / w, value.height / h);
-            }
         }
-
-        float HalfHeight(float z) => orthographic ? orthographicSize : z * (float)Math.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
 
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Transform t = transform;
             Vector3 local = Quaternion.Inverse(t.rotation) * (position - t.position);
-            float hh = HalfHeight(local.z), hw = hh * aspect;
+            float hh = orthographicSize, hw = hh * aspect;
             return new Vector3(local.x / hw * 0.5f + 0.5f, local.y / hh * 0.5f + 0.5f, local.z);
         }
         public Vector3 WorldToScreenPoint(Vector3 position)
@@ -50,7 +42,7 @@ namespace UnityEngine
         }
         public Vector3 ViewportToWorldPoint(Vector3 v)
         {
-            float hh = HalfHeight(v.z), hw = hh * aspect;
+            float hh = orthographicSize, hw = hh * aspect;
             Vector3 local = new Vector3((v.x - 0.5f) * 2f * hw, (v.y - 0.5f) * 2f * hh, v.z);
             return transform.position + transform.rotation * local;
         }
@@ -63,7 +55,7 @@ namespace UnityEngine
         {
             Vector3 v = ScreenToViewportPoint(pos);
             Vector3 near = ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane));
-            return orthographic ? new Ray(near, transform.forward) : new Ray(transform.position, near - transform.position);
+            return new Ray(near, transform.forward);
         }
     }
 
@@ -75,20 +67,10 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public Material sharedMaterial { get => mats.Length > 0 ? mats[0] : null; set => mats = new[] { value }; }
-        public Material material
-        {
-            get
-            {
-                if (mats.Length == 0 || mats[0] == null) return null;
-                if (!mats[0].name.EndsWith(" (Instance)")) { mats[0] = new Material(mats[0]); mats[0].name += " (Instance)"; }
-                return mats[0];
-            }
-            set => sharedMaterial = value;
-        }
-        protected virtual Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
+        Mesh BoundsMesh => GetComponent<MeshFilter>()?.sharedMesh;
         Bounds localBounds => BoundsMesh != null ? BoundsMesh.bounds : new Bounds();
         // World-space box around the mesh bounds under the transform.
-        public virtual Bounds bounds
+        public Bounds bounds
         {
             get
             {
@@ -104,11 +86,7 @@ namespace UnityEngine
 
     public partial class MeshRenderer : Renderer { }
 
-    public partial class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        protected override Mesh BoundsMesh => sharedMesh;
-    }
+    public partial class SkinnedMeshRenderer : Renderer { }
 
     public partial class LineRenderer : Renderer
     {
@@ -119,24 +97,11 @@ namespace UnityEngine
         public float endWidth { get; set; } = 1f;
         public int numCapVertices { get; set; }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
-        public override Bounds bounds
-        {
-            get
-            {
-                if (points.Length == 0) return new Bounds(transform.position, Vector3.zero);
-                Vector3 P(Vector3 p) => useWorldSpace ? p : transform.TransformPoint(p);
-                Bounds b = new Bounds(P(points[0]), Vector3.zero);
-                foreach (Vector3 p in points) b.Encapsulate(P(p));
-                return b;
-            }
-        }
     }
 
     public partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh ?? (sharedMesh = new Mesh()); set => sharedMesh = value; }
     }
 
     public partial class Mesh : Object
@@ -145,10 +110,8 @@ namespace UnityEngine
         int[] tris = new int[0];
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set { verts = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public int[] triangles { get => (int[])tris.Clone(); set { tris = (int[])value.Clone(); RecalculateBounds(); } }
-        public Color[] colors { get; set; } = new Color[0];
         public Bounds bounds { get; set; }
-        public int vertexCount => verts.Length;
-        public void Clear() { verts = new Vector3[0]; tris = new int[0]; colors = new Color[0]; bounds = new Bounds(); }
+        public void Clear() { verts = new Vector3[0]; tris = new int[0]; bounds = new Bounds(); }
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = new Bounds(); return; }
@@ -173,15 +136,7 @@ namespace UnityEngine
     {
         Dictionary<string, object> values = new Dictionary<string, object>();
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name;
-            values = new Dictionary<string, object>(source.values);
-        }
-        internal override void Cloned() => values = new Dictionary<string, object>(values);
         public Shader shader { get; set; }
-        string MainColor => shader && shader.name.StartsWith("Universal Render Pipeline") ? "_BaseColor" : "_Color";
-        public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
         public void SetColor(string name, Color value) => values[name] = value;
         public Color GetColor(string name) => values.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
     }
@@ -202,15 +157,12 @@ namespace UnityEngine
     {
         Color[] pixels;
         static Texture2D white;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            w = width; h = height; format = textureFormat;
+            w = width; h = height;
             pixels = Enumerable.Repeat(new Color(1, 1, 1, 1), width * height).ToArray();
         }
         internal Texture2D(string name, int width, int height) { this.name = name; w = width; h = height; }
-        internal override void Cloned() { if (pixels != null) pixels = (Color[])pixels.Clone(); }
-        public TextureFormat format { get; }
         public override bool isReadable => pixels != null;
         public static Texture2D whiteTexture
         {
@@ -223,35 +175,22 @@ namespace UnityEngine
         bool readOnly;
         Color[] Readable => pixels ?? throw new UnityException("Texture '" + name + "' is not readable.");
         public void SetPixel(int x, int y, Color color) { if (!readOnly && x >= 0 && y >= 0 && x < w && y < h) Readable[y * w + x] = color; }
-        public Color GetPixel(int x, int y) => Readable[Mathf.Clamp(y, 0, h - 1) * w + Mathf.Clamp(x, 0, w - 1)];
-        public void SetPixels(Color[] colors) { if (!readOnly) Array.Copy(colors, Readable, Math.Min(colors.Length, w * h)); }
-        public Color[] GetPixels() => (Color[])Readable.Clone();
         public Color32[] GetPixels32() => Readable.Select(c => (Color32)c).ToArray();
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) pixels = null; }
     }
 
     public partial class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { w = width; h = height; this.depth = depth; }
-        public int depth { get; set; }
-        bool created;
-        public bool Create() => created = true;
-        public bool IsCreated() => created;
-        public void Release() => created = false;
+        public RenderTexture(int width, int height, int depth) { w = width; h = height; }
+        public void Release() { }
     }
 
-    public partial class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-        public int fontSize { get; set; }
-    }
+    // Resources loads no fonts: the GUI sizes text from the style's fontSize.
+    public partial class Font : Object { }
 
     public partial class TextAsset : Object
     {
         readonly string content;
-        public TextAsset() : this("") { }
         public TextAsset(string text) { content = text; }
         public string text => content;
         public override string ToString() => content;
@@ -268,12 +207,12 @@ namespace UnityEngine
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
         static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
-        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-        public static Object Load(string path, Type type)
+        public static T Load<T>(string path) where T : Object
         {
+            Type type = typeof(T);
             if (string.IsNullOrEmpty(path)) return null;
             string key = type.FullName + ":" + path;
-            if (loaded.TryGetValue(key, out Object hit) && hit) return hit;
+            if (loaded.TryGetValue(key, out Object hit) && hit) return (T)hit;
             Object found = null;
             string file = Path.Combine(Root, path);
             if (type.IsAssignableFrom(typeof(TextAsset)))
@@ -284,7 +223,7 @@ namespace UnityEngine
             if (found == null && type.IsAssignableFrom(typeof(Texture2D)) && File.Exists(file + ".png"))
                 found = ReadPng(file + ".png", Path.GetFileName(path));
             if (found != null) loaded[key] = found;
-            return found;
+            return found as T;
         }
 
         // The size comes from the PNG header; pixels are not decoded, so the texture is not readable.

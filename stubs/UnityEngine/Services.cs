@@ -1,8 +1,7 @@
-// Stand-in for the Unity engine: time, screen, application, prefs, JSON, logging, audio and random.
+// Stand-in for the Unity engine: time, screen, application, prefs, JSON, logging and audio.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization.Metadata;
@@ -11,14 +10,11 @@ namespace UnityEngine
 {
     public static partial class Time
     {
-        public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
 
         internal static void Advance(float dt)
         {
@@ -26,14 +22,14 @@ namespace UnityEngine
             unscaledDeltaTime = dt;
             unscaledTime += dt;
             realtimeSinceStartup += dt;
-            deltaTime = Math.Min(dt, maximumDeltaTime) * timeScale;
-            time += deltaTime;
+            // Capped at Unity's default maximumDeltaTime.
+            deltaTime = Math.Min(dt, 0.3333333f);
         }
 
         internal static void Reset()
         {
-            time = deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0f;
-            frameCount = 0; timeScale = 1f; maximumDeltaTime = 0.3333333f;
+            deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0f;
+            frameCount = 0;
         }
     }
 
@@ -64,7 +60,6 @@ namespace UnityEngine
         sealed partial class Store
         {
             public Dictionary<string, int> ints { get; set; } = new Dictionary<string, int>();
-            public Dictionary<string, float> floats { get; set; } = new Dictionary<string, float>();
             public Dictionary<string, string> strings { get; set; } = new Dictionary<string, string>();
         }
         static Store store = new Store();
@@ -85,15 +80,11 @@ namespace UnityEngine
             }
         }
 
-        static void Drop(string key) { store.ints.Remove(key); store.floats.Remove(key); store.strings.Remove(key); }
+        static void Drop(string key) { store.ints.Remove(key); store.strings.Remove(key); }
         public static int GetInt(string key, int defaultValue = 0) => store.ints.TryGetValue(key, out int v) ? v : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => store.floats.TryGetValue(key, out float v) ? v : defaultValue;
         public static string GetString(string key, string defaultValue = "") => store.strings.TryGetValue(key, out string v) ? v : defaultValue;
         public static void SetInt(string key, int value) { Drop(key); store.ints[key] = value; }
-        public static void SetFloat(string key, float value) { Drop(key); store.floats[key] = value; }
         public static void SetString(string key, string value) { Drop(key); store.strings[key] = value ?? ""; }
-        public static bool HasKey(string key) => store.ints.ContainsKey(key) || store.floats.ContainsKey(key) || store.strings.ContainsKey(key);
-        public static void DeleteKey(string key) => Drop(key);
         public static void Save()
         {
             if (path == null) return;
@@ -103,14 +94,13 @@ namespace UnityEngine
         }
     }
 
-    // JsonUtility over System.Text.Json with Unity's field rules: public or [SerializeField] fields, no properties.
+    // JsonUtility over System.Text.Json with Unity's field rules: public fields, no properties.
     public static partial class JsonUtility
     {
         static readonly JsonSerializerOptions options = new JsonSerializerOptions
         {
             TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { UnityFields } },
         };
-        static readonly JsonSerializerOptions pretty = new JsonSerializerOptions(options) { WriteIndented = true };
 
         static bool Serializable(Type t)
         {
@@ -130,7 +120,7 @@ namespace UnityEngine
             foreach (Type t in chain)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false) || !f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) continue;
+                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false) || !f.IsPublic) continue;
                     if (!Serializable(f.FieldType)) continue;
                     JsonPropertyInfo p = info.CreateJsonPropertyInfo(f.FieldType, f.Name);
                     FieldInfo field = f;
@@ -140,22 +130,17 @@ namespace UnityEngine
                 }
         }
 
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type)
+        public static T FromJson<T>(string json)
         {
-            if (string.IsNullOrWhiteSpace(json)) return null;
-            try { return JsonSerializer.Deserialize(json, type, options); }
+            if (string.IsNullOrWhiteSpace(json)) return default;
+            try { return JsonSerializer.Deserialize<T>(json, options); }
             catch (Exception e) when (e is JsonException || e is NotSupportedException || e is InvalidOperationException)
             { throw new ArgumentException("JSON parse error: " + e.Message, e); }
         }
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint)
-            => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? pretty : options);
     }
 
     public static partial class Debug
     {
-        public static void Log(object message) => Console.Error.WriteLine(message);
         public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
@@ -164,14 +149,5 @@ namespace UnityEngine
     public static partial class AudioListener
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-    }
-
-    public static partial class Random
-    {
-        static readonly System.Random rng = new System.Random();
-        public static float value => (float)rng.NextDouble();
-        public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
-        public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
     }
 }
