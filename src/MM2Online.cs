@@ -30,7 +30,16 @@ namespace Moonmail2
         private volatile bool closedHere;
         private long lastReceiveTicks = DateTime.UtcNow.Ticks;
 
-        public Phase State { get { return state; } }
+        // Closed only once every frame received before the close has been taken, so a caller that
+        // drains TryReceive and then finds Closed has missed nothing.
+        public Phase State
+        {
+            get
+            {
+                Phase now = state;
+                return now == Phase.Closed && !inbox.IsEmpty ? Phase.Closing : now;
+            }
+        }
 
         // A sentence for players; never null.
         public string CloseReason { get { return closeReason; } }

@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
-using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using UnityEngine;
 using Xunit;
@@ -34,38 +34,45 @@ namespace Moonmail2.Tests
         }
 
         [Fact]
-        public void StartARoomShowsACodeTheOtherPlayerSeesItListedAndJoinsFromTheList()
+        public async Task StartARoomShowsACodeTheOtherPlayerSeesItListedAndJoinsFromTheList()
         {
             GameObject two = TestGame.Start();
             MM2OnlineSession one = PlayerOne(out _);
-            Until(() => one.YourCode.Length > 0, "player one's room");
+            await Until(() => one.YourCode.Length > 0, "player one's room");
 
             Assert.True(Player.Click("Start a Room"));
             MM2OnlineSession online = two.GetComponent<MM2OnlineSession>();
-            Until(() => online.YourCode.Length > 0, "player two's room");
+            await Until(() => online.YourCode.Length > 0, "player two's room");
             string ownCode = online.YourCode;
             Assert.Matches("^[A-Z2-9]{5}-[A-Z2-9]{5}$", ownCode);
             Assert.Contains(ownCode, Player.ScreenText());
             Assert.True(online.OwnRoomListed);
-            // Player one's room shows under Open rooms; player two's own is left out.
-            Until(() => Player.ScreenText().Contains(one.YourCode), "the open-room list");
-            Assert.Equal(new[] { MM2OnlineCode.Normalize(one.YourCode) },
-                two.GetComponent<MM2Menu>().RoomDirectory.Rooms.Select(r => r.code));
+            // Your own code, typed in lower case with its hyphen, is refused.
+            Assert.True(Player.Click("Their code"));
+            Player.Type(ownCode.ToLowerInvariant());
+            Player.Tap(KeyCode.Return);
+            Assert.Contains("That is your own code. Enter your friend's code.", Player.ScreenText());
+            // Player one's room shows under Open rooms; player two's own is left out once its code
+            // is known (the list fetched on the click, while the room was opening, can't omit it).
+            string[] others = { MM2OnlineCode.Normalize(one.YourCode) };
+            await Until(() => two.GetComponent<MM2Menu>().RoomDirectory.Rooms.Select(r => r.code).SequenceEqual(others),
+                "the open-room list");
+            Assert.Contains(one.YourCode, Player.ScreenText());
 
             // The last drawn Join is the open-room row's.
             Assert.True(Player.Click("Join"));
-            Until(() => one.Connected && online.Connected, "pairing");
+            await Until(() => one.Connected && online.Connected, "pairing");
             Player.Frame();
             Assert.Equal(MM2Menu.Page.Crew, two.GetComponent<MM2Menu>().Current);
             Assert.Equal(0, one.LocalSide);
             Assert.Equal(1, online.LocalSide);
             Assert.Equal(one.YourCode, online.YourCode);
             // Player two's own room was released, and the paired room is off the list.
-            Until(() => ListedCodes().Length == 0, "the rooms to leave the list");
+            await Until(() => ListedCodes().Length == 0, "the rooms to leave the list");
         }
 
         [Fact]
-        public void JoinByCodeStartsTheSameMatchAShotLandsTheSameAndLeavingEndsIt()
+        public async Task JoinByCodeStartsTheSameMatchAShotLandsTheSameAndLeavingEndsIt()
         {
             GameObject two = TestGame.Start();
             MM2Menu menu = two.GetComponent<MM2Menu>();
@@ -73,16 +80,16 @@ namespace Moonmail2.Tests
             GameObject oneObject;
             MM2OnlineSession one = PlayerOne(out oneObject);
             MM2Duel duelOne = oneObject.GetComponent<MM2Duel>();
-            Until(() => one.YourCode.Length > 0, "player one's room");
+            await Until(() => one.YourCode.Length > 0, "player one's room");
 
             Player.Click("Start a Room");
             MM2OnlineSession online = two.GetComponent<MM2OnlineSession>();
-            Until(() => online.YourCode.Length > 0, "player two's room");
+            await Until(() => online.YourCode.Length > 0, "player two's room");
             Assert.True(Player.Click("Their code"));
             Player.Type(one.YourCode.ToLowerInvariant());
             Assert.Equal(MM2OnlineCode.Normalize(one.YourCode), menu.JoinCode);
             Player.Tap(KeyCode.Return);
-            Until(() => menu.Current == MM2Menu.Page.Crew, "pairing");
+            await Until(() => menu.Current == MM2Menu.Page.Crew, "pairing");
 
             one.SubmitCrew(new[] { CarrierKind.Post, CarrierKind.Relay });
             foreach (CarrierKind kind in new[] { CarrierKind.Cargo, CarrierKind.Tuck })
@@ -90,7 +97,7 @@ namespace Moonmail2.Tests
                 Rect card = menu.CrewCardRect(kind);
                 Player.Click(card.center.x, card.center.y);
             }
-            Until(() => one.MatchReady && duelTwo.IsNetworkMatch, "the match start");
+            await Until(() => one.MatchReady && duelTwo.IsNetworkMatch, "the match start");
             string error;
             Assert.True(duelOne.StartNetworkMatch(one, out error), error);
             duelOne.MenuOpen = false;
@@ -105,8 +112,11 @@ namespace Moonmail2.Tests
             Assert.Equal(new[] { CarrierKind.Cargo, CarrierKind.Tuck }, online.CrewB);
 
             // Whichever seat has the first turn aims, walks and fires; the keys reach both games,
-            // but only the seat on turn takes them.
-            Until(() => duelOne.NetworkLocalTurn || duelTwo.NetworkLocalTurn, "the first turn");
+            // but only the seat on turn takes them. Player two's menu keeps its match input-blocked
+            // until a frame with no key held after the start, and a blocked watcher's replay walks
+            // nothing, so the keys wait for that frame.
+            await Until(() => (duelOne.NetworkLocalTurn || duelTwo.NetworkLocalTurn) && !duelTwo.InputBlocked,
+                "the first turn");
             MM2Duel shooter = duelOne.NetworkLocalTurn ? duelOne : duelTwo;
             MM2Duel watcher = shooter == duelOne ? duelTwo : duelOne;
             Player.KeyDown(KeyCode.UpArrow);
@@ -118,13 +128,15 @@ namespace Moonmail2.Tests
             Player.Tap(KeyCode.Space);
             Assert.Equal(1, shooter.ShotsFired);
             // The turn passes to the other seat once it has checked the shooter's end report.
-            Until(() => watcher.NetworkLocalTurn, "the turn's end");
+            await Until(() => watcher.NetworkLocalTurn, "the turn's end");
             Assert.True(shooter.NetworkWaiting);
 
             // Neither game froze: the end report's units, wind, shot count and terrain hash agreed.
             Assert.Equal("", duelOne.NetworkEndReason);
             Assert.Equal("", duelTwo.NetworkEndReason);
             Assert.True(watcher.NetworkCommandsApplied >= 3);
+            // The replayed walk and shot reached the shooter's exact figures: nothing was snapped.
+            Assert.Equal(0, watcher.NetworkCorrections);
             Assert.Equal(1, watcher.ShotsFired);
             Assert.Equal(shooter.LastLaunchVelocity, watcher.LastLaunchVelocity);
             Assert.Equal(shooter.ActivePlayer, watcher.ActivePlayer);
@@ -136,28 +148,28 @@ namespace Moonmail2.Tests
 
             // Player one closes the game; player two is told.
             UnityEngine.Object.Destroy(oneObject);
-            Until(() => Player.ScreenText().Contains("Connection ended"), "the Connection ended card");
+            await Until(() => Player.ScreenText().Contains("Connection ended"), "the Connection ended card");
             Assert.Equal("The other player left the match.", duelTwo.NetworkEndReason);
         }
 
         [Fact]
-        public void AnUnknownCodeOrAMissingServiceIsReportedOnTheRoomPage()
+        public async Task AnUnknownCodeOrAMissingServiceIsReportedOnTheRoomPage()
         {
             GameObject two = TestGame.Start();
             Player.Click("Start a Room");
             MM2OnlineSession online = two.GetComponent<MM2OnlineSession>();
-            Until(() => online.YourCode.Length > 0, "the room");
+            await Until(() => online.YourCode.Length > 0, "the room");
             Player.Click("Their code");
             Player.Type("ABCDE-FGHJK");
             Player.Tap(KeyCode.Return);
-            Until(() => !online.Busy, "the refusal");
+            await Until(() => !online.Busy, "the refusal");
             Player.Frame();
             Assert.Contains("No open room has that code.", Player.ScreenText());
 
             online.LeaveRoom();
-            service.StopAsync().Wait();
+            await service.StopAsync();
             online.CreateRoom(true);
-            Until(() => !online.Busy, "the failed connect");
+            await Until(() => !online.Busy, "the failed connect");
             Player.Frame();
             Assert.Contains("Couldn't reach the online service.", Player.ScreenText());
             Assert.True(Player.Click("Try again"));
@@ -193,12 +205,12 @@ namespace Moonmail2.Tests
         }
 
         [Fact]
-        public void TheDirectoryKeepsTheListedRoomsOfThisBuildOnly()
+        public async Task TheDirectoryKeepsTheListedRoomsOfThisBuildOnly()
         {
             TestGame.Start();
             MM2OnlineSession one = PlayerOne(out _);
-            Until(() => one.YourCode.Length > 0, "the room");
-            Until(() => ListedCodes().Length == 1, "the hello");
+            await Until(() => one.YourCode.Length > 0, "the room");
+            await Until(() => ListedCodes().Length == 1, "the hello");
             MM2RoomDirectory directory = new GameObject("directory").AddComponent<MM2RoomDirectory>();
             float wait;
             directory.Apply(200, Get(MM2OnlineConfig.OpenRooms(origin, MM2OnlineProtocol.Build, 1, null)), false, out wait);
@@ -238,15 +250,18 @@ namespace Moonmail2.Tests
                 return http.GetStringAsync(uri).Result;
         }
 
-        // Runs frames until the network has answered; wall-clock bounded, as sockets are.
-        static void Until(Func<bool> done, string what)
+        // Runs frames until the network has answered; wall-clock bounded, as sockets are. Each
+        // frame spends 1/60 s of the game's network deadlines, so the wait yields between frames
+        // rather than blocking: a blocked thread-pool thread starves the in-process service and
+        // the sockets, whose answers could then come after the game had already timed them out.
+        static async Task Until(Func<bool> done, string what)
         {
             Stopwatch clock = Stopwatch.StartNew();
             while (!done())
             {
                 Assert.True(clock.ElapsedMilliseconds < 10000, "Timed out waiting for " + what + ".");
                 Player.Frame();
-                Thread.Sleep(1);
+                await Task.Delay(1);
             }
         }
     }
