@@ -5,14 +5,13 @@ using UnityEngine;
 namespace Moonmail2
 {
     /// <summary>
-    /// What one heightfield carve removed: the surface point it was centred on, its radius, the
+    /// What one heightfield carve removed: the surface point it was centred on, the
     /// area taken out of the profile and the x span that actually changed (Left == Right == centre
     /// when nothing was removed).
     /// </summary>
     public struct MM2CarveResult
     {
         public Vector3 Center;
-        public float Radius;
         public float Area;
         public float Left;
         public float Right;

@@ -254,7 +254,7 @@ namespace Moonmail2
         /// </summary>
         public MM2CarveResult CarveMeasured(Vector3 center, float radius, float depth)
         {
-            var result = new MM2CarveResult { Center = center, Radius = radius, Left = center.x, Right = center.x };
+            var result = new MM2CarveResult { Center = center, Left = center.x, Right = center.x };
             bool any = false;
             int first = Mathf.Max(0, Mathf.CeilToInt((center.x - radius) / SampleStep));
             int last = Mathf.Min(Samples - 1, Mathf.FloorToInt((center.x + radius) / SampleStep));
