@@ -256,16 +256,30 @@ namespace UnityEngine
             + " | screen | world | pad BUTTON | pad hold|release BUTTON | pad stick X Y | focus on|off | pause on|off | quit";
 
         // The console loop of the player: one command a line; acting commands run frames so their results show.
+        // While no command is waiting, the game goes on at 60 frames a second of wall-clock time.
         public static void Run(TextReader input, TextWriter output)
         {
-            string line;
-            while (!quit && (line = input.ReadLine()) != null)
+            var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+            new System.Threading.Thread(() => { string read; while ((read = input.ReadLine()) != null) lines.Add(read); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            const double step = 1000.0 / 60;
+            double next = step;
+            while (!quit && !lines.IsCompleted)
             {
+                if (!lines.TryTake(out string line, (int)Math.Max(0, Math.Ceiling(next - clock.Elapsed.TotalMilliseconds))))
+                {
+                    if (!lines.IsCompleted) Frame();
+                    next = Math.Max(next + step, clock.Elapsed.TotalMilliseconds);
+                    continue;
+                }
                 line = line.Trim();
-                if (line.Length == 0) continue;
-                try { Command(line, output); }
-                catch (ArgumentException e) { output.WriteLine(e.Message); }
-                output.Flush();
+                if (line.Length > 0)
+                {
+                    try { Command(line, output); }
+                    catch (ArgumentException e) { output.WriteLine(e.Message); }
+                    output.Flush();
+                }
+                next = clock.Elapsed.TotalMilliseconds + step;
             }
             Quit();
         }
@@ -298,9 +312,11 @@ namespace UnityEngine
             else if (verb == "mouse" && n == 4 && IsNum(w[2]) && IsNum(w[3]))
             {
                 float x = Num(w[2]), y = Num(w[3]);
-                if (w[1] == "down") MouseDown(x, y);
-                else if (w[1] == "move") MouseMove(x, y);
-                else if (w[1] == "up") MouseUp(x, y);
+                // Without a mouse (phones, tablets) the first finger stands in for it.
+                bool touch = Mouse.current == null;
+                if (w[1] == "down") { if (touch) Touch(0, TouchPhase.Began, x, y); else MouseDown(x, y); }
+                else if (w[1] == "move") { if (touch) Touch(0, TouchPhase.Moved, x, y); else MouseMove(x, y); }
+                else if (w[1] == "up") { if (touch) Touch(0, TouchPhase.Ended, x, y); else MouseUp(x, y); }
                 else output.WriteLine(Help);
             }
             else if (verb == "type" && rest.Length > 0) Type(rest);
