@@ -16,7 +16,11 @@ namespace Moonmail2
         Coil,
         Stilt,
         Comet,
-        Caddy
+        Caddy,
+        Hopper,
+        Skiff,
+        Rover,
+        Satchel
     }
 
     /// <summary>
