@@ -67,7 +67,7 @@ namespace Moonmail2
             // force skips both checks.
             if (exitToHome && !force && Input.Back.Held)
                 return;
-            ExitToHome = exitToHome;
+            ExitToHome = UnityEngine.tvOS.Remote.allowExitToHome = exitToHome;
         }
 
         void Update()

@@ -195,3 +195,12 @@ namespace UnityEngine.InputSystem
         public ButtonControl selectButton { get; } = new ButtonControl();
     }
 }
+
+namespace UnityEngine.tvOS
+{
+    // The Apple TV remote's setting: while true the system takes Back (Menu) and goes to the home screen.
+    public static class Remote
+    {
+        public static bool allowExitToHome { get; set; }
+    }
+}

@@ -28,7 +28,7 @@ namespace UnityEngine
     {
         static List<DrawnItem> drawing = new List<DrawnItem>(), drawn = new List<DrawnItem>();
         static readonly List<Event> events = new List<Event>();
-        static bool quit;
+        static bool quit, wentHome;
         // The mouse in GUI screen coordinates: origin top left, y down.
         internal static Vector2 mouse;
 
@@ -48,7 +48,8 @@ namespace UnityEngine
             drawing = new List<DrawnItem>(); drawn = new List<DrawnItem>();
             events.Clear();
             mouse = Vector2.zero;
-            quit = false;
+            quit = wentHome = false;
+            tvOS.Remote.allowExitToHome = false;
             PlayerPrefs.Path = null;
             Application.platform = RuntimePlatform.LinuxPlayer;
             Application.isFocused = true;
@@ -207,7 +208,18 @@ namespace UnityEngine
         }
 
         public static void Pad(string button) { PadHold(button); Frame(); PadRelease(button); Frame(); }
-        public static void PadHold(string button) => PadButton(button).Set(true);
+        // On tvOS a Back press (East, Start or Select) that the app allows to exit goes to the system, which leaves the game.
+        public static void PadHold(string button)
+        {
+            ButtonControl b = PadButton(button);
+            Gamepad p = Gamepad.current;
+            if (Application.platform == RuntimePlatform.tvOS && tvOS.Remote.allowExitToHome && (b == p.buttonEast || b == p.startButton || b == p.selectButton))
+            {
+                wentHome = true;
+                Quit();
+            }
+            else b.Set(true);
+        }
         public static void PadRelease(string button) => PadButton(button).Set(false);
         public static void PadStick(float x, float y) => Gamepad.current.leftStick.value = new Vector2(x, y);
 
@@ -281,6 +293,7 @@ namespace UnityEngine
                 }
                 next = clock.Elapsed.TotalMilliseconds + step;
             }
+            if (wentHome) output.WriteLine("Back on the remote: the game left for the home screen.");
             Quit();
         }
 

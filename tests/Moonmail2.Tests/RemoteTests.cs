@@ -76,7 +76,10 @@ namespace Moonmail2.Tests
             MM2Menu menu = game.GetComponent<MM2Menu>();
             MM2RemoteDriver driver = game.GetComponent<MM2RemoteDriver>();
             Assert.True(driver.ExitToHome);
+            Assert.True(UnityEngine.tvOS.Remote.allowExitToHome);
             menu.OpenOnePlayer();
+            Player.Frame();
+            Assert.False(UnityEngine.tvOS.Remote.allowExitToHome);
             menu.PickCrew(CarrierKind.Post);
             menu.PickCrew(CarrierKind.Cargo);
             Player.Frames(60);
