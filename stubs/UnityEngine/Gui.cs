@@ -16,7 +16,7 @@ namespace UnityEngine
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextClipping { Overflow, Clip, Ellipsis }
 
-    public sealed partial class Event
+    public sealed class Event
     {
         internal Vector2 screenMouse;
         public static Event current { get; set; }
@@ -34,14 +34,14 @@ namespace UnityEngine
         }
     }
 
-    public partial class GUIContent
+    public class GUIContent
     {
         public GUIContent(string text) { this.text = text; }
         public static GUIContent none { get; } = new GUIContent("");
         public string text { get; set; } = "";
     }
 
-    public partial class RectOffset
+    public class RectOffset
     {
         public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
@@ -54,14 +54,14 @@ namespace UnityEngine
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
     }
 
-    public partial class GUIStyleState
+    public class GUIStyleState
     {
         public Color textColor { get; set; } = Color.black;
         public Texture2D background { get; set; }
         internal GUIStyleState Copy() => (GUIStyleState)MemberwiseClone();
     }
 
-    public partial class GUIStyle
+    public class GUIStyle
     {
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -98,13 +98,13 @@ namespace UnityEngine
         }
     }
 
-    public partial class GUISkin : Object
+    public class GUISkin : Object
     {
         public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true, padding = new RectOffset(2, 2, 1, 2) };
         public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4) };
     }
 
-    public static partial class GUIUtility
+    public static class GUIUtility
     {
         internal static readonly Dictionary<int, KeyValuePair<string, long>> names = new Dictionary<int, KeyValuePair<string, long>>();
         internal static string nextName, focusRequest;
@@ -133,9 +133,9 @@ namespace UnityEngine
         internal static void Reset() { names.Clear(); nextName = focusRequest = null; hotControl = keyboardControl = 0; systemCopyBuffer = ""; }
     }
 
-    public static partial class GUI
+    public static class GUI
     {
-        partial struct Clip { public Vector2 offset; public Rect visible; }
+        struct Clip { public Vector2 offset; public Rect visible; }
         static readonly Stack<Clip> clips = new Stack<Clip>();
         static Clip clip;
         static Matrix4x4 mat = Matrix4x4.identity, inv = Matrix4x4.identity;

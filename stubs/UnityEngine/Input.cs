@@ -17,14 +17,14 @@ namespace UnityEngine
 
     public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
 
-    public partial struct Touch
+    public struct Touch
     {
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
         public TouchPhase phase { get; set; }
     }
 
-    public static partial class Input
+    public static class Input
     {
         internal static readonly HashSet<KeyCode> live = new HashSet<KeyCode>(), pendingDown = new HashSet<KeyCode>();
         static HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
@@ -67,7 +67,7 @@ namespace UnityEngine
 
     public enum TouchScreenKeyboardType { Default, ASCIICapable }
 
-    public partial class TouchScreenKeyboard
+    public class TouchScreenKeyboard
     {
         public enum Status { Visible, Done, Canceled, LostFocus }
         internal static TouchScreenKeyboard open;
@@ -107,7 +107,7 @@ namespace UnityEngine
 
 namespace UnityEngine.InputSystem.Utilities
 {
-    public partial struct ReadOnlyArray<T>
+    public struct ReadOnlyArray<T>
     {
         readonly T[] items;
         public ReadOnlyArray(T[] array) { items = array ?? new T[0]; }
@@ -120,32 +120,32 @@ namespace UnityEngine.InputSystem
 {
     using UnityEngine.InputSystem.Utilities;
 
-    public partial class InputControl { }
+    public class InputControl { }
 
     // A button the host presses and releases between frames.
-    public partial class ButtonControl : InputControl
+    public class ButtonControl : InputControl
     {
         bool held;
         public virtual bool isPressed => held;
         internal void Set(bool pressed) => held = pressed;
     }
 
-    public partial class KeyControl : ButtonControl
+    public class KeyControl : ButtonControl
     {
         readonly KeyCode key;
         public KeyControl(KeyCode code) { key = code; }
         public override bool isPressed => Input.GetKey(key);
     }
 
-    public partial class Vector2Control : InputControl
+    public class Vector2Control : InputControl
     {
         internal Vector2 value;
         public Vector2 ReadValue() => value;
     }
 
-    public partial class StickControl : Vector2Control { }
+    public class StickControl : Vector2Control { }
 
-    public partial class DpadControl : Vector2Control
+    public class DpadControl : Vector2Control
     {
         public ButtonControl up { get; } = new ButtonControl();
         public ButtonControl down { get; } = new ButtonControl();
@@ -153,17 +153,17 @@ namespace UnityEngine.InputSystem
         public ButtonControl right { get; } = new ButtonControl();
     }
 
-    public partial class InputDevice : InputControl
+    public class InputDevice : InputControl
     {
         public bool added { get; internal set; } = true;
     }
 
-    public partial class Pointer : InputDevice
+    public class Pointer : InputDevice
     {
         public Vector2Control position { get; } = new Vector2Control();
     }
 
-    public partial class Mouse : Pointer
+    public class Mouse : Pointer
     {
         internal static readonly Mouse device = new Mouse();
         // No mouse on phones and TV boxes: the HUD takes its touch path there.
@@ -172,7 +172,7 @@ namespace UnityEngine.InputSystem
         public ButtonControl rightButton { get; } = new ButtonControl();
     }
 
-    public partial class Keyboard : InputDevice
+    public class Keyboard : InputDevice
     {
         internal static readonly Keyboard device = new Keyboard();
         public static Keyboard current => Application.isMobilePlatform || Application.platform == RuntimePlatform.tvOS ? null : device;
@@ -180,7 +180,7 @@ namespace UnityEngine.InputSystem
         public KeyControl dKey { get; } = new KeyControl(KeyCode.D);
     }
 
-    public partial class Gamepad : InputDevice
+    public class Gamepad : InputDevice
     {
         internal static readonly Gamepad device = new Gamepad();
         public static ReadOnlyArray<Gamepad> all => new ReadOnlyArray<Gamepad>(new[] { device });

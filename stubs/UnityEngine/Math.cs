@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public partial struct Vector2 : IEquatable<Vector2>
+    public struct Vector2 : IEquatable<Vector2>
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
@@ -34,7 +34,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
-    public partial struct Vector3 : IEquatable<Vector3>
+    public struct Vector3 : IEquatable<Vector3>
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
@@ -65,7 +65,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
-    public partial struct Quaternion
+    public struct Quaternion
     {
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -92,7 +92,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
-    public partial struct Matrix4x4
+    public struct Matrix4x4
     {
         public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
         float[] A() => new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
@@ -142,7 +142,7 @@ namespace UnityEngine
         }
     }
 
-    public partial struct Rect : IEquatable<Rect>
+    public struct Rect : IEquatable<Rect>
     {
         float m_x, m_y, m_w, m_h;
         public Rect(float x, float y, float width, float height) { m_x = x; m_y = y; m_w = width; m_h = height; }
@@ -169,7 +169,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", m_x, m_y, m_w, m_h);
     }
 
-    public partial struct Color : IEquatable<Color>
+    public struct Color : IEquatable<Color>
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -192,7 +192,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
-    public partial struct Color32
+    public struct Color32
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
@@ -202,7 +202,7 @@ namespace UnityEngine
         public override string ToString() => "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")";
     }
 
-    public partial struct Bounds
+    public struct Bounds
     {
         Vector3 m_center, m_extents;
         public Bounds(Vector3 center, Vector3 size) { m_center = center; m_extents = size * 0.5f; }
@@ -215,7 +215,7 @@ namespace UnityEngine
         public override string ToString() => "Center: " + m_center + ", Extents: " + m_extents;
     }
 
-    public partial struct Ray
+    public struct Ray
     {
         Vector3 m_origin, m_direction;
         public Ray(Vector3 origin, Vector3 direction) { m_origin = origin; m_direction = direction.normalized; }
@@ -224,7 +224,7 @@ namespace UnityEngine
         public Vector3 GetPoint(float distance) => m_origin + m_direction * distance;
     }
 
-    public partial struct Plane
+    public struct Plane
     {
         Vector3 m_normal; float m_distance;
         public Plane(Vector3 inNormal, Vector3 inPoint) { m_normal = inNormal.normalized; m_distance = -Vector3.Dot(m_normal, inPoint); }
@@ -238,7 +238,7 @@ namespace UnityEngine
         }
     }
 
-    public static partial class Mathf
+    public static class Mathf
     {
         public const float PI = (float)Math.PI;
         public const float NegativeInfinity = float.NegativeInfinity;

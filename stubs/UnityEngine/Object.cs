@@ -7,16 +7,16 @@ using System.Reflection;
 namespace UnityEngine
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed partial class DefaultExecutionOrder : Attribute
+    public sealed class DefaultExecutionOrder : Attribute
     {
         public DefaultExecutionOrder(int order) { this.order = order; }
         public int order { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed partial class DisallowMultipleComponent : Attribute { }
+    public sealed class DisallowMultipleComponent : Attribute { }
 
-    public partial class Object
+    public class Object
     {
         static int lastId;
         int id = System.Threading.Interlocked.Increment(ref lastId);
@@ -48,7 +48,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed partial class GameObject : Object
+    public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool active = true, asset;
@@ -125,7 +125,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class Component : Object
+    public class Component : Object
     {
         internal GameObject go;
         internal bool awoken, enabledCalled, started;
@@ -135,7 +135,7 @@ namespace UnityEngine
         public T GetComponent<T>() => go.GetComponent<T>();
     }
 
-    public partial class Behaviour : Component
+    public class Behaviour : Component
     {
         internal bool isEnabled = true;
         public bool enabled
@@ -146,13 +146,13 @@ namespace UnityEngine
         public bool isActiveAndEnabled => isEnabled && enabledCalled && !destroyed;
     }
 
-    public partial class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Behaviour
     {
         public bool useGUILayout { get; set; } = true;
     }
 
     // Nothing scales an object, so every scale is one and the transform keeps none.
-    public partial class Transform : Component
+    public class Transform : Component
     {
         Vector3 localPos;
         Quaternion localRot = Quaternion.identity;
@@ -200,7 +200,7 @@ namespace UnityEngine
         internal void Detach() { parentT?.children.Remove(this); parentT = null; }
     }
 
-    static partial class Runtime
+    static class Runtime
     {
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -364,7 +364,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public partial struct Scene
+    public struct Scene
     {
         readonly int handle;
         internal Scene(int handle) { this.handle = handle; }

@@ -10,7 +10,7 @@ using UnityEngine.InputSystem;
 namespace UnityEngine
 {
     // One thing the GUI drew in a Repaint pass: kind (Label, Button, TextField, Box, Texture), text, texture name, screen rect.
-    public sealed partial class DrawnItem
+    public sealed class DrawnItem
     {
         public DrawnItem(string kind, string text, string texture, Rect rect) { Kind = kind; Text = text; Texture = texture; Rect = rect; }
         public string Kind { get; }
@@ -24,7 +24,7 @@ namespace UnityEngine
         }
     }
 
-    public static partial class Player
+    public static class Player
     {
         static List<DrawnItem> drawing = new List<DrawnItem>(), drawn = new List<DrawnItem>();
         static readonly List<Event> events = new List<Event>();

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public partial class Camera : Behaviour
+    public class Camera : Behaviour
     {
         Rect viewport = new Rect(0, 0, 1, 1);
         // Every camera the game makes is orthographic, so only that projection is modelled.
@@ -59,7 +59,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class Renderer : Component
+    public class Renderer : Component
     {
         Material[] mats = new Material[0];
         public bool enabled { get; set; } = true;
@@ -84,11 +84,11 @@ namespace UnityEngine
         }
     }
 
-    public partial class MeshRenderer : Renderer { }
+    public class MeshRenderer : Renderer { }
 
-    public partial class SkinnedMeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { }
 
-    public partial class LineRenderer : Renderer
+    public class LineRenderer : Renderer
     {
         Vector3[] points = new Vector3[0];
         public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
@@ -99,12 +99,12 @@ namespace UnityEngine
         public void SetPosition(int index, Vector3 position) => points[index] = position;
     }
 
-    public partial class MeshFilter : Component
+    public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
     }
 
-    public partial class Mesh : Object
+    public class Mesh : Object
     {
         Vector3[] verts = new Vector3[0];
         int[] tris = new int[0];
@@ -121,7 +121,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class Shader : Object
+    public class Shader : Object
     {
         static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
         public static Shader Find(string name)
@@ -132,7 +132,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class Material : Object
+    public class Material : Object
     {
         Dictionary<string, object> values = new Dictionary<string, object>();
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
@@ -144,7 +144,7 @@ namespace UnityEngine
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
-    public partial class Texture : Object
+    public class Texture : Object
     {
         protected int w, h;
         public virtual int width { get => w; set => w = value; }
@@ -153,7 +153,7 @@ namespace UnityEngine
         public virtual bool isReadable => false;
     }
 
-    public partial class Texture2D : Texture
+    public class Texture2D : Texture
     {
         Color[] pixels;
         static Texture2D white;
@@ -179,16 +179,16 @@ namespace UnityEngine
         public void Apply() { }
     }
 
-    public partial class RenderTexture : Texture
+    public class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth) { w = width; h = height; }
         public void Release() { }
     }
 
     // Resources loads no fonts: the GUI sizes text from the style's fontSize.
-    public partial class Font : Object { }
+    public class Font : Object { }
 
-    public partial class TextAsset : Object
+    public class TextAsset : Object
     {
         readonly string content;
         public TextAsset(string text) { content = text; }
@@ -196,13 +196,13 @@ namespace UnityEngine
         public override string ToString() => content;
     }
 
-    public partial class UnityException : Exception
+    public class UnityException : Exception
     {
         public UnityException(string message) : base(message) { }
     }
 
     // Resources.Load reads the Resources folder next to the running assembly.
-    public static partial class Resources
+    public static class Resources
     {
         static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
         static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
@@ -245,5 +245,5 @@ namespace UnityEngine.Rendering
 namespace UnityEngine.Rendering.Universal
 {
     // Placeholder so `using UnityEngine.Rendering.Universal;` compiles.
-    public partial class UniversalAdditionalCameraData : MonoBehaviour { }
+    public class UniversalAdditionalCameraData : MonoBehaviour { }
 }

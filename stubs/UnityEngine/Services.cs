@@ -8,7 +8,7 @@ using System.Text.Json.Serialization.Metadata;
 
 namespace UnityEngine
 {
-    public static partial class Time
+    public static class Time
     {
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
@@ -33,7 +33,7 @@ namespace UnityEngine
         }
     }
 
-    public static partial class Screen
+    public static class Screen
     {
         public static int width { get; internal set; } = 1440;
         public static int height { get; internal set; } = 900;
@@ -45,7 +45,7 @@ namespace UnityEngine
         LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, tvOS = 31, Switch = 32
     }
 
-    public static partial class Application
+    public static class Application
     {
         public static RuntimePlatform platform { get; internal set; } = RuntimePlatform.LinuxPlayer;
         public static bool isFocused { get; internal set; } = true;
@@ -55,9 +55,9 @@ namespace UnityEngine
     }
 
     // PlayerPrefs: typed values kept in memory and in a JSON file at Player.PrefsPath when one is set.
-    public static partial class PlayerPrefs
+    public static class PlayerPrefs
     {
-        sealed partial class Store
+        sealed class Store
         {
             public Dictionary<string, int> ints { get; set; } = new Dictionary<string, int>();
             public Dictionary<string, string> strings { get; set; } = new Dictionary<string, string>();
@@ -95,7 +95,7 @@ namespace UnityEngine
     }
 
     // JsonUtility over System.Text.Json with Unity's field rules: public fields, no properties.
-    public static partial class JsonUtility
+    public static class JsonUtility
     {
         static readonly JsonSerializerOptions options = new JsonSerializerOptions
         {
@@ -139,14 +139,14 @@ namespace UnityEngine
         }
     }
 
-    public static partial class Debug
+    public static class Debug
     {
         public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
     }
 
-    public static partial class AudioListener
+    public static class AudioListener
     {
         public static float volume { get; set; } = 1f;
     }
