@@ -87,11 +87,11 @@ namespace Moonmail2
         private static int HeadRows(float headroom) { return Mathf.CeilToInt(headroom / Cell - On); }
 
         // Columns under x ± halfWidth, pulled in by Inset; a half width of 0.01 gives the one
-        // column holding x.
+        // column holding x (c1 is at least c0: float rounding would leave none at x = 0.25 and 32).
         private static void Span(float x, float halfWidth, out int c0, out int c1)
         {
             c0 = Mathf.FloorToInt((x - halfWidth + Inset) / Cell);
-            c1 = Mathf.FloorToInt((x + halfWidth - Inset) / Cell);
+            c1 = Mathf.Max(c0, Mathf.FloorToInt((x + halfWidth - Inset) / Cell));
         }
 
         private bool SolidRow(int c0, int c1, int row)

@@ -142,6 +142,8 @@ namespace Moonmail2.Tests
                     Assert.Contains(arena.Model.Floors(spawns[u].X, 0.9f, 2.2f), f => Mathf.Abs(f - spawns[u].Y) <= 0.001f);
                     if (u > 0) Assert.True(spawns[u].X - spawns[u - 1].X > 2f);
                 }
+                // x = 32 is a column edge: a carrier walking in quarter steps stands there, on 32.1's column.
+                Assert.Equal(arena.Model.Floors(32.1f, 0.01f, 0f), arena.Model.Floors(32f, 0.01f, 0f));
                 arena.Destroy();
             }
             Assert.Null(MM2LayeredArena.Suite("classic--CLASS", null, out string missing));
