@@ -73,19 +73,16 @@ namespace Moonmail2
         }
 
         /// <summary>
-        /// Every offered arena/terrain pair, in menu order; a non-null arena id keeps only that
-        /// arena's pairs.
+        /// Every offered arena/terrain pair, in menu order. The arena id is not read; the menu
+        /// passes null.
         /// </summary>
         public static List<KeyValuePair<string, MM2TerrainKind>> OfferedCells(string arenaId)
         {
             var cells = new List<KeyValuePair<string, MM2TerrainKind>>();
             foreach (string id in MM2ArenaCatalog.PublicIds)
-            {
-                if (arenaId != null && id != arenaId) continue;
                 foreach (MM2TerrainKind kind in MM2TerrainSelection.PublicKinds)
                     if (MM2TerrainSelection.Offered(id, kind))
                         cells.Add(new KeyValuePair<string, MM2TerrainKind>(id, kind));
-            }
             return cells;
         }
 

@@ -63,8 +63,6 @@ namespace Moonmail2
         // True when the frame is queued on an open socket; false otherwise, so callers can retry.
         public bool Send(string text)
         {
-            if (text == null)
-                return false;
             lock (gate)
             {
                 if (state != Phase.Open)
@@ -375,9 +373,6 @@ namespace Moonmail2
     {
         public static bool ShareCode(string code)
         {
-            if (Application.platform != RuntimePlatform.OSXPlayer)
-                return false;
-            // On macOS the share sheet would open here, through the plugin this build lacks.
             return false;
         }
     }

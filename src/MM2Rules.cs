@@ -88,6 +88,8 @@ namespace Moonmail2
         public static bool SweepTerrain(Vector2 from, Vector2 to, Func<float, float> heightAt, out float fraction)
         {
             fraction = 0f;
+            // The cap bounds the work for a segment with no sane length: an online replay flies the
+            // peer's reported launch unchecked, and an infinite one would ask for int.MaxValue samples.
             int samples = Mathf.Clamp(Mathf.CeilToInt(Vector2.Distance(from, to) / SweepSpacing), 1, 4096);
             float above = 0f;
             for (int i = 0; i <= samples; i++)
@@ -283,12 +285,13 @@ namespace Moonmail2
         }
 
         /// <summary>
-        /// One shot a turn, only from the owner of the living active carrier, and only while
-        /// there is no winner.
+        /// One shot a turn, only from the owner of the active carrier (Fire has checked that it
+        /// lives), and only while there is no winner: an online replay's pre-shot report can
+        /// knock a side out just before the replayed Fire.
         /// </summary>
         public bool CommitShot(int owner)
         {
-            if (shotCommitted || Winner != -1 || !alive[ActiveUnit] || owner != owners[ActiveUnit]) return false;
+            if (shotCommitted || Winner != -1 || owner != owners[ActiveUnit]) return false;
             shotCommitted = true;
             return true;
         }

@@ -7,8 +7,8 @@ namespace UnityEngine
 {
     public enum EventType
     {
-        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6,
-        Repaint = 7, Layout = 8, Ignore = 11, Used = 12
+        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5,
+        Repaint = 7, Layout = 8, Used = 12
     }
     public enum FocusType { Keyboard = 1, Passive = 2 }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
@@ -27,11 +27,7 @@ namespace UnityEngine
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
         public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-        public void Use()
-        {
-            if (type == EventType.Repaint || type == EventType.Layout) { Debug.LogWarning("Event.Use() should not be called for events of type " + type); return; }
-            type = EventType.Used;
-        }
+        public void Use() => type = EventType.Used;
     }
 
     public class GUIContent
@@ -198,7 +194,6 @@ namespace UnityEngine
             => DrawTexture(position, image, scaleMode, true, 0f, color, 0f, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius)
         {
-            if (image == null) { Debug.LogError("Argument null: image"); return; }
             Record("Texture", "", image, position);
         }
 

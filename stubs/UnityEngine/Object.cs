@@ -260,7 +260,6 @@ namespace UnityEngine
         internal static void Kill(Object o)
         {
             if (o.destroyed) return;
-            if (o is Transform) { Debug.LogError("Destroying the transform component is not permitted."); return; }
             if (o is GameObject go)
             {
                 var tree = new List<GameObject>();

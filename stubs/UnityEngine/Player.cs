@@ -32,7 +32,6 @@ namespace UnityEngine
         // The mouse in GUI screen coordinates: origin top left, y down.
         internal static Vector2 mouse;
 
-        public static IReadOnlyList<DrawnItem> Drawn => drawn;
         public static string PrefsPath { get => PlayerPrefs.Path; set => PlayerPrefs.Path = value; }
         internal static void Record(DrawnItem item) => drawing.Add(item);
 
@@ -68,7 +67,6 @@ namespace UnityEngine
         }
 
         public static void SetPlatform(RuntimePlatform platform) => Application.platform = platform;
-        public static void SetScreen(int width, int height) { Screen.width = width; Screen.height = height; }
 
         // One frame: Start, Update, LateUpdate, then the GUI passes (Layout, queued input, Repaint), then pending destroys.
         public static void Frame(float dt = 1f / 60f)

@@ -138,7 +138,6 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
         public Shader shader { get; set; }
         public void SetColor(string name, Color value) => values[name] = value;
-        public Color GetColor(string name) => values.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -216,7 +215,7 @@ namespace UnityEngine
             Object found = null;
             string file = Path.Combine(Root, path);
             if (type.IsAssignableFrom(typeof(TextAsset)))
-                foreach (string ext in new[] { ".json", ".txt", ".bytes" })
+                foreach (string ext in new[] { ".json", ".txt" })
                     if (found == null && File.Exists(file + ext)) found = new TextAsset(File.ReadAllText(file + ext)) { name = Path.GetFileName(path) };
             if (found == null && type.IsAssignableFrom(typeof(GameObject)) && File.Exists(file + ".prefab"))
                 found = new GameObject(Path.GetFileName(path), true);

@@ -41,8 +41,7 @@ namespace UnityEngine
 
     public enum RuntimePlatform
     {
-        OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11,
-        LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, tvOS = 31, Switch = 32
+        IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, tvOS = 31, Switch = 32
     }
 
     public static class Application
@@ -142,7 +141,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
     }
 

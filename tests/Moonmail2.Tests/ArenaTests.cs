@@ -130,7 +130,6 @@ namespace Moonmail2.Tests
             var cells = MM2CrewSelection.OfferedCells(null);
             Assert.Equal(23, cells.Count);
             Assert.All(cells, c => Assert.True(MM2TerrainSelection.Supported(c.Key, c.Value)));
-            Assert.Equal(4, MM2CrewSelection.OfferedCells("farside").Count);
             var ids = new List<string>();
             foreach (var c in cells)
             {

@@ -81,7 +81,7 @@ namespace Moonmail2.Tests
                         Vector2 from = MM2Ballistics.Position(o, v, t, duel.Wind), to = MM2Ballistics.Position(o, v, t + step, duel.Wind);
                         bool near = false;
                         for (int u = 0; u < 4; u++)
-                            near |= Vector2.Distance(to, (Vector2)duel.CarrierPosition(u) + Vector2.up * 1.1f) < 1.1f;
+                            near |= Vector2.Distance(to, (Vector2)duel.CarrierPosition(u) + new Vector2(0f, 1.1f)) < 1.1f;
                         if (near) break;
                         if (!duel.SweepGround(from, to, out float f)) continue;
                         Vector2 hit = Vector2.Lerp(from, to, f);

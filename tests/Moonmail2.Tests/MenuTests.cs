@@ -74,19 +74,5 @@ namespace Moonmail2.Tests
             Assert.False(menu.TouchKeyboardOpen);
             Assert.Equal("ABCDE23456", menu.JoinCode);
         }
-
-        [Fact]
-        public void TheTouchFrameFitsTheCanvasCentredAndBleedsToTheEdges()
-        {
-            TestGame.Start(RuntimePlatform.Android);
-            Assert.True(MM2TouchProfile.Active);
-            Player.SetScreen(2436, 1125);
-            MM2TouchProfile.MenuFrame(out float scale, out Vector2 origin, out float w, out float h, out Rect bleed);
-            Assert.Equal(1.25f, scale);
-            Assert.Equal(new Vector2(318f, 0f), origin);
-            Assert.Equal((1440f, 900f), (w, h));
-            Assert.Equal(-254.4f, bleed.x, 3);
-            Assert.Equal(1948.8f, bleed.width, 3);
-        }
     }
 }

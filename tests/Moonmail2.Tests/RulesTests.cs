@@ -116,7 +116,7 @@ namespace Moonmail2.Tests
             Vector2 feet = new Vector2(10f, 0f), inside = new Vector2(10f, 1.3f), beyond = new Vector2(14f, 1.3f);
             Assert.True(MM2BodyGeometry.SweepShot(new Vector2(6f, 1.1f), new Vector2(14f, 1.1f), feet, false, out float fraction));
             Assert.Equal((4f - MM2Duel.HitRadius - 0.19411765f) / 8f, fraction, 4);
-            Assert.False(MM2BodyGeometry.SweepShot(new Vector2(6f, 2.2f), beyond + Vector2.up, feet, false, out fraction));
+            Assert.False(MM2BodyGeometry.SweepShot(new Vector2(6f, 2.2f), new Vector2(14f, 2.3f), feet, false, out fraction));
             Assert.False(MM2BodyGeometry.SweepShot(inside, beyond, feet, true, out fraction));
             Assert.True(MM2BodyGeometry.SweepShot(inside, beyond, feet, false, out fraction));
         }

@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -12,12 +10,12 @@ namespace Moonmail2.Tests
         {
             GameObject go = TestGame.Start();
             Assert.NotNull(go.GetComponent<MM2Menu>());
-            string[] buttons = Player.Drawn.Where(d => d.Kind == "Button").Select(d => d.Text).ToArray();
+            string screen = Player.ScreenText();
             foreach (string mode in new[] { "Single Player", "Pass and Play", "Start a Room" })
-                Assert.Contains(mode, buttons);
+                Assert.Contains("Button \"" + mode + "\" at", screen);
             // The settings gear: its icon and its "Settings" caption.
-            Assert.Contains(Player.Drawn, d => d.Texture != null && d.Texture.IndexOf("gear", StringComparison.OrdinalIgnoreCase) >= 0);
-            Assert.Contains(Player.Drawn, d => d.Text == "Settings");
+            Assert.Contains("Texture [gear] at", screen);
+            Assert.Contains("\"Settings\" at", screen);
         }
     }
 }
