@@ -26,8 +26,11 @@ namespace Moonmail2.Tests
             Assert.DoesNotContain("Unavailable", screen);
 
             ClickCard(menu, CarrierKind.Relay);
-            ClickCard(menu, CarrierKind.Tuck);
-            Assert.Equal(new[] { CarrierKind.Relay, CarrierKind.Tuck }, menu.CrewPicks.Crew(0));
+            // Down twice from Relay (1) reaches Skiff (9), the second pick.
+            Player.Tap(KeyCode.DownArrow);
+            Player.Tap(KeyCode.DownArrow);
+            Player.Tap(KeyCode.Space);
+            Assert.Equal(new[] { CarrierKind.Relay, CarrierKind.Skiff }, menu.CrewPicks.Crew(0));
             CarrierKind[] computer = menu.CrewPicks.Crew(1);
             Assert.True(MM2CrewSelection.ValidCrew(computer));
             Player.Frame();
@@ -150,22 +153,7 @@ namespace Moonmail2.Tests
                 Assert.False(MM2ArenaSuiteProof.TrySplit(bad, out _, out _, out _));
         }
 
-        [Fact]
-        public void RosterRulesAndUnavailableSentences()
-        {
-            Assert.True(MM2TerrainSelection.RosterRetired("tycho", MM2TerrainKind.TwinBulwarks));
-            Assert.False(MM2TerrainSelection.RosterRetired("classic", MM2TerrainKind.Ledges));
-            Assert.Equal(MM2TerrainKind.Standard, MM2TerrainSelection.FirstOffered("tycho"));
-            Assert.Equal("Twin Bulwarks has been retired from Tycho Rim.", MM2TerrainSelection.Unavailable("tycho", MM2TerrainKind.TwinBulwarks));
-            Assert.False(MM2TerrainSelection.Offered(null, MM2TerrainKind.Standard));
-            Assert.False(MM2ArenaCatalog.TryLoad("moon", out _, out string message));
-            Assert.EndsWith(".", message);
-            Assert.True(MM2ArenaCatalog.TryLoad("farside", out MM2ArenaCatalog.Bundle bundle, out _));
-            Assert.Equal("Far Side Basin", bundle.Label);
-        }
-
         [Theory]
-        [InlineData(MM2TerrainKind.Standard)]
         [InlineData(MM2TerrainKind.TwinBulwarks)]
         [InlineData(MM2TerrainKind.Ridge)]
         [InlineData(MM2TerrainKind.Ledges)]

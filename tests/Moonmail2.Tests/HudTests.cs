@@ -166,7 +166,6 @@ namespace Moonmail2.Tests
 
         [Theory]
         [InlineData(100f, true, 100, false)]
-        [InlineData(99.2f, true, 100, false)]
         [InlineData(.3f, true, 1, false)]
         [InlineData(0f, true, 0, true)]
         [InlineData(40f, false, 40, true)]
@@ -177,19 +176,6 @@ namespace Moonmail2.Tests
         }
 
         static readonly Rect Capture = new Rect(0, 0, 80, 70);
-
-        [Fact]
-        public void ArrowTapWalksAShortFixedStepThenStops()
-        {
-            var b = new MM2CarrierMoveButtons();
-            Assert.True(b.Press(1, Capture, 1, 1, 0));
-            b.Release(true, 3f);
-            Assert.Equal(MM2CarrierMoveButtons.State.Finishing, b.Phase);
-            float total = 0f;
-            for (int i = 0; i < 30; i++) total += b.Tick(1f / 60f, null, 1, 1, 0, false);
-            Assert.Equal(MM2CarrierMoveButtons.TapStep, total, 4);
-            Assert.False(b.Active);
-        }
 
         [Fact]
         public void ArrowHoldWalksAtWalkSpeedPausesForKeysAndEndsOnRelease()

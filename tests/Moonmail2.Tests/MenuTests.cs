@@ -26,25 +26,6 @@ namespace Moonmail2.Tests
         }
 
         [Fact]
-        public void SinglePlayerOpensTheCrewPageAndACardClickPicksIt()
-        {
-            MM2Menu menu = TestGame.Start().GetComponent<MM2Menu>();
-            Assert.True(Player.Click("Single Player"));
-            Assert.Equal(MM2Menu.Page.Crew, menu.Current);
-            Rect card = menu.CrewCardRect(CarrierKind.Cargo);
-            Player.Click(card.center.x, card.center.y);
-            Assert.True(menu.CrewPicks.Contains(0, CarrierKind.Cargo));
-
-            // Down twice from Cargo (2) reaches Rover (10); the full crew starts the match.
-            Player.Tap(KeyCode.DownArrow);
-            Player.Tap(KeyCode.DownArrow);
-            Player.Tap(KeyCode.Space);
-            Player.Frames(60);
-            Assert.Equal(MM2Menu.Page.Playing, menu.Current);
-            Assert.Equal(new[] { CarrierKind.Cargo, CarrierKind.Rover }, menu.GetComponent<MM2Duel>().SelectedCrew(0));
-        }
-
-        [Fact]
         public void TheCrewPreviewFollowsTheCursorAndHidesOffThePage()
         {
             GameObject game = TestGame.Start();

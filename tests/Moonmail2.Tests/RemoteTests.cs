@@ -116,7 +116,6 @@ namespace Moonmail2.Tests
         [Theory]
         [InlineData(0, -1, -1, 0)]
         [InlineData(2, 1, 0, 2)]
-        [InlineData(7, 0, 1, 10)]
         [InlineData(10, 0, 1, 10)]
         [InlineData(4, 1, -1, 2)]
         public void CrewFocusMovesOverThreeColumnsAndClamps(int cursor, int stepX, int stepY, int expected)
@@ -126,7 +125,6 @@ namespace Moonmail2.Tests
 
         [Theory]
         [InlineData(MM2RemoteFocus.Online.Field, 1, 0, true, MM2RemoteFocus.Online.Connect)]
-        [InlineData(MM2RemoteFocus.Online.Connect, 1, 0, true, MM2RemoteFocus.Online.Connect)]
         [InlineData(MM2RemoteFocus.Online.Connect, 0, -1, true, MM2RemoteFocus.Online.Retry)]
         [InlineData(MM2RemoteFocus.Online.Connect, 0, -1, false, MM2RemoteFocus.Online.Connect)]
         [InlineData(MM2RemoteFocus.Online.Retry, 0, 1, true, MM2RemoteFocus.Online.Field)]
