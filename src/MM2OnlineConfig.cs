@@ -100,7 +100,7 @@ namespace Moonmail2
                 error = "The online service address must be a bare origin with no credentials, path or query.";
                 return false;
             }
-            if (candidate.Host.Contains("REPLACE-WITH"))
+            if (candidate.Host.IndexOf("REPLACE-WITH", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 error = "Online play isn't set up in this build (placeholder service address).";
                 return false;

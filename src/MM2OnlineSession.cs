@@ -84,6 +84,9 @@ namespace Moonmail2
             // never holds two own rooms.
             if (active != null || (own != null && own.Open))
                 return;
+            // A match that ended is left first, so none of its state carries into the next one.
+            if (Ended)
+                LeaveRoom();
             Error = "";
             Ended = false;
             MatchReady = false;
@@ -104,6 +107,8 @@ namespace Moonmail2
 
         public void JoinRoom(string code)
         {
+            if (Ended)
+                LeaveRoom();
             Error = "";
             if (MatchReady || active != null)
             {
@@ -141,6 +146,9 @@ namespace Moonmail2
         // room of our own from earlier is dropped first—it can't serve two rooms.
         public void JoinListedRoom(string code)
         {
+            // Left here too, before listedJoin is set, which LeaveRoom would clear.
+            if (Ended)
+                LeaveRoom();
             Error = "";
             if (MatchReady || active != null)
             {

@@ -260,7 +260,7 @@ namespace Moonmail2
         public static void SetActiveForTest(MM2SpacingOption o) { Active = o; }
 
         // ---- Fit answers ---------------------------------------------------
-        public static readonly string[] Rejected25;
+        public static readonly string[] Rejected25 = new string[0];
         public static readonly MM2ArenaSuiteData.SpawnFitTable Fits15;
         public static readonly MM2ArenaSuiteData.SpawnFitTable Fits25;
         public static readonly MM2ArenaSuiteData.SpawnFitTable Fits30;

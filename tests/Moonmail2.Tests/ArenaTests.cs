@@ -180,6 +180,7 @@ namespace Moonmail2.Tests
         [InlineData("tycho--ALQ", MM2SpacingOption.Platform40, "Platform move 40% has no layout in this arena.")]
         [InlineData("tycho--ALQ", MM2SpacingOption.Uniform30, "")]
         [InlineData("tycho--ALQ", MM2SpacingOption.Closer20, "This arena is 25% closer so its cover stays clear.")]
+        [InlineData("tycho--ALQ", MM2SpacingOption.Closer25, "")]
         public void SpacingNotesReadTheBanksAndCells(string cell, MM2SpacingOption option, string note)
         {
             Assert.Equal(note, MM2Spacing.Note(cell, option));

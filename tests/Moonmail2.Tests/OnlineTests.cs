@@ -175,6 +175,34 @@ namespace Moonmail2.Tests
             Assert.True(Player.Click("Try again"));
         }
 
+        // The one left after the other side leaves starts the next match without leaving first:
+        // the host by a new room, the joiner by a code.
+        [Fact]
+        public async Task AfterAMatchEndsTheNextRoomOrJoinStartsANewMatch()
+        {
+            Player.Reset();
+            MM2OnlineSession host = new GameObject("Host").AddComponent<MM2OnlineSession>();
+            MM2OnlineSession joiner = new GameObject("Joiner").AddComponent<MM2OnlineSession>();
+            await PlayUntilLive(host, joiner);
+            joiner.LeaveRoom();
+            await Until(() => host.Ended, "the host's end");
+            await PlayUntilLive(host, joiner);
+            host.LeaveRoom();
+            await Until(() => joiner.Ended, "the joiner's end");
+            await PlayUntilLive(host, joiner);
+        }
+
+        static async Task PlayUntilLive(MM2OnlineSession host, MM2OnlineSession joiner)
+        {
+            host.CreateRoom(true);
+            await Until(() => host.YourCode.Length > 0, "the room");
+            joiner.JoinRoom(host.YourCode);
+            await Until(() => host.Connected && joiner.Connected, "pairing");
+            host.SubmitCrew(new[] { CarrierKind.Post, CarrierKind.Relay });
+            joiner.SubmitCrew(new[] { CarrierKind.Cargo, CarrierKind.Tuck });
+            await Until(() => host.MatchLive && joiner.MatchLive, "the match");
+        }
+
         [Theory]
         [InlineData("abcde-fghjk", "ABCDEFGHJK")]
         [InlineData("ABCDEFGHJ", null)]
