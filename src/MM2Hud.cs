@@ -51,7 +51,7 @@ public sealed class MM2Hud : MonoBehaviour {
     /// Built lazily from OnGUI because GUI.skin is only available there. Later calls return at
     /// once.
     /// </summary>
-    void BuildStyles() { if (text!=null) return; var f=MM2Menu37Art.UiFont;
+    void BuildStyles() { if (text!=null) return; var f=MM2MenuArt.UiFont;
         text=new GUIStyle(GUI.skin.label){font=f,fontSize=15,fontStyle=FontStyle.Normal,alignment=TextAnchor.MiddleLeft,wordWrap=false,clipping=TextClipping.Overflow,padding=new RectOffset(),margin=new RectOffset()}; text.normal.textColor=Ivory;
         small=new GUIStyle(text){fontSize=12}; small.normal.textColor=Muted;
         button=new GUIStyle(text){fontSize=20,alignment=TextAnchor.MiddleCenter,wordWrap=false}; button.normal.textColor=button.hover.textColor=button.active.textColor=button.focused.textColor=Teal;
@@ -470,7 +470,7 @@ public sealed class MM2Hud : MonoBehaviour {
     void GearButton(in MM2CarrierOverlay.Layout l, bool pointerHeld) {
         var r=l.Gear;bool hover=!pointerHeld&&l.GearHit.Contains(Event.current.mousePosition);
         RoundFill(r,new Color(Teal.r,Teal.g,Teal.b,matchSheet?.95f:hover?.85f:.72f),r.width/2f);
-        if(Event.current.type==EventType.Repaint) GUI.DrawTexture(new Rect(r.x+r.width*.17f,r.y+r.height*.17f,r.width*.66f,r.height*.66f),MM2Menu56Art.Gear,ScaleMode.ScaleToFit,true,0,Ivory,0,0);
+        if(Event.current.type==EventType.Repaint) GUI.DrawTexture(new Rect(r.x+r.width*.17f,r.y+r.height*.17f,r.width*.66f,r.height*.66f),MM2MenuWidgets.Gear,ScaleMode.ScaleToFit,true,0,Ivory,0,0);
         // The gear stays disabled while aiming, under automation, or with the spacing sheet open.
         GUI.enabled=!pointerHeld&&!MM2Spacing.AutomationLock&&!spacingSheet;
         if(GUI.Button(l.GearHit,GUIContent.none,GUIStyle.none)){matchSheet=!matchSheet;GUI.FocusControl(null);}

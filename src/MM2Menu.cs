@@ -49,7 +49,7 @@ namespace Moonmail2
         private TouchScreenKeyboard touchKeyboard;
         public enum Page { Main, Selector, Playing, Arenas, TerrainTrials, Crew, Online }
 
-        public enum PlayMode37 { None, Solo, Local, Online }
+        public enum PlayMode { None, Solo, Local, Online }
 
         public bool RemoteOwnsInput => remote != null && remote.isActiveAndEnabled;
         public bool RemoteMainSettings { get; private set; }
@@ -71,7 +71,7 @@ namespace Moonmail2
             if (Current == Page.Playing && duel.PointerAimHeld) return;
             // The last branch covers Main with settings closed. There Resume returns to the
             // running match, and does nothing if no match has been played.
-            if (Current == Page.Crew || Current == Page.Online || SettingsOpen) Back37();
+            if (Current == Page.Crew || Current == Page.Online || SettingsOpen) Back();
             else if (Current == Page.Playing || Current == Page.Selector || Current == Page.TerrainTrials
                 || Current == Page.Arenas) OpenMain();
             else Resume();
@@ -95,7 +95,7 @@ namespace Moonmail2
             if (SettingsOpen)
             {
                 if (input.Select.Pressed) SetSound(!SoundOn);
-                else if (input.Back.Pressed) Back37();
+                else if (input.Back.Pressed) Back();
                 return;
             }
             // Focus value 3 is the settings gear. ModeCursor keeps the last mode, so moving off
@@ -110,7 +110,7 @@ namespace Moonmail2
 
         void RemoteCrew(MM2RemoteInput input)
         {
-            if (input.Back.Pressed) { Back37(); return; }
+            if (input.Back.Pressed) { Back(); return; }
             if (AwaitingHandoff) { if (input.Select.Pressed) AcceptHandoff(); return; }
             if (CrewSubmitted) return;
             // The focus helper is given the 12-card count.
@@ -126,7 +126,7 @@ namespace Moonmail2
 
         void RemoteOnline(MM2RemoteInput input)
         {
-            if (input.Back.Pressed) { Back37(); return; }
+            if (input.Back.Pressed) { Back(); return; }
             RemoteOnlineFocus = MM2RemoteFocus.OnlineMove(RemoteOnlineFocus, input.StepX, input.StepY, RetryOffered);
             if (!input.Select.Pressed) return;
             switch (RemoteOnlineFocus)
@@ -312,7 +312,7 @@ namespace Moonmail2
                 previews[(int)kind] = MM2Roster.Preview(kind);
                 available[(int)kind] = MM2Roster.Available(kind);
             }
-            Initialize37();
+            InitializeCrewAndSettings();
             OpenMain();
         }
 
@@ -328,7 +328,7 @@ namespace Moonmail2
             // && binds tighter than ||. Online play is left when on the Online page, on the Crew
             // page in online mode, or in a running online match.
             if (Current == Page.Online
-                || Current == Page.Crew && Mode37 == PlayMode37.Online
+                || Current == Page.Crew && Mode == PlayMode.Online
                 || Current == Page.Playing && onlineMatch) LeaveOnline();
             SettingsOpen = false;
             // Leaving a match for the menu restarts the duel with the same two leaders.
@@ -446,7 +446,7 @@ namespace Moonmail2
         void Update()
         {
             if (duel == null) return;
-            Tick37();
+            Tick();
             // The touch keyboard is polled before Escape, so its frames never reach menu
             // navigation.
             if (MM2TouchProfile.Active && PollTouchKeyboard())
@@ -466,8 +466,8 @@ namespace Moonmail2
                 return;
             }
             if (RemoteOwnsInput) return;
-            if (Current == Page.Main) { Keys37(); return; }
-            if (Current == Page.Crew || Current == Page.Online) { Keys37(); return; }
+            if (Current == Page.Main) { ReadKeys(); return; }
+            if (Current == Page.Crew || Current == Page.Online) { ReadKeys(); return; }
             if (Current == Page.TerrainTrials)
             {
                 // Keys 1–5 map to the first five public terrains, so PublicKinds must hold at
@@ -611,7 +611,7 @@ namespace Moonmail2
             // Menu is pressed.
             if (duel != null && Current == Page.Playing && onlineMatch && !string.IsNullOrEmpty(duel.NetworkEndReason))
             {
-                DrawConnectionEnded37();
+                DrawConnectionEnded();
                 return;
             }
             if (duel == null || !IsOpen) return;
@@ -626,9 +626,9 @@ namespace Moonmail2
             GUI.enabled = true;
             try
             {
-                if (Current == Page.Main) { DrawMain37(w, h); return; }
-                if (Current == Page.Crew) { DrawCrew37(w, h); return; }
-                if (Current == Page.Online) { DrawOnline37(w, h); return; }
+                if (Current == Page.Main) { DrawMain(w, h); return; }
+                if (Current == Page.Crew) { DrawCrew(w, h); return; }
+                if (Current == Page.Online) { DrawOnline(w, h); return; }
                 if (Current == Page.Arenas)
                 {
                     Fill(new Rect(0, 0, w, h), Ink);
@@ -748,11 +748,11 @@ namespace Moonmail2
         /// The scrim is a runtime Texture2D, which Unity does not free on its own, so it is
         /// destroyed with the menu along with the preview and the art textures.
         /// </summary>
-        void OnDestroy() { if (scrim) Destroy(scrim); if (carrierPreview != null) carrierPreview.Dispose(); MM2Menu37Art.ReleaseTextures(); MM2Menu56Art.ReleaseTextures(); }
+        void OnDestroy() { if (scrim) Destroy(scrim); if (carrierPreview != null) carrierPreview.Dispose(); MM2MenuArt.ReleaseTextures(); MM2MenuWidgets.ReleaseTextures(); }
 
         // MARK: - Crew selection, one player, local hot-seat, and online
 
-        public PlayMode37 Mode37 { get; private set; } = PlayMode37.None;
+        public PlayMode Mode { get; private set; } = PlayMode.None;
         public MM2CrewSelection CrewPicks { get; private set; }
         public int CrewSide { get; private set; }
         public bool AwaitingHandoff { get; private set; }
@@ -764,7 +764,7 @@ namespace Moonmail2
         public bool CrewMatchActive { get; private set; }
         public MM2OnlineSession Online => online;
 
-        void Initialize37()
+        void InitializeCrewAndSettings()
         {
             CrewPicks = new MM2CrewSelection(k => available[(int)k]);
             carrierPreview = GetComponent<MM2MenuCarrierPreview>();
@@ -775,8 +775,8 @@ namespace Moonmail2
             InitializeRemote();
         }
 
-        public void OpenOnePlayer() => BeginCrew(PlayMode37.Solo, 0);
-        public void OpenLocal() => BeginCrew(PlayMode37.Local, 0);
+        public void OpenOnePlayer() => BeginCrew(PlayMode.Solo, 0);
+        public void OpenLocal() => BeginCrew(PlayMode.Local, 0);
 
         public void OpenMode(int index)
         {
@@ -786,10 +786,10 @@ namespace Moonmail2
             else OpenOnline();
         }
 
-        void BeginCrew(PlayMode37 mode, int side)
+        void BeginCrew(PlayMode mode, int side)
         {
-            Mode37 = mode;
-            SoloMode = mode == PlayMode37.Solo;
+            Mode = mode;
+            SoloMode = mode == PlayMode.Solo;
             People = SoloMode ? 1 : 2;
             CrewPicks.Clear();
             CrewSide = side;
@@ -835,7 +835,7 @@ namespace Moonmail2
             error = CrewPicks.Pick(CrewSide, kind);
             // In Solo, filling side 0 draws a random computer crew. If side 0 is no longer full,
             // the computer crew is cleared so it is drawn again.
-            if (Mode37 == PlayMode37.Solo)
+            if (Mode == PlayMode.Solo)
             {
                 if (CrewPicks.Full(0) && !CrewPicks.Full(1))
                 {
@@ -875,7 +875,7 @@ namespace Moonmail2
         {
             if (Current != Page.Crew || AwaitingHandoff || CrewSubmitted) return;
             CrewPicks.Remove(CrewSide, slot);
-            if (Mode37 == PlayMode37.Solo) CrewPicks.Clear(1);
+            if (Mode == PlayMode.Solo) CrewPicks.Clear(1);
             error = "";
         }
 
@@ -890,17 +890,17 @@ namespace Moonmail2
             CrewAdvancePending = false;
             if (AwaitingHandoff) { AcceptHandoff(); return true; }
             if (!CrewPicks.Full(CrewSide)) { error = "Pick two carriers for your crew."; return false; }
-            switch (Mode37)
+            switch (Mode)
             {
-                case PlayMode37.Solo:
+                case PlayMode.Solo:
                     if (!CrewPicks.Full(1)) { error = "The computer crew is not ready. Pick again."; return false; }
                     return StartCrewMatch(CrewPicks.Crew(0), CrewPicks.Crew(1));
-                case PlayMode37.Local:
+                case PlayMode.Local:
                     // The side 0 crew is kept while Player 2 picks, and both crews start the match
                     // from side 1.
                     if (CrewSide == 0) { AwaitingHandoff = true; error = ""; return true; }
                     return StartCrewMatch(CrewPicks.Crew(0), CrewPicks.Crew(1));
-                case PlayMode37.Online:
+                case PlayMode.Online:
                     if (online == null || !online.Connected)
                     { error = "Not connected. Go back and connect with a code."; return false; }
                     online.SubmitCrew(CrewPicks.Crew(CrewSide));
@@ -973,7 +973,7 @@ namespace Moonmail2
             MM2TerrainKind priorTerrain = MM2TerrainKind.Standard;
             try { priorTerrain = scene.SelectedTerrain; } catch (Exception) { }
             bool priorSolo = duel.Solo; int priorTeamSize = duel.TeamSize; int priorHumans = duel.HumanCount;
-            int humans = Mode37 == PlayMode37.Solo ? 1 : 2;
+            int humans = Mode == PlayMode.Solo ? 1 : 2;
             ConfigureMatch(2, humans);
             scene.SelectedArenaId = arena;
             scene.SelectedTerrain = terrain;
@@ -1005,7 +1005,7 @@ namespace Moonmail2
             lastCrewArena = arena;
             lastCrewTerrain = terrain;
             CrewMatchActive = true;
-            onlineMatch = Mode37 == PlayMode37.Online;
+            onlineMatch = Mode == PlayMode.Online;
             hasPlayed = true;
             Resume();
             return true;
@@ -1021,7 +1021,7 @@ namespace Moonmail2
 
         public void OpenOnline()
         {
-            Mode37 = PlayMode37.Online;
+            Mode = PlayMode.Online;
             SoloMode = false; People = 2;
             SettingsOpen = false;
             error = ""; joinCode = ""; focusJoinField = true;
@@ -1086,17 +1086,17 @@ namespace Moonmail2
         void LeaveOnline()
         {
             if (roomDirectory != null) roomDirectory.End();
-            if (online != null && Mode37 == PlayMode37.Online) online.LeaveRoom();
+            if (online != null && Mode == PlayMode.Online) online.LeaveRoom();
             // hasPlayed is cleared after an online match so Resume cannot return to it, and
             // Rematch no longer treats it as a crew match.
             if (onlineMatch) { hasPlayed = false; CrewMatchActive = false; }
             onlineMatch = false;
             CrewSubmitted = false;
             // Only online mode is reset here. Solo and local modes are left as they were.
-            if (Mode37 == PlayMode37.Online) Mode37 = PlayMode37.None;
+            if (Mode == PlayMode.Online) Mode = PlayMode.None;
         }
 
-        void Tick37()
+        void Tick()
         {
             TickCrewAdvance();
             // The room directory stops whenever the Online page is left.
@@ -1117,11 +1117,11 @@ namespace Moonmail2
                 previewShowing = false;
             }
 
-            if (Mode37 != PlayMode37.Online || online == null) return;
+            if (Mode != PlayMode.Online || online == null) return;
             // Connected: leave the code page for crew picking.
             if (Current == Page.Online && online.Connected)
             {
-                BeginCrew(PlayMode37.Online, Mathf.Clamp(online.LocalSide, 0, 1));
+                BeginCrew(PlayMode.Online, Mathf.Clamp(online.LocalSide, 0, 1));
                 return;
             }
             if (Current == Page.Crew)
@@ -1186,21 +1186,21 @@ namespace Moonmail2
         /// The order matters. Settings close first, then a pending handoff is undone, then a
         /// hot-seat Player 2 returns to the handoff screen with both crews kept.
         /// </summary>
-        void Back37()
+        void Back()
         {
             if (SettingsOpen) { SettingsOpen = false; return; }
             if (Current == Page.Crew && AwaitingHandoff) { CancelHandoff(); return; }
             // In a hot seat, stepping back from player two returns to the handoff.
-            if (Current == Page.Crew && Mode37 == PlayMode37.Local && CrewSide == 1)
+            if (Current == Page.Crew && Mode == PlayMode.Local && CrewSide == 1)
             { CrewSide = 0; AwaitingHandoff = true; return; }
             // An online crew not yet sent leaves the room. Once it is sent, the OpenMain below
             // also leaves, because the page is Crew in online mode.
-            if (Current == Page.Crew && Mode37 == PlayMode37.Online && !CrewSubmitted)
+            if (Current == Page.Crew && Mode == PlayMode.Online && !CrewSubmitted)
             { LeaveOnline(); OpenMain(); return; }
             OpenMain();
         }
 
-        void Keys37()
+        void ReadKeys()
         {
             bool enter = Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
             if (Current == Page.Main)
@@ -1242,8 +1242,8 @@ namespace Moonmail2
         {
             Texture2D back = (Current == Page.Crew || Current == Page.Online) && selectorBackdrop
                 ? selectorBackdrop : hero;
-            if (back) MM2Menu37Art.Image(bleed, back, ScaleMode.ScaleAndCrop);
-            else MM2Menu37Art.Fill(bleed, MM2Menu37Art.TealDeep);
+            if (back) MM2MenuArt.Image(bleed, back, ScaleMode.ScaleAndCrop);
+            else MM2MenuArt.Fill(bleed, MM2MenuArt.TealDeep);
             if (scrimWidth > 0f && scrim)
                 GUI.DrawTexture(new Rect(bleed.x, bleed.y, scrimWidth - bleed.x, bleed.height),
                     scrim, ScaleMode.StretchToFill);
@@ -1256,9 +1256,9 @@ namespace Moonmail2
         public Rect LastModeRect(int i)
             => i >= 0 && i < modeRects.Length ? modeRects[i] : default(Rect);
 
-        void DrawMain37(float w, float h)
+        void DrawMain(float w, float h)
         {
-            if (SettingsOpen) { DrawSettingsPage56(w, h); return; }
+            if (SettingsOpen) { DrawSettingsPage(w, h); return; }
             Backdrop(w, h, w * 0.55f);
 
             float pad = 84f;
@@ -1275,7 +1275,7 @@ namespace Moonmail2
             // At h = 900, zoneBottom is 796 and the top is (796 - 24 - 560) / 2 = 106.
             float discreteTop = Mathf.Max(44f, (zoneBottom - 24f - groupH) * 0.5f);
 
-            MM2Menu56Art.Logo(pad, discreteTop, logoH);
+            MM2MenuWidgets.Logo(pad, discreteTop, logoH);
 
             float top = discreteTop + logoH + 64f;
             for (int i = 0; i < 3; i++)
@@ -1290,18 +1290,18 @@ namespace Moonmail2
                 // button does not undo keyboard or remote navigation each repaint.
                 if (r.Contains(Event.current.mousePosition) && Event.current.type == EventType.MouseMove)
                     ModeCursor = i;
-                if (MM2Menu56Art.Button(r, ModeLabels56[i], 46,
-                    MM2Menu56Art.Tone.Cream, primary))
+                if (MM2MenuWidgets.Button(r, ModeLabels[i], 46,
+                    MM2MenuWidgets.Tone.Cream, primary))
                     OpenMode(i);
             }
 
-            if (MM2Menu56Art.IconButton(new Rect(pad, zoneBottom, 72f, 72f), MM2Menu56Art.Gear,
+            if (MM2MenuWidgets.IconButton(new Rect(pad, zoneBottom, 72f, 72f), MM2MenuWidgets.Gear,
                 "Settings", 30, RemoteMainSettings,
                 MM2TouchProfile.Active ? 12f : 0f))
                 ToggleSettings();
             // Quit is not drawn under a remote or on touch devices.
             if (!RemoteOwnsInput && !MM2TouchProfile.Active
-                && MM2Menu56Art.IconButton(new Rect(pad + 290f, zoneBottom, 72f, 72f), MM2Menu56Art.Close,
+                && MM2MenuWidgets.IconButton(new Rect(pad + 290f, zoneBottom, 72f, 72f), MM2MenuWidgets.Close,
                     "Quit", 30, false, 0f))
                 QuitGame();
 
@@ -1312,14 +1312,14 @@ namespace Moonmail2
         bool keyboardFocusShown => !MM2TouchProfile.Active;
 
         // Settings is its own full canvas, never a compressed sheet over Main.
-        void DrawSettingsPage56(float w, float h)
+        void DrawSettingsPage(float w, float h)
         {
             Backdrop(w, h, 0f);
-            MM2Menu37Art.Fill(bleed, new Color(
-                MM2Menu37Art.TealDeep.r * 0.5f, MM2Menu37Art.TealDeep.g * 0.5f,
-                MM2Menu37Art.TealDeep.b * 0.5f, 0.78f));
+            MM2MenuArt.Fill(bleed, new Color(
+                MM2MenuArt.TealDeep.r * 0.5f, MM2MenuArt.TealDeep.g * 0.5f,
+                MM2MenuArt.TealDeep.b * 0.5f, 0.78f));
 
-            PageHeader56("Settings", "");
+            PageHeader("Settings", "");
 
             float sidePad = 120f, label = 330f, x = sidePad + label;
             float panelMax = Mathf.Min(760f, w - x - 90f);
@@ -1328,31 +1328,31 @@ namespace Moonmail2
             float swatch = 96f, gap = Mathf.Clamp((h - 190f - 3f * (swatch + 46f)) / 3f, 26f, 70f);
             float y = 176f;
 
-            MM2Menu37Art.Label(new Rect(sidePad, y, label, swatch),
-                "Sound", MM2Menu37Art.Text(40, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(sidePad, y, label, swatch),
+                "Sound", MM2MenuArt.Text(40, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
             float each = (panelMax - 20f) * 0.5f;
-            if (MM2Menu56Art.Button(new Rect(x, y, each, swatch), "On", 36,
-                    MM2Menu56Art.Tone.Quiet, false, true, SoundOn) && !SoundOn) SetSound(true);
-            if (MM2Menu56Art.Button(new Rect(x + each + 20f, y, each, swatch), "Off", 36,
-                    MM2Menu56Art.Tone.Quiet, false, true, !SoundOn) && SoundOn) SetSound(false);
+            if (MM2MenuWidgets.Button(new Rect(x, y, each, swatch), "On", 36,
+                    MM2MenuWidgets.Tone.Quiet, false, true, SoundOn) && !SoundOn) SetSound(true);
+            if (MM2MenuWidgets.Button(new Rect(x + each + 20f, y, each, swatch), "Off", 36,
+                    MM2MenuWidgets.Tone.Quiet, false, true, !SoundOn) && SoundOn) SetSound(false);
             y += swatch + 46f + gap;
 
             bool right = RightHanded;
-            MM2Menu37Art.Label(new Rect(sidePad, y, label, swatch),
-                "Playing hand", MM2Menu37Art.Text(40, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
-            if (MM2Menu56Art.Button(new Rect(x, y, each, swatch), "Left", 36,
-                    MM2Menu56Art.Tone.Quiet, false, true, !right) && right) SetRightHanded(false);
-            if (MM2Menu56Art.Button(new Rect(x + each + 20f, y, each, swatch), "Right", 36,
-                    MM2Menu56Art.Tone.Quiet, false, true, right) && !right) SetRightHanded(true);
-            MM2Menu37Art.Label(new Rect(x, y + swatch + 12f, panelMax, 30f),
+            MM2MenuArt.Label(new Rect(sidePad, y, label, swatch),
+                "Playing hand", MM2MenuArt.Text(40, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
+            if (MM2MenuWidgets.Button(new Rect(x, y, each, swatch), "Left", 36,
+                    MM2MenuWidgets.Tone.Quiet, false, true, !right) && right) SetRightHanded(false);
+            if (MM2MenuWidgets.Button(new Rect(x + each + 20f, y, each, swatch), "Right", 36,
+                    MM2MenuWidgets.Tone.Quiet, false, true, right) && !right) SetRightHanded(true);
+            MM2MenuArt.Label(new Rect(x, y + swatch + 12f, panelMax, 30f),
                 right ? "Single Player: you play from the right." : "Single Player: you play from the left.",
-                MM2Menu37Art.Text(24, TextAnchor.MiddleLeft, false),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.8f));
+                MM2MenuArt.Text(24, TextAnchor.MiddleLeft, false),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.8f));
             y += swatch + 46f + gap;
 
             MM2SpacingOption selectedSpacing = MM2Spacing.Selected;
-            MM2Menu37Art.Label(new Rect(sidePad, y, label, swatch),
-                "Spacing", MM2Menu37Art.Text(40, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(sidePad, y, label, swatch),
+                "Spacing", MM2MenuArt.Text(40, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
             // Max(1, …) keeps the width division defined if Options is empty.
             int options = Mathf.Max(1, MM2Spacing.Options.Length);
             // Spacing buttons share panelMax with 16 between them. With a panel of 760 and four
@@ -1364,65 +1364,65 @@ namespace Moonmail2
                 bool current = option == selectedSpacing;
                 string short_ = option == MM2SpacingOption.Original ? "Original"
                     : MM2Spacing.Short(option);
-                if (MM2Menu56Art.Button(new Rect(x + i * (spacingEach + spacingGap), y,
-                        spacingEach, swatch), short_, 32, MM2Menu56Art.Tone.Quiet, false, true, current) && !current)
+                if (MM2MenuWidgets.Button(new Rect(x + i * (spacingEach + spacingGap), y,
+                        spacingEach, swatch), short_, 32, MM2MenuWidgets.Tone.Quiet, false, true, current) && !current)
                     MM2Spacing.TrySelectFromUi(option);
             }
-            MM2Menu37Art.Label(new Rect(x, y + swatch + 12f, panelMax, 64f),
+            MM2MenuArt.Label(new Rect(x, y + swatch + 12f, panelMax, 64f),
                 MM2Spacing.Label(selectedSpacing) + ". " + MM2Spacing.Meaning(selectedSpacing)
                 + " Plays in " + MM2Spacing.Bank(selectedSpacing).Length.ToString()
                 + " of 23 arenas. Online always uses the standard 20% layout.",
-                MM2Menu37Art.Text(22, TextAnchor.UpperLeft, true),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.8f));
+                MM2MenuArt.Text(22, TextAnchor.UpperLeft, true),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.8f));
         }
 
-        void PageHeader56(string title, string subtitle)
+        void PageHeader(string title, string subtitle)
         {
-            if (MM2Menu56Art.IconButton(new Rect(36, 30, 72, 72), MM2Menu56Art.Back, "", 0,
-                    false, MM2TouchProfile.Active ? 14f : 0f)) Back37();
+            if (MM2MenuWidgets.IconButton(new Rect(36, 30, 72, 72), MM2MenuWidgets.Back, "", 0,
+                    false, MM2TouchProfile.Active ? 14f : 0f)) Back();
             // The title is drawn twice, offset by 2 and 3, as a soft shadow.
-            MM2Menu37Art.Label(new Rect(134, 33, 900, 72), title,
-                MM2Menu37Art.Text(58, TextAnchor.MiddleLeft, false), new Color(0, 0, 0, 0.25f));
-            MM2Menu37Art.Label(new Rect(132, 30, 900, 72), title,
-                MM2Menu37Art.Text(58, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(134, 33, 900, 72), title,
+                MM2MenuArt.Text(58, TextAnchor.MiddleLeft, false), new Color(0, 0, 0, 0.25f));
+            MM2MenuArt.Label(new Rect(132, 30, 900, 72), title,
+                MM2MenuArt.Text(58, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
             if (!string.IsNullOrEmpty(subtitle))
-                MM2Menu37Art.Label(new Rect(134, 100, 900, 36), subtitle,
-                    MM2Menu37Art.Text(28, TextAnchor.MiddleLeft, false),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.86f));
+                MM2MenuArt.Label(new Rect(134, 100, 900, 36), subtitle,
+                    MM2MenuArt.Text(28, TextAnchor.MiddleLeft, false),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.86f));
         }
 
-        void DrawConnectionEnded37()
+        void DrawConnectionEnded()
         {
             Matrix4x4 priorMatrix = GUI.matrix;
             float w, h;
             MenuMatrix(out w, out h);
             Rect card = new Rect((w - 660f) * 0.5f, (h - 280f) * 0.5f, 660f, 280f);
-            MM2Menu56Art.Surface(card, 28f, 0.95f);
-            MM2Menu37Art.Label(new Rect(card.x + 40f, card.y + 28f, 580f, 56f), "Connection ended",
-                MM2Menu37Art.Text(42, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
-            MM2Menu37Art.Label(new Rect(card.x + 40f, card.y + 90f, 580f, 80f), duel.NetworkEndReason,
-                MM2Menu37Art.Text(26, TextAnchor.UpperLeft, true), MM2Menu37Art.Cream);
-            if (MM2Menu56Art.Button(new Rect(card.x + 40f, card.yMax - 106f, 580f, 76f), "Main Menu",
-                34, MM2Menu56Art.Tone.Orange, false, true, false)) OpenMain();
+            MM2MenuWidgets.Surface(card, 28f, 0.95f);
+            MM2MenuArt.Label(new Rect(card.x + 40f, card.y + 28f, 580f, 56f), "Connection ended",
+                MM2MenuArt.Text(42, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
+            MM2MenuArt.Label(new Rect(card.x + 40f, card.y + 90f, 580f, 80f), duel.NetworkEndReason,
+                MM2MenuArt.Text(26, TextAnchor.UpperLeft, true), MM2MenuArt.Cream);
+            if (MM2MenuWidgets.Button(new Rect(card.x + 40f, card.yMax - 106f, 580f, 76f), "Main Menu",
+                34, MM2MenuWidgets.Tone.Orange, false, true, false)) OpenMain();
             GUI.matrix = priorMatrix;
         }
 
         void ErrorBanner(Rect r)
         {
-            MM2Menu37Art.Round(r, MM2Menu37Art.Cream, 16f);
-            MM2Menu37Art.Round(new Rect(r.x + 14f, r.y + r.height * 0.5f - 9f, 18f, 18f), MM2Menu37Art.Orange, 9f);
-            MM2Menu37Art.Label(new Rect(r.x + 44f, r.y, r.width - 56f, r.height), error,
-                MM2Menu37Art.Text(20, TextAnchor.MiddleLeft, true), MM2Menu37Art.OrangeDeep);
+            MM2MenuArt.Round(r, MM2MenuArt.Cream, 16f);
+            MM2MenuArt.Round(new Rect(r.x + 14f, r.y + r.height * 0.5f - 9f, 18f, 18f), MM2MenuArt.Orange, 9f);
+            MM2MenuArt.Label(new Rect(r.x + 44f, r.y, r.width - 56f, r.height), error,
+                MM2MenuArt.Text(20, TextAnchor.MiddleLeft, true), MM2MenuArt.OrangeDeep);
         }
 
         string CrewSubtitle()
         {
             int picks = CrewPicks.Count(CrewSide);
-            string who = Mode37 == PlayMode37.Online ? "You"
-                : Mode37 == PlayMode37.Solo ? "You"
+            string who = Mode == PlayMode.Online ? "You"
+                : Mode == PlayMode.Solo ? "You"
                 : CrewSide == 0 ? "Player 1" : "Player 2";
             // An online crew that was sent takes priority over the pick count.
-            if (Mode37 == PlayMode37.Online && CrewSubmitted) return "Crew sent. Waiting for the other player…";
+            if (Mode == PlayMode.Online && CrewSubmitted) return "Crew sent. Waiting for the other player…";
             if (picks >= 2) return who + ": crew ready";
             return who + ": tap " + (picks == 0 ? "two carriers" : "one more carrier");
         }
@@ -1430,12 +1430,12 @@ namespace Moonmail2
         public Rect CrewCardRect(CarrierKind kind)
             => (int)kind >= 0 && (int)kind < crewRects.Length ? crewRects[(int)kind] : default(Rect);
 
-        void DrawCrew37(float w, float h)
+        void DrawCrew(float w, float h)
         {
             Backdrop(w, h, 0f);
-            MM2Menu37Art.Fill(bleed, new Color(MM2Menu37Art.TealDeep.r * 0.45f,
-                MM2Menu37Art.TealDeep.g * 0.45f, MM2Menu37Art.TealDeep.b * 0.45f, 0.62f));
-            PageHeader56("Pick your crew", CrewSubtitle());
+            MM2MenuArt.Fill(bleed, new Color(MM2MenuArt.TealDeep.r * 0.45f,
+                MM2MenuArt.TealDeep.g * 0.45f, MM2MenuArt.TealDeep.b * 0.45f, 0.62f));
+            PageHeader("Pick your crew", CrewSubtitle());
             bool inert = AwaitingHandoff || CrewSubmitted || CrewAdvancePending;
             CarrierKind[] picks = CrewPicks.Crew(CrewSide);
 
@@ -1450,25 +1450,25 @@ namespace Moonmail2
             {
                 Rect slot = new Rect(leftPad, slotY + i * (slotHeight + slotGap), slotW, slotHeight);
                 bool filled = i < picks.Length;
-                MM2Menu56Art.Surface(slot, 22f, filled ? 0.9f : 0.6f);
-                if (filled) MM2Menu37Art.Round(slot, MM2Menu37Art.Orange, 22f, 4f);
+                MM2MenuWidgets.Surface(slot, 22f, filled ? 0.9f : 0.6f);
+                if (filled) MM2MenuArt.Round(slot, MM2MenuArt.Orange, 22f, 4f);
                 Rect num = new Rect(slot.x + 16f, slot.y + 16f, 52f, 52f);
-                MM2Menu37Art.Round(num, filled ? MM2Menu37Art.Orange : new Color(1f, 1f, 1f, 0.14f), 26f);
-                MM2Menu37Art.Label(num, (i + 1).ToString(),
-                    MM2Menu37Art.Text(32, TextAnchor.MiddleCenter, false),
-                    filled ? MM2Menu37Art.Ink : MM2Menu37Art.Cream);
+                MM2MenuArt.Round(num, filled ? MM2MenuArt.Orange : new Color(1f, 1f, 1f, 0.14f), 26f);
+                MM2MenuArt.Label(num, (i + 1).ToString(),
+                    MM2MenuArt.Text(32, TextAnchor.MiddleCenter, false),
+                    filled ? MM2MenuArt.Ink : MM2MenuArt.Cream);
                 if (filled)
                 {
                     CarrierKind kind = picks[i];
                     if (previews[(int)kind])
-                        MM2Menu37Art.Image(new Rect(slot.x + 80f, slot.y + 10f, slot.width - 92f, slot.height - 58f),
+                        MM2MenuArt.Image(new Rect(slot.x + 80f, slot.y + 10f, slot.width - 92f, slot.height - 58f),
                             previews[(int)kind], ScaleMode.ScaleToFit);
-                    MM2Menu37Art.Label(new Rect(slot.x, slot.yMax - 48f, slot.width, 40f), kind.ToString(),
-                        MM2Menu37Art.Text(30, TextAnchor.MiddleCenter, false), MM2Menu37Art.Cream);
+                    MM2MenuArt.Label(new Rect(slot.x, slot.yMax - 48f, slot.width, 40f), kind.ToString(),
+                        MM2MenuArt.Text(30, TextAnchor.MiddleCenter, false), MM2MenuArt.Cream);
                 }
-                else MM2Menu37Art.Label(new Rect(slot.x + 80f, slot.y, slot.width - 96f, slot.height), i == picks.Length ? "Tap a carrier" : "Next pick",
-                    MM2Menu37Art.Text(26, TextAnchor.MiddleCenter, false),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.7f));
+                else MM2MenuArt.Label(new Rect(slot.x + 80f, slot.y, slot.width - 96f, slot.height), i == picks.Length ? "Tap a carrier" : "Next pick",
+                    MM2MenuArt.Text(26, TextAnchor.MiddleCenter, false),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.7f));
             }
 
             // All carriers as a right-hand grid.
@@ -1497,25 +1497,25 @@ namespace Moonmail2
                 // slot.
                 if (hover && Event.current.type == EventType.MouseMove && !inSlot) crewCursor = index;
                 if (onKeyboard)
-                    MM2Menu37Art.Round(MM2Menu37Art.Inset(card, -6f), MM2Menu37Art.Yellow, 22f, 4f);
-                Color fill = inSlot ? MM2Menu37Art.Orange
+                    MM2MenuArt.Round(MM2MenuArt.Inset(card, -6f), MM2MenuArt.Yellow, 22f, 4f);
+                Color fill = inSlot ? MM2MenuArt.Orange
                     : !isAvailable ? new Color(0.4f, 0.45f, 0.45f, 0.6f)
                     : hover ? Color.white
-                    : new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, full ? 0.62f : 0.94f);
-                MM2Menu37Art.Round(card, fill, 18f);
+                    : new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, full ? 0.62f : 0.94f);
+                MM2MenuArt.Round(card, fill, 18f);
                 if (previews[index])
-                    MM2Menu37Art.Image(new Rect(card.x + 8, card.y + 6, card.width - 16, card.height - 44),
+                    MM2MenuArt.Image(new Rect(card.x + 8, card.y + 6, card.width - 16, card.height - 44),
                         previews[index], ScaleMode.ScaleToFit, isAvailable ? (full && !inSlot ? 0.6f : 1f) : 0.35f);
-                MM2Menu37Art.Label(new Rect(card.x, card.yMax - 40f, card.width, 34f),
+                MM2MenuArt.Label(new Rect(card.x, card.yMax - 40f, card.width, 34f),
                     isAvailable ? kind.ToString() : "Unavailable",
-                    MM2Menu37Art.Text(isAvailable ? 24 : 18, TextAnchor.MiddleCenter, false),
-                    MM2Menu37Art.Ink);
+                    MM2MenuArt.Text(isAvailable ? 24 : 18, TextAnchor.MiddleCenter, false),
+                    MM2MenuArt.Ink);
                 if (inSlot)
                 {
                     Rect badge = new Rect(card.xMax - 46f, card.y + 8f, 38f, 38f);
-                    MM2Menu37Art.Round(badge, MM2Menu37Art.Ink, 19f);
-                    MM2Menu37Art.Label(badge, (slot + 1).ToString(),
-                        MM2Menu37Art.Text(24, TextAnchor.MiddleCenter, false), MM2Menu37Art.Cream);
+                    MM2MenuArt.Round(badge, MM2MenuArt.Ink, 19f);
+                    MM2MenuArt.Label(badge, (slot + 1).ToString(),
+                        MM2MenuArt.Text(24, TextAnchor.MiddleCenter, false), MM2MenuArt.Cream);
                 }
                 // The card button inherits any outer disable. It is also off during a handoff, a
                 // submitted crew or the advance beat, and for unavailable, already slotted or
@@ -1537,22 +1537,22 @@ namespace Moonmail2
             }
             // When the live preview has no texture, the static card image is shown.
             if (!stageDrawn && previews[crewCursor])
-                MM2Menu37Art.Image(stage, previews[crewCursor], ScaleMode.ScaleToFit);
+                MM2MenuArt.Image(stage, previews[crewCursor], ScaleMode.ScaleToFit);
             // The name size scales with the stage width, clamped to 44–80. A 600-wide stage gives
             // 78.
             int cardSize = Mathf.RoundToInt(Mathf.Clamp(msW * 0.13f, 44f, 80f));
-            MM2Menu37Art.Label(new Rect(msX + 2f, h - 118f + 3f, msW, 90f), CrewCursor.ToString(),
-                MM2Menu37Art.Text(cardSize, TextAnchor.MiddleCenter, false),
+            MM2MenuArt.Label(new Rect(msX + 2f, h - 118f + 3f, msW, 90f), CrewCursor.ToString(),
+                MM2MenuArt.Text(cardSize, TextAnchor.MiddleCenter, false),
                 new Color(0, 0, 0, 0.25f));
-            MM2Menu37Art.Label(new Rect(msX, h - 118f, msW, 90f), CrewCursor.ToString(),
-                MM2Menu37Art.Text(cardSize, TextAnchor.MiddleCenter, false), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(msX, h - 118f, msW, 90f), CrewCursor.ToString(),
+                MM2MenuArt.Text(cardSize, TextAnchor.MiddleCenter, false), MM2MenuArt.Cream);
 
             // The banner shows during the beat, after submitting, and in Solo once the computer
             // crew is drawn.
-            if (CrewAdvancePending || (CrewSubmitted) || (Mode37 == PlayMode37.Solo && CrewPicks.Full(1)))
+            if (CrewAdvancePending || (CrewSubmitted) || (Mode == PlayMode.Solo && CrewPicks.Full(1)))
                 CrewReadyBanner(stage);
             if (error.Length > 0) ErrorBanner(new Rect(msX, 140f, msW, 52f));
-            else if (Mode37 == PlayMode37.Online && online != null && !string.IsNullOrEmpty(online.Status)
+            else if (Mode == PlayMode.Online && online != null && !string.IsNullOrEmpty(online.Status)
                 && !CrewAdvancePending)
                 Hint(new Rect(msX, 140f, msW, 44f), online.Status);
             if (AwaitingHandoff) DrawHandoff(w, h);
@@ -1560,55 +1560,55 @@ namespace Moonmail2
 
         void CrewReadyBanner(Rect stage)
         {
-            string detail = Mode37 == PlayMode37.Solo
+            string detail = Mode == PlayMode.Solo
                 ? (CrewPicks.Full(1)
                     ? "Computer crew: " + CrewPicks.Crew(1)[0] + " + " + CrewPicks.Crew(1)[1] : "")
-                : Mode37 == PlayMode37.Local ? (CrewSide == 0 ? "Passing to Player 2" : "Launching the match")
+                : Mode == PlayMode.Local ? (CrewSide == 0 ? "Passing to Player 2" : "Launching the match")
                 : (CrewSubmitted ? "Waiting for the other player" : "Sending your crew");
             Rect r = new Rect(stage.x + 20f, stage.center.y - 70f, stage.width - 40f, 140f);
-            MM2Menu56Art.Surface(r, 26f, 0.9f);
-            MM2Menu37Art.Label(new Rect(r.x, r.y + 16f, r.width, 64f), "Crew ready",
-                MM2Menu37Art.Text(50, TextAnchor.MiddleCenter, false), MM2Menu37Art.Cream);
-            MM2Menu37Art.Label(new Rect(r.x, r.y + 80f, r.width, 40f), detail,
-                MM2Menu37Art.Text(28, TextAnchor.MiddleCenter, false), MM2Menu37Art.Cream);
+            MM2MenuWidgets.Surface(r, 26f, 0.9f);
+            MM2MenuArt.Label(new Rect(r.x, r.y + 16f, r.width, 64f), "Crew ready",
+                MM2MenuArt.Text(50, TextAnchor.MiddleCenter, false), MM2MenuArt.Cream);
+            MM2MenuArt.Label(new Rect(r.x, r.y + 80f, r.width, 40f), detail,
+                MM2MenuArt.Text(28, TextAnchor.MiddleCenter, false), MM2MenuArt.Cream);
         }
 
         void Hint(Rect r, string text)
         {
-            MM2Menu37Art.Round(r, new Color(MM2Menu37Art.Ink.r, MM2Menu37Art.Ink.g, MM2Menu37Art.Ink.b, 0.82f), r.height * 0.5f);
-            MM2Menu37Art.Label(r, text, MM2Menu37Art.Text(20, TextAnchor.MiddleCenter, false), MM2Menu37Art.Cream);
+            MM2MenuArt.Round(r, new Color(MM2MenuArt.Ink.r, MM2MenuArt.Ink.g, MM2MenuArt.Ink.b, 0.82f), r.height * 0.5f);
+            MM2MenuArt.Label(r, text, MM2MenuArt.Text(20, TextAnchor.MiddleCenter, false), MM2MenuArt.Cream);
         }
 
         void DrawHandoff(float w, float h)
         {
-            MM2Menu37Art.Fill(bleed, new Color(0f, 0.05f, 0.07f, 0.7f));
+            MM2MenuArt.Fill(bleed, new Color(0f, 0.05f, 0.07f, 0.7f));
             Rect card = new Rect(w * 0.5f - 360f, h * 0.5f - 226f, 720f, 452f);
-            MM2Menu56Art.Surface(card, 30f, 0.97f);
-            MM2Menu37Art.Label(new Rect(card.x, card.y + 40f, card.width, 80f),
-                "Pass to Player 2", MM2Menu37Art.Text(60, TextAnchor.MiddleCenter, false), MM2Menu37Art.Cream);
+            MM2MenuWidgets.Surface(card, 30f, 0.97f);
+            MM2MenuArt.Label(new Rect(card.x, card.y + 40f, card.width, 80f),
+                "Pass to Player 2", MM2MenuArt.Text(60, TextAnchor.MiddleCenter, false), MM2MenuArt.Cream);
             CarrierKind[] first = CrewPicks.Crew(0);
             // Player 1's picks are named only when both slots are filled.
             string detail = first.Length == 2 ? "Player 1 picked " + first[0] + " + " + first[1] + "." : "";
-            MM2Menu37Art.Label(new Rect(card.x + 60f, card.y + 132f, card.width - 120f, 70f),
+            MM2MenuArt.Label(new Rect(card.x + 60f, card.y + 132f, card.width - 120f, 70f),
                 detail + "\nHand over the device.",
-                MM2Menu37Art.Text(28, TextAnchor.MiddleCenter, true),
-                new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.88f));
-            if (MM2Menu56Art.Button(new Rect(card.x + 90f, card.y + 236f, card.width - 180f, 92f),
-                "I'm Player 2", 40, MM2Menu56Art.Tone.Orange, keyboardFocusShown))
+                MM2MenuArt.Text(28, TextAnchor.MiddleCenter, true),
+                new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.88f));
+            if (MM2MenuWidgets.Button(new Rect(card.x + 90f, card.y + 236f, card.width - 180f, 92f),
+                "I'm Player 2", 40, MM2MenuWidgets.Tone.Orange, keyboardFocusShown))
                 AcceptHandoff();
-            if (MM2Menu56Art.Button(new Rect(card.center.x - 190f, card.y + 346f, 380f, 64f),
-                "Player 1 picks again", 26, MM2Menu56Art.Tone.Quiet, false))
+            if (MM2MenuWidgets.Button(new Rect(card.center.x - 190f, card.y + 346f, 380f, 64f),
+                "Player 1 picks again", 26, MM2MenuWidgets.Tone.Quiet, false))
                 CancelHandoff();
         }
 
         public Rect LastOpenRoomJoinRect { get; private set; }
 
-        void DrawOnline37(float w, float h)
+        void DrawOnline(float w, float h)
         {
             Backdrop(w, h, 0f);
-            MM2Menu37Art.Fill(bleed, new Color(MM2Menu37Art.TealDeep.r * 0.45f,
-                MM2Menu37Art.TealDeep.g * 0.45f, MM2Menu37Art.TealDeep.b * 0.45f, 0.7f));
-            PageHeader56("Start a Room", "");
+            MM2MenuArt.Fill(bleed, new Color(MM2MenuArt.TealDeep.r * 0.45f,
+                MM2MenuArt.TealDeep.g * 0.45f, MM2MenuArt.TealDeep.b * 0.45f, 0.7f));
+            PageHeader("Start a Room", "");
 
             bool busy = online != null && online.Busy;
             string own = online != null ? online.YourCode : "";
@@ -1616,64 +1616,64 @@ namespace Moonmail2
             bool hasCode = !string.IsNullOrEmpty(own);
             float ownW = Mathf.Min(640f, w * 0.46f);
             Rect own2 = new Rect(40f, 136f, ownW, 270f);
-            MM2Menu56Art.Surface(own2, 26f, 0.9f);
-            MM2Menu37Art.Label(new Rect(own2.x + 30f, own2.y + 18f, 300f, 44f), "Your room",
-                MM2Menu37Art.Text(30, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
+            MM2MenuWidgets.Surface(own2, 26f, 0.9f);
+            MM2MenuArt.Label(new Rect(own2.x + 30f, own2.y + 18f, 300f, 44f), "Your room",
+                MM2MenuArt.Text(30, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
             if (hasCode)
             {
                 bool listed = online.OwnRoomListed;
                 string tag = listed ? "Open room" : "Code only";
-                float tagW = MM2Menu37Art.Text(20, TextAnchor.MiddleCenter, false)
+                float tagW = MM2MenuArt.Text(20, TextAnchor.MiddleCenter, false)
                                  .CalcSize(new GUIContent(tag)).x + 26f;
-                MM2Menu56Art.Chip(own2.xMax - 30f - tagW, own2.y + 22f, tag,
-                    listed ? MM2Menu37Art.Orange : new Color(1f, 1f, 1f, 0.16f),
-                    listed ? MM2Menu37Art.Ink : MM2Menu37Art.Cream, 20);
+                MM2MenuWidgets.Chip(own2.xMax - 30f - tagW, own2.y + 22f, tag,
+                    listed ? MM2MenuArt.Orange : new Color(1f, 1f, 1f, 0.16f),
+                    listed ? MM2MenuArt.Ink : MM2MenuArt.Cream, 20);
             }
             string ownText = hasCode ? own : (busy ? "Opening…" : "No room yet");
             int ownSize = hasCode ? 84 : 46;
             // The font shrinks one step at a time until the text fits inside the card's 60 of
             // padding, stopping at 30.
-            while (ownSize > 30 && MM2Menu37Art.Text(ownSize, TextAnchor.MiddleLeft, false)
+            while (ownSize > 30 && MM2MenuArt.Text(ownSize, TextAnchor.MiddleLeft, false)
                 .CalcSize(new GUIContent(ownText)).x > own2.width - 60f) ownSize--;
-            MM2Menu37Art.Label(new Rect(own2.x + 30f, own2.y + 66f, own2.width - 60f, 100f), ownText,
-                MM2Menu37Art.Text(ownSize, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(own2.x + 30f, own2.y + 66f, own2.width - 60f, 100f), ownText,
+                MM2MenuArt.Text(ownSize, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
             // Remote focus rings are hidden while the on-screen keyboard is open.
             bool gameRemote = RemoteOwnsInput && !RemoteKeyboardOpen;
             if (hasCode && !RemoteOwnsInput)
             {
                 float half = (own2.width - 60f - 16f) * 0.5f;
                 float by = own2.yMax - 92f;
-                if (MM2Menu56Art.Button(new Rect(own2.x + 30f, by, half, 68f), "Copy", 30,
-                        MM2Menu56Art.Tone.Cream, false)) online.CopyCode();
-                if (MM2Menu56Art.Button(new Rect(own2.x + 46f + half, by, half, 68f), "Share", 30,
-                        MM2Menu56Art.Tone.Cream, false)) online.ShareCode();
+                if (MM2MenuWidgets.Button(new Rect(own2.x + 30f, by, half, 68f), "Copy", 30,
+                        MM2MenuWidgets.Tone.Cream, false)) online.CopyCode();
+                if (MM2MenuWidgets.Button(new Rect(own2.x + 46f + half, by, half, 68f), "Share", 30,
+                        MM2MenuWidgets.Tone.Cream, false)) online.ShareCode();
             }
             else if (!hasCode && !busy && online != null)
             {
-                if (MM2Menu56Art.Button(new Rect(own2.x + 30f, own2.yMax - 92f, own2.width - 60f, 68f),
-                    "Try again", 30, MM2Menu56Art.Tone.Cream, gameRemote
+                if (MM2MenuWidgets.Button(new Rect(own2.x + 30f, own2.yMax - 92f, own2.width - 60f, 68f),
+                    "Try again", 30, MM2MenuWidgets.Tone.Cream, gameRemote
                         && RemoteOnlineFocus == MM2RemoteFocus.Online.Retry)) online.CreateRoom(true);
             }
 
             // Join by code, under your own room.
             float joinY = own2.yMax + 30f;
-            MM2Menu37Art.Label(new Rect(own2.x + 4f, joinY, ownW, 40f), "Join with a code",
-                MM2Menu37Art.Text(30, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(own2.x + 4f, joinY, ownW, 40f), "Join with a code",
+                MM2MenuArt.Text(30, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
             Rect field = new Rect(own2.x, joinY + 50f, ownW - 196f, 84f);
             if (gameRemote && RemoteOnlineFocus == MM2RemoteFocus.Online.Field)
-                MM2Menu37Art.Round(MM2Menu37Art.Inset(field, -7f), MM2Menu37Art.Yellow, 24f, 5f);
-            MM2Menu37Art.Round(field, MM2Menu37Art.Cream, 18f);
-            GUIStyle fieldStyle = new GUIStyle(MM2Menu37Art.Text(44, TextAnchor.MiddleCenter, false));
+                MM2MenuArt.Round(MM2MenuArt.Inset(field, -7f), MM2MenuArt.Yellow, 24f, 5f);
+            MM2MenuArt.Round(field, MM2MenuArt.Cream, 18f);
+            GUIStyle fieldStyle = new GUIStyle(MM2MenuArt.Text(44, TextAnchor.MiddleCenter, false));
             fieldStyle.normal.textColor = fieldStyle.focused.textColor = fieldStyle.hover.textColor
-                = MM2Menu37Art.Paint(MM2Menu37Art.Ink);
+                = MM2MenuArt.Paint(MM2MenuArt.Ink);
             if (RemoteOwnsInput)
-                MM2Menu37Art.Label(MM2Menu37Art.Inset(field, 10f), joinCode, fieldStyle, MM2Menu37Art.Ink);
+                MM2MenuArt.Label(MM2MenuArt.Inset(field, 10f), joinCode, fieldStyle, MM2MenuArt.Ink);
             else if (MM2TouchProfile.Active)
             {
-                MM2Menu37Art.Label(MM2Menu37Art.Inset(field, 10f), joinCode, fieldStyle, MM2Menu37Art.Ink);
+                MM2MenuArt.Label(MM2MenuArt.Inset(field, 10f), joinCode, fieldStyle, MM2MenuArt.Ink);
                 if (touchKeyboard != null)
-                    MM2Menu37Art.Round(new Rect(field.x + 18f, field.yMax - 14f, field.width - 36f, 4f),
-                        MM2Menu37Art.Orange, 2f);
+                    MM2MenuArt.Round(new Rect(field.x + 18f, field.yMax - 14f, field.width - 36f, 4f),
+                        MM2MenuArt.Orange, 2f);
                 // On touch devices the field is an invisible button that opens the system
                 // keyboard.
                 if (GUI.Button(field, GUIContent.none, GUIStyle.none)) OpenTouchKeyboard();
@@ -1683,41 +1683,41 @@ namespace Moonmail2
                 GUI.SetNextControlName("join-code");
                 // The edited text is sanitized, so lowercase letters and separators never stay in
                 // the field.
-                string edited = GUI.TextField(MM2Menu37Art.Inset(field, 10f), joinCode, 12, fieldStyle);
+                string edited = GUI.TextField(MM2MenuArt.Inset(field, 10f), joinCode, 12, fieldStyle);
                 if (edited != joinCode) { SetJoinCode(edited); error = ""; }
             }
             if (joinCode.Length == 0)
-                MM2Menu37Art.Label(field, RemoteOwnsInput ? "Select to type"
+                MM2MenuArt.Label(field, RemoteOwnsInput ? "Select to type"
                         : MM2TouchProfile.Active ? "Tap to type" : "Their code",
-                    MM2Menu37Art.Text(30, TextAnchor.MiddleCenter, false),
-                    new Color(MM2Menu37Art.Ink.r, MM2Menu37Art.Ink.g, MM2Menu37Art.Ink.b, 0.4f));
+                    MM2MenuArt.Text(30, TextAnchor.MiddleCenter, false),
+                    new Color(MM2MenuArt.Ink.r, MM2MenuArt.Ink.g, MM2MenuArt.Ink.b, 0.4f));
             // Give the field keyboard focus on entry, once, so typing goes in and Enter joins.
             if (focusJoinField && !RemoteOwnsInput && !MM2TouchProfile.Active)
             {
                 GUI.FocusControl("join-code");
                 focusJoinField = false;
             }
-            if (MM2Menu56Art.Button(new Rect(field.xMax + 16f, field.y, 180f, 84f),
-                busy && joinCode.Length > 0 ? "…" : "Join", 34, MM2Menu56Art.Tone.Orange,
+            if (MM2MenuWidgets.Button(new Rect(field.xMax + 16f, field.y, 180f, 84f),
+                busy && joinCode.Length > 0 ? "…" : "Join", 34, MM2MenuWidgets.Tone.Orange,
                 gameRemote && RemoteOnlineFocus == MM2RemoteFocus.Online.Connect,
                 !busy && online != null))
                 JoinOnline();
 
-            DrawOpenRooms56(new Rect(own2.xMax + 36f, 136f, w - (own2.xMax + 36f) - 40f, h - 136f - 40f));
+            DrawOpenRooms(new Rect(own2.xMax + 36f, 136f, w - (own2.xMax + 36f) - 40f, h - 136f - 40f));
 
             if (touchKeyboard != null)
             {
                 // While the system keyboard is open, show a read-only preview of the typed code.
                 Rect preview = new Rect(w * 0.5f - 300f, 30f, 600f, 92f);
-                MM2Menu37Art.Round(preview, MM2Menu37Art.Cream, 20f);
+                MM2MenuArt.Round(preview, MM2MenuArt.Cream, 20f);
                 if (joinCode.Length > 0)
-                    MM2Menu37Art.Label(MM2Menu37Art.Inset(preview, 10f), joinCode, fieldStyle, MM2Menu37Art.Ink);
+                    MM2MenuArt.Label(MM2MenuArt.Inset(preview, 10f), joinCode, fieldStyle, MM2MenuArt.Ink);
                 else
-                    MM2Menu37Art.Label(preview, "Their code",
-                        MM2Menu37Art.Text(30, TextAnchor.MiddleCenter, false),
-                        new Color(MM2Menu37Art.Ink.r, MM2Menu37Art.Ink.g, MM2Menu37Art.Ink.b, 0.4f));
-                MM2Menu37Art.Round(new Rect(preview.x + 24f, preview.yMax - 14f, preview.width - 48f, 4f),
-                    MM2Menu37Art.Orange, 2f);
+                    MM2MenuArt.Label(preview, "Their code",
+                        MM2MenuArt.Text(30, TextAnchor.MiddleCenter, false),
+                        new Color(MM2MenuArt.Ink.r, MM2MenuArt.Ink.g, MM2MenuArt.Ink.b, 0.4f));
+                MM2MenuArt.Round(new Rect(preview.x + 24f, preview.yMax - 14f, preview.width - 48f, 4f),
+                    MM2MenuArt.Orange, 2f);
             }
 
             // Connection status.
@@ -1734,17 +1734,17 @@ namespace Moonmail2
                 Hint(new Rect(40f, h - 70f, ownW, 44f), online.Status);
         }
 
-        void DrawOpenRooms56(Rect r)
+        void DrawOpenRooms(Rect r)
         {
-            MM2Menu56Art.Surface(r, 26f, 0.78f);
-            MM2Menu37Art.Label(new Rect(r.x + 30f, r.y + 20f, 400f, 44f), "Open rooms",
-                MM2Menu37Art.Text(30, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
+            MM2MenuWidgets.Surface(r, 26f, 0.78f);
+            MM2MenuArt.Label(new Rect(r.x + 30f, r.y + 20f, 400f, 44f), "Open rooms",
+                MM2MenuArt.Text(30, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
             MM2RoomDirectory d = roomDirectory;
             // Refresh is hidden under a remote and disabled until the directory allows another
             // request.
             bool canRefresh = d != null && d.CanRefreshNow && !RemoteOwnsInput;
-            if (d != null && !RemoteOwnsInput && MM2Menu56Art.Button(new Rect(r.xMax - 30f - 180f, r.y + 12f, 180f, 62f),
-                    "Refresh", 26, MM2Menu56Art.Tone.Quiet, false, canRefresh)) d.Refresh();
+            if (d != null && !RemoteOwnsInput && MM2MenuWidgets.Button(new Rect(r.xMax - 30f - 180f, r.y + 12f, 180f, 62f),
+                    "Refresh", 26, MM2MenuWidgets.Tone.Quiet, false, canRefresh)) d.Refresh();
             Rect list = new Rect(r.x + 24f, r.y + 96f, r.width - 48f, r.height - 120f);
             MM2RoomDirectory.Phase phase = d != null ? d.State : MM2RoomDirectory.Phase.Unavailable;
             MM2OpenRoom[] rooms = d != null ? d.Rooms : null;
@@ -1759,19 +1759,19 @@ namespace Moonmail2
                 {
                     MM2OpenRoom o = rooms[i];
                     Rect row = new Rect(list.x, list.y + i * (rowH + gapR), list.width, rowH);
-                    MM2Menu37Art.Round(row, new Color(1f, 1f, 1f, 0.08f), 18f);
-                    MM2Menu37Art.Label(new Rect(row.x + 24, row.y + 8, row.width - 220f, 48f),
+                    MM2MenuArt.Round(row, new Color(1f, 1f, 1f, 0.08f), 18f);
+                    MM2MenuArt.Label(new Rect(row.x + 24, row.y + 8, row.width - 220f, 48f),
                         string.IsNullOrEmpty(o.display) ? MM2OnlineCode.Format(o.code) : o.display,
-                        MM2Menu37Art.Text(36, TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
-                    MM2Menu37Art.Label(new Rect(row.x + 24, row.y + 54, row.width - 220f, 30f),
+                        MM2MenuArt.Text(36, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
+                    MM2MenuArt.Label(new Rect(row.x + 24, row.y + 54, row.width - 220f, 30f),
                         MM2RoomDirectory.Describe(o, d.ServerNow),
-                        MM2Menu37Art.Text(20, TextAnchor.MiddleLeft, false),
-                        new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.78f));
+                        MM2MenuArt.Text(20, TextAnchor.MiddleLeft, false),
+                        new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.78f));
                     Rect join = new Rect(row.xMax - 168f, row.y + 14f, 150f, 60f);
                     // Only the first row's Join rect is published, and only when the list is
                     // drawn.
                     if (i == 0) LastOpenRoomJoinRect = join;
-                    if (MM2Menu56Art.Button(join, "Join", 28, MM2Menu56Art.Tone.Orange, false,
+                    if (MM2MenuWidgets.Button(join, "Join", 28, MM2MenuWidgets.Tone.Orange, false,
                         !busy2 && online != null)) JoinListedRoom(o.code);
                 }
                 return;
@@ -1790,19 +1790,19 @@ namespace Moonmail2
                 default:
                     message = "Open rooms aren't available yet"; sub = "Join with a code instead."; break;
             }
-            MM2Menu37Art.Label(new Rect(list.x, list.center.y - 56f, list.width, 52f), message,
-                MM2Menu37Art.Text(32, TextAnchor.MiddleCenter, false), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(list.x, list.center.y - 56f, list.width, 52f), message,
+                MM2MenuArt.Text(32, TextAnchor.MiddleCenter, false), MM2MenuArt.Cream);
             if (sub.Length > 0)
-                MM2Menu37Art.Label(new Rect(list.x + 20, list.center.y + 2f, list.width - 40f, 70f), sub,
-                    MM2Menu37Art.Text(24, TextAnchor.UpperCenter, true),
-                    new Color(MM2Menu37Art.Cream.r, MM2Menu37Art.Cream.g, MM2Menu37Art.Cream.b, 0.78f));
+                MM2MenuArt.Label(new Rect(list.x + 20, list.center.y + 2f, list.width - 40f, 70f), sub,
+                    MM2MenuArt.Text(24, TextAnchor.UpperCenter, true),
+                    new Color(MM2MenuArt.Cream.r, MM2MenuArt.Cream.g, MM2MenuArt.Cream.b, 0.78f));
         }
 
         static bool TouchHit(Rect icon)
         {
             // Keep painted art compact while giving fingers a generous button without moving labels.
             return MM2TouchProfile.Active && GUI.Button(
-                MM2Menu37Art.Inset(icon, -18f), GUIContent.none, GUIStyle.none);
+                MM2MenuArt.Inset(icon, -18f), GUIContent.none, GUIStyle.none);
         }
 
         public bool TouchKeyboardOpen => touchKeyboard != null;
@@ -1858,7 +1858,7 @@ namespace Moonmail2
         static readonly Color Orange = new Color(1f, 0.43f, 0.18f);
         static readonly Color Aqua = new Color(0.43f, 0.88f, 0.81f);
 
-        public static readonly string[] ModeLabels56 =
+        public static readonly string[] ModeLabels =
             { "Single Player", "Pass and Play", "Start a Room" };
     }
 }

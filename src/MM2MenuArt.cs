@@ -8,7 +8,7 @@ namespace Moonmail2
     /// Palette, text styles and the plain drawing the menu pages are made of. Everything is
     /// drawn with GUI.Label and GUI.DrawTexture, so it runs only inside OnGUI.
     /// </summary>
-    public static class MM2Menu37Art
+    public static class MM2MenuArt
     {
         public static readonly Color Cream = new Color(0.98f, 0.93f, 0.82f);
         public static readonly Color Ink = new Color(0.025f, 0.13f, 0.15f);
@@ -115,9 +115,9 @@ namespace Moonmail2
     }
 
     /// <summary>
-    /// The newer widgets: buttons, icon buttons, chips, surfaces and the logo.
+    /// The menu widgets: buttons, icon buttons, chips, surfaces and the logo.
     /// </summary>
-    public static class MM2Menu56Art
+    public static class MM2MenuWidgets
     {
         public enum Tone { Cream, Quiet, Orange }
 
@@ -143,17 +143,17 @@ namespace Moonmail2
         {
             float radius = Mathf.Min(24f, r.height * 0.5f);
             if (focused)
-                MM2Menu37Art.Round(MM2Menu37Art.Inset(r, -6f), MM2Menu37Art.Yellow, radius + 6f, 4f);
-            Color face = tone == Tone.Orange ? MM2Menu37Art.Orange
-                : tone == Tone.Cream || selected ? MM2Menu37Art.Cream : new Color(1f, 1f, 1f, 0.14f);
-            Color ink = tone == Tone.Quiet && !selected ? MM2Menu37Art.Cream : MM2Menu37Art.Ink;
+                MM2MenuArt.Round(MM2MenuArt.Inset(r, -6f), MM2MenuArt.Yellow, radius + 6f, 4f);
+            Color face = tone == Tone.Orange ? MM2MenuArt.Orange
+                : tone == Tone.Cream || selected ? MM2MenuArt.Cream : new Color(1f, 1f, 1f, 0.14f);
+            Color ink = tone == Tone.Quiet && !selected ? MM2MenuArt.Cream : MM2MenuArt.Ink;
             if (!enabled) { face.a *= 0.45f; ink.a *= 0.55f; }
-            MM2Menu37Art.Round(r, face, radius);
-            if (selected) MM2Menu37Art.Round(r, MM2Menu37Art.Orange, radius, 4f);
-            GUIStyle style = MM2Menu37Art.Text(fontSize, TextAnchor.MiddleCenter, false);
+            MM2MenuArt.Round(r, face, radius);
+            if (selected) MM2MenuArt.Round(r, MM2MenuArt.Orange, radius, 4f);
+            GUIStyle style = MM2MenuArt.Text(fontSize, TextAnchor.MiddleCenter, false);
             Color priorInk = style.normal.textColor;
             bool priorEnabled = GUI.enabled;
-            style.normal.textColor = MM2Menu37Art.Paint(ink);
+            style.normal.textColor = MM2MenuArt.Paint(ink);
             GUI.enabled = priorEnabled && enabled;
             bool clicked = GUI.Button(r, label, style);
             GUI.enabled = priorEnabled;
@@ -169,18 +169,18 @@ namespace Moonmail2
         {
             Rect hit = r;
             if (focused)
-                MM2Menu37Art.Round(MM2Menu37Art.Inset(r, -6f), MM2Menu37Art.Yellow, r.height * 0.5f + 6f, 4f);
-            MM2Menu37Art.Round(r, new Color(MM2Menu37Art.Ink.r, MM2Menu37Art.Ink.g, MM2Menu37Art.Ink.b, 0.72f), r.height * 0.5f);
+                MM2MenuArt.Round(MM2MenuArt.Inset(r, -6f), MM2MenuArt.Yellow, r.height * 0.5f + 6f, 4f);
+            MM2MenuArt.Round(r, new Color(MM2MenuArt.Ink.r, MM2MenuArt.Ink.g, MM2MenuArt.Ink.b, 0.72f), r.height * 0.5f);
             if (icon != null)
-                GUI.DrawTexture(MM2Menu37Art.Inset(r, r.width * 0.17f), icon, ScaleMode.ScaleToFit, true, 0f, MM2Menu37Art.Cream, 0f, 0f);
+                GUI.DrawTexture(MM2MenuArt.Inset(r, r.width * 0.17f), icon, ScaleMode.ScaleToFit, true, 0f, MM2MenuArt.Cream, 0f, 0f);
             if (!string.IsNullOrEmpty(label))
             {
-                GUIStyle style = MM2Menu37Art.Text(fontSize, TextAnchor.MiddleLeft, false);
+                GUIStyle style = MM2MenuArt.Text(fontSize, TextAnchor.MiddleLeft, false);
                 Rect text = new Rect(r.xMax + 16f, r.y, style.CalcSize(new GUIContent(label)).x, r.height);
-                MM2Menu37Art.Label(text, label, style, MM2Menu37Art.Cream);
+                MM2MenuArt.Label(text, label, style, MM2MenuArt.Cream);
                 hit.xMax = text.xMax;
             }
-            return GUI.Button(MM2Menu37Art.Inset(hit, -touchOutset), GUIContent.none, GUIStyle.none);
+            return GUI.Button(MM2MenuArt.Inset(hit, -touchOutset), GUIContent.none, GUIStyle.none);
         }
 
         /// <summary>
@@ -188,13 +188,13 @@ namespace Moonmail2
         /// </summary>
         public static void Logo(float x, float y, float height)
         {
-            MM2Menu37Art.Label(new Rect(x, y, height * 6f, height), "Moon Mail 2",
-                MM2Menu37Art.Text(Mathf.RoundToInt(height * 0.7f), TextAnchor.MiddleLeft, false), MM2Menu37Art.Cream);
+            MM2MenuArt.Label(new Rect(x, y, height * 6f, height), "Moon Mail 2",
+                MM2MenuArt.Text(Mathf.RoundToInt(height * 0.7f), TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
         }
 
         public static void Surface(Rect r, float radius, float alpha)
         {
-            MM2Menu37Art.Round(r, new Color(MM2Menu37Art.Ink.r, MM2Menu37Art.Ink.g, MM2Menu37Art.Ink.b, alpha), radius);
+            MM2MenuArt.Round(r, new Color(MM2MenuArt.Ink.r, MM2MenuArt.Ink.g, MM2MenuArt.Ink.b, alpha), radius);
         }
 
         /// <summary>
@@ -202,10 +202,10 @@ namespace Moonmail2
         /// </summary>
         public static void Chip(float x, float y, string text, Color fill, Color ink, int fontSize)
         {
-            GUIStyle style = MM2Menu37Art.Text(fontSize, TextAnchor.MiddleCenter, false);
+            GUIStyle style = MM2MenuArt.Text(fontSize, TextAnchor.MiddleCenter, false);
             Rect r = new Rect(x, y, style.CalcSize(new GUIContent(text)).x + 26f, fontSize + 16f);
-            MM2Menu37Art.Round(r, fill, r.height * 0.5f);
-            MM2Menu37Art.Label(r, text, style, ink);
+            MM2MenuArt.Round(r, fill, r.height * 0.5f);
+            MM2MenuArt.Label(r, text, style, ink);
         }
 
         public static void ReleaseTextures()

@@ -27,7 +27,7 @@ namespace Moonmail2
         /// <summary>
         /// The three lossless options, which are gated by the bank rather than by scale fit.
         /// </summary>
-        public static bool IsBuild57(MM2SpacingOption o)
+        public static bool IsLossless(MM2SpacingOption o)
         {
             return o == MM2SpacingOption.Uniform30 || o == MM2SpacingOption.Platform30
                 || o == MM2SpacingOption.Platform40;
@@ -111,7 +111,7 @@ namespace Moonmail2
                     // fall back to Platform30, so a saved Closer20 or Original is not kept across
                     // sessions.
                     int v = PlayerPrefs.GetInt(PreferenceKey, (int)MM2SpacingOption.Platform30);
-                    selected = Enum.IsDefined(typeof(MM2SpacingOption), v) && IsBuild57((MM2SpacingOption)v)
+                    selected = Enum.IsDefined(typeof(MM2SpacingOption), v) && IsLossless((MM2SpacingOption)v)
                         ? (MM2SpacingOption)v : MM2SpacingOption.Platform30;
                 }
                 return selected;
@@ -183,7 +183,7 @@ namespace Moonmail2
             newCell = cellId;
             MM2SpacingOption pref = Selected;
             // No substitute for a null cell, a non-lossless choice, or a cell that already fits.
-            if (cellId == null || !IsBuild57(pref) || Fits(cellId, pref)) return false;
+            if (cellId == null || !IsLossless(pref) || Fits(cellId, pref)) return false;
             string sub = FindSubstitute(cellId, pref);
             if (sub == null) return false;
             newCell = sub;
@@ -268,7 +268,7 @@ namespace Moonmail2
         public static bool Fits(string cellId, MM2SpacingOption o)
         {
             // A lossless option fits only cells listed in its bank, and a null cell never fits.
-            if (IsBuild57(o)) return cellId != null && InBank(o, cellId);   // lossless bank
+            if (IsLossless(o)) return cellId != null && InBank(o, cellId);   // lossless bank
             // Closer25 fits a null cell and any cell not in Rejected25.
             if (o == MM2SpacingOption.Closer25) return cellId == null || System.Array.IndexOf(Rejected25, cellId) < 0;
             return true;                                // Original/15/20 are universal
@@ -278,7 +278,7 @@ namespace Moonmail2
         // per-cell scale.
         public static string AppliedPercent(string cellId, MM2SpacingOption o)
         {
-            if (IsBuild57(o)) return Short(o);
+            if (IsLossless(o)) return Short(o);
             if (o == MM2SpacingOption.Original) return "Original";
             float s = o == MM2SpacingOption.Closer20
                 ? MM2ArenaSuiteData.CurrentScaleFor(cellId) : Scale(o);
@@ -309,13 +309,13 @@ namespace Moonmail2
         {
             // Only a fitting Platform option yields a cut; Uniform30 returns 0 because its terrain
             // is scaled.
-            if (cellId == null || !IsBuild57(o) || !Fits(cellId, o)) return 0f;
+            if (cellId == null || !IsLossless(o) || !Fits(cellId, o)) return 0f;
             return CutFraction(o);
         }
 
         public static string Note(string cellId, MM2SpacingOption o)
         {
-            if (IsBuild57(o))
+            if (IsLossless(o))
             {
                 if (!Fits(cellId, o))
                     return Label(o) + " has no layout in this arena"
