@@ -30,7 +30,7 @@ public sealed class MM2Hud : MonoBehaviour {
     MM2Duel duel; MM2DragLaunch drag; MM2RemoteDriver remote; CarrierKind left, right=CarrierKind.Cargo; GUIStyle text,small,button,fire,tagHp,tagKo,readoutBig,readoutSmall,windPct,sheetNote,finishTitle;
     const string IdRematch="hud-rematch", IdMenu="hud-menu";
     public bool Overlay { get { return true; } }
-    public void SetOverlay(bool value) { if (!value) Debug.LogWarning("MM2Hud: the outside rails were retired in M18; controls float over the world edges."); }
+    public void SetOverlay(bool value) { if (!value) Debug.LogWarning("MM2Hud: the outside rails were retired; controls float over the world edges."); }
     public void Initialize(MM2Duel value) { duel=value; left=value.LeftKind; right=value.RightKind; }
     /// <summary>
     /// No GUILayout calls are made, so the layout pass is skipped.
@@ -278,14 +278,14 @@ public sealed class MM2Hud : MonoBehaviour {
         // Hover brightening applies only while no hold is active and no control is hot.
         bool nativeHot=active&&!moveButtons.Active&&GUIUtility.hotControl==0&&MM2CarrierMoveButtons.Hit(r).Contains(mouse);
         float radius=5f;
-        if (active && !finishing) RoundFill(new Rect(r.x+.5f,r.y+ArrowShaft*.25f,r.width,r.height),new Color(0,0,0,.14f),radius+1.5f);
-        RoundFill(new Rect(r.x,r.y+ArrowShaft/10f,r.width,r.height),new Color(0,0,0,active?.22f:.12f),radius+1f);
+        if (active && !finishing) RoundFill(new Rect(r.x+.5f,r.y+2.5f,r.width,r.height),new Color(0,0,0,.14f),radius+1.5f);
+        RoundFill(new Rect(r.x,r.y+1f,r.width,r.height),new Color(0,0,0,active?.22f:.12f),radius+1f);
         RoundFill(MM2CarrierMoveButtons.Grow(r,1f),active?Teal:ArrowDisabledInk,radius+1f);
         var face=MM2CarrierMoveButtons.Face(r,finishing);
         if(active) RoundFill(new Rect(r.x,face.y,r.width,r.yMax-face.y),ArrowLip,radius);
         Color plate=!active?ArrowDisabledFace:finishing?Color.Lerp(Ivory,Gold,.5f):(nativeHot?Color.Lerp(Ivory,Color.white,.5f):Ivory);
         RoundFill(face,plate,radius);
-        if(active&&!finishing) Fill(new Rect(face.x+radius,face.y+ArrowShaft/10f,face.width-2f*radius,ArrowShaft/10f),new Color(1,1,1,.7f));
+        if(active&&!finishing) Fill(new Rect(face.x+radius,face.y+1f,face.width-2f*radius,1f),new Color(1,1,1,.7f));
         Color ink=!active?ArrowDisabledInk:finishing?Orange*new Color(.82f,.82f,.82f,1):Teal;
         for(int i=0;i<9;i++)Fill(MM2CarrierMoveButtons.HeadColumn(face,direction,i),ink);
         Fill(MM2CarrierMoveButtons.Shaft(face,direction),ink);
@@ -311,7 +311,7 @@ public sealed class MM2Hud : MonoBehaviour {
             HeaderRect=new Rect(l.TeamA.xMin,l.World.yMin,l.TeamB.xMax-l.TeamA.xMin,Mathf.Max(l.TeamA.yMax,l.Wind.yMax)-l.World.yMin);
             // Fallback when there is no drag component. A negative DragStrength means none, so
             // fill comes from Power mapped from 10..100 to 0..1. For example, Power 55 gives .5.
-            var meter=drag!=null?drag.PowerReading:MM2PowerMeter.Evaluate(false,false,duel.DragStrength,duel.DragStrength>=0f?duel.DragStrength:Mathf.InverseLerp(ArrowShaft,100f,duel.Power),duel.CanAct,duel.IsComputerTurn,duel.IsFlying,false,duel.IsFinished,duel.InputBlocked);
+            var meter=drag!=null?drag.PowerReading:MM2PowerMeter.Evaluate(false,false,duel.DragStrength,duel.DragStrength>=0f?duel.DragStrength:Mathf.InverseLerp(10f,100f,duel.Power),duel.CanAct,duel.IsComputerTurn,duel.IsFlying,false,duel.IsFinished,duel.InputBlocked);
             if (remote==null && MM2RemoteDriver.PlatformSupported) remote=GetComponent<MM2RemoteDriver>();
             // A remote charge reading, when one is available, replaces the local reading.
             if (remote!=null && remote.TryChargeReading(out var charge)) meter=charge;
@@ -350,25 +350,21 @@ public sealed class MM2Hud : MonoBehaviour {
         var r=MM2CarrierOverlay.ShotReadout(DrawnTurnMarkerUnit==active?TurnMarkerRect:tags[active],in l,facing);int percent=MM2CarrierOverlay.PowerPercent(meter.Fill);
         bool slack=meter.Mode==MM2PowerMeter.Mode.Slack;
         Color accent=slack?new Color(Ivory.r,Ivory.g,Ivory.b,.78f):Color.Lerp(PowerLight,PowerDeep,Mathf.Clamp01(meter.Fill));
-        RoundFill(new Rect(r.x+.5f,r.y+ArrowShaft*.25f,r.width,r.height),new Color(0,0,0,.22f),12f);
+        RoundFill(new Rect(r.x+.5f,r.y+2.5f,r.width,r.height),new Color(0,0,0,.22f),12f);
         RoundFill(r,new Color(Teal.r,Teal.g,Teal.b,.9f),12f);
         readoutBig.normal.textColor=accent; var p=Percent[percent];
         string aim=slack?"cancel":Degrees[Mathf.Clamp(Mathf.RoundToInt(duel.AimDegrees),0,90)];
         float powerWidth=readoutBig.CalcSize(new GUIContent(p)).x,degreesWidth=readoutSmall.CalcSize(new GUIContent(aim)).x;
         // Fit is only reported; both labels are drawn either way. Widths: 12 padding, power text,
         // 10 gap, degrees text, 12 padding.
-        ReadoutFits=12f+powerWidth+ArrowShaft+degreesWidth+12f<=r.width;
+        ReadoutFits=12f+powerWidth+10f+degreesWidth+12f<=r.width;
         GUI.Label(new Rect(r.x+12f,r.y+1f,powerWidth+2f,r.height-11f),p,readoutBig);
         GUI.Label(new Rect(r.xMax-12f-degreesWidth,r.y+1f,degreesWidth,r.height-11f),aim,readoutSmall);
-        var track=new Rect(r.x+ArrowShaft,r.yMax-9f,r.width-20f,4f); RoundFill(track,MeterTrack,2f);
+        var track=new Rect(r.x+10f,r.yMax-9f,r.width-20f,4f); RoundFill(track,MeterTrack,2f);
         // Any nonzero fill shows at least 3 units of bar.
         if (meter.Fill>0f) RoundFill(new Rect(track.x,track.y,Mathf.Max(3f,track.width*Mathf.Clamp01(meter.Fill)),track.height),accent,2f);
         PowerBadgeShown=true;PowerBadgeRect=r;PowerBadgeUnit=active;PowerBadgePercent=percent;PowerMeterRect=r;
     }
-    /// <summary>
-    /// ArrowShaft (10) and ArrowHeadHalf (16) also serve as padding, offsets and corner radii in
-    /// the readout, sheets and cards. Changing them moves those layouts too.
-    /// </summary>
     public const float ArrowShaft=10f, ArrowHeadLength=30f, ArrowHeadHalf=16f;
     const float MeterHeight=8f;
     void Measure(Camera cam, float scale, in MM2CarrierOverlay.Layout l)
@@ -388,7 +384,7 @@ public sealed class MM2Hud : MonoBehaviour {
             // readability. An ending unit with neither has zero drop.
             bool ending = motion!=null?motion.EndingPhase!="none":readability!=null&&readability.PoweredDown; float drop=!ending?0f:motion!=null?motion.EndingCosmeticDrop:readability.CosmeticDrop;
             var anchor=MM2CarrierTagAnchor.Feet(go.transform.position,ending,drop);
-            // M46 framing multiplies the world render while leaving carrier axes unchanged. World anchored tags and
+            // Camera framing multiplies the world render while leaving carrier axes unchanged. World anchored tags and
             // the aim UI must share that exact final substrate scale, or zoom-out teleports/dismisses the view tag.
             float h=MM2Roster.Height(duel.KindOf(i))*MM2CameraFraming.CarrierHeightScale, width=h*.32f;
             // The body rect is the min/max of four projected corners: feet and head height, each
@@ -462,7 +458,7 @@ public sealed class MM2Hud : MonoBehaviour {
             RoundFill(new Rect(Mathf.Min(tail,shoulder),y-3.5f,Mathf.Abs(shoulder-tail)+1,7),Orange,3.5f);
             // Each head column's half-height grows from 11/16 near the tip to 11 at the shoulder,
             // never below 1.
-            for(float i=0;i<16;i++){float halfH=Mathf.Max(1,11*(i+1)/16f);Fill(new Rect(sign>0?head-i-1:head+i,y-halfH,1.2f,halfH*2),Orange);} // M57 signed deltoid: the stem can never leak out the point.
+            for(float i=0;i<16;i++){float halfH=Mathf.Max(1,11*(i+1)/16f);Fill(new Rect(sign>0?head-i-1:head+i,y-halfH,1.2f,halfH*2),Orange);} // Signed deltoid: the stem can never leak out the point.
         }
         GUI.Label(new Rect(start+dim+8,area.y,area.xMax-(start+dim+8)-12,area.height),WindPercentText[strength],windPct);
     }
@@ -497,7 +493,7 @@ public sealed class MM2Hud : MonoBehaviour {
     void MatchSheet(in MM2CarrierOverlay.Layout l, bool pointerHeld) {
         var panel=MatchSheetRect(l.World);
         RoundFill(new Rect(panel.x+1,panel.y+5,panel.width,panel.height),new Color(0,0,0,.30f),18);
-        RoundFill(panel,new Color(Teal.r,Teal.g,Teal.b,.96f),ArrowHeadHalf);
+        RoundFill(panel,new Color(Teal.r,Teal.g,Teal.b,.96f),16f);
         bool automation=MM2Spacing.AutomationLock; // automation disables every control on the sheet
         float x=panel.x+22f,w=panel.width-44f,y=panel.y+22f,row=MatchSheetRowHeight(l.World),gap=12f;
         GUI.enabled=!automation&&!pointerHeld;
@@ -547,8 +543,8 @@ public sealed class MM2Hud : MonoBehaviour {
         if(!duel.IsFinished||matchSheet) return;
         var panel=FinishCardRect(in l);
         RoundFill(new Rect(panel.x+1,panel.y+5,panel.width,panel.height),new Color(0,0,0,.28f),18);
-        RoundFill(panel,new Color(Teal.r,Teal.g,Teal.b,.94f),ArrowHeadHalf);
-        GUI.Label(new Rect(panel.x,panel.y+ArrowShaft,panel.width,46),FinishTitle(),finishTitle);
+        RoundFill(panel,new Color(Teal.r,Teal.g,Teal.b,.94f),16f);
+        GUI.Label(new Rect(panel.x,panel.y+10f,panel.width,46),FinishTitle(),finishTitle);
         var menu=GetComponent<MM2Menu>(); float buttonY=panel.yMax-22-52;
         GUI.enabled=!pointerHeld&&!duel.InputBlocked&&!MM2Spacing.AutomationLock;
         if(!duel.IsNetworkMatch) // Rematch is offline only; network matches offer Main Menu alone.
@@ -595,10 +591,10 @@ public sealed class MM2Hud : MonoBehaviour {
         // Automation keeps the sheet read-only.
         bool open=GUI.enabled&&!MM2Spacing.AutomationLock;
         var panel=SpacingSheetRect(l.World);
-        Panel(panel,ArrowShaft,.96f,.35f);
+        Panel(panel,10f,.96f,.35f);
         string current=MM2Spacing.AppliedCell;
         string arena=MM2ArenaSuiteProof.TrySplit(current,out var id,out _,out var terrain)?MM2ArenaCatalog.Label(id)+" · "+MM2TerrainSelection.Label(terrain):"";
-        GUI.Label(new Rect(panel.x+18,panel.y+ArrowShaft,panel.width*.45f,30),"Spacing comparison",sheetTitle);
+        GUI.Label(new Rect(panel.x+18,panel.y+10f,panel.width*.45f,30),"Spacing comparison",sheetTitle);
         GUI.Label(new Rect(panel.x+panel.width*.45f,panel.y+12,panel.width*.55f-18,26),arena,new GUIStyle(sheetBody){alignment=TextAnchor.UpperRight,wordWrap=false});
         // For example, a 600-wide panel with three options gives pills of (600-36-16)/3 ≈ 182.7.
         int n=MM2Spacing.Options.Length;float gap=8,pillW=(panel.width-36-gap*(n-1))/n,pillY=panel.y+50,pillH=62;
@@ -614,14 +610,13 @@ public sealed class MM2Hud : MonoBehaviour {
         string note="Playing: "+MM2Spacing.Label(MM2Spacing.Active)+". "+MM2Spacing.Meaning(sheetChoice);
         string substitute=MM2Spacing.Fits(current,sheetChoice)?null:MM2Spacing.FindSubstitute(current,sheetChoice);
         string consequence=sheetChoice==MM2Spacing.Active?"Replay restarts this arena: same crews, wind and rules.":substitute==null?"Replay applies "+MM2Spacing.Label(sheetChoice)+" to this arena from turn 1: same crews, wind and rules.":MM2Spacing.Label(sheetChoice)+" has no layout in "+arena+". Replay starts "+MM2Spacing.CellLabel(substitute)+" with the same crews and wind.";
-        string miss="";
-        GUI.Label(new Rect(panel.x+18,pillY+pillH+ArrowShaft,panel.width-36,92),note+"\n"+consequence+miss,sheetBody);
+        GUI.Label(new Rect(panel.x+18,pillY+pillH+10f,panel.width-36,92),note+"\n"+consequence,sheetBody);
         float buttonY=panel.yMax-66,buttonH=54;
         GUI.enabled=open&&!pointerHeld;
         if(Control(new Rect(panel.x+18,buttonY,panel.width*.3f,buttonH),IdSpacingClose,"Close")) {spacingSheet=false;GUI.FocusControl(null);}
         // Replay is offered only when the option fits this arena or a substitute arena exists.
         GUI.enabled=open&&!pointerHeld&&!duel.InputBlocked&&!duel.IsFlying&&(!duel.IsComputerTurn||duel.IsFinished)&&(MM2Spacing.Fits(current,sheetChoice)||substitute!=null);
-        if(Control(new Rect(panel.x+18+panel.width*.3f+ArrowShaft,buttonY,panel.width-36-panel.width*.3f-ArrowShaft,buttonH),IdSpacingReplay,(substitute==null?"Replay · ":"Play other arena · ")+MM2Spacing.Short(sheetChoice),primary:true))
+        if(Control(new Rect(panel.x+18+panel.width*.3f+10f,buttonY,panel.width-36-panel.width*.3f-10f,buttonH),IdSpacingReplay,(substitute==null?"Replay · ":"Play other arena · ")+MM2Spacing.Short(sheetChoice),primary:true))
             ReplaySpacing(sheetChoice);
         GUI.enabled=open;
     }
@@ -653,7 +648,7 @@ public sealed class MM2Hud : MonoBehaviour {
         float width=Mathf.Min(l.World.width-40,640),height=48;
         var r=new Rect(l.World.center.x-width/2,l.Wind.yMax+8,width,height);
         Panel(r,8,.9f,0);
-        GUI.Label(new Rect(r.x+ArrowShaft,r.y+3,r.width-20,r.height-6),MM2Spacing.AppliedReason,new GUIStyle(sheetBody){alignment=TextAnchor.MiddleCenter,wordWrap=true,fontSize=14});
+        GUI.Label(new Rect(r.x+10f,r.y+3,r.width-20,r.height-6),MM2Spacing.AppliedReason,new GUIStyle(sheetBody){alignment=TextAnchor.MiddleCenter,wordWrap=true,fontSize=14});
     }
     bool Control(Rect r,string id,string label,bool repeat=false,bool primary=false) {
             // The name is set before the button so the focus ring can find it.
