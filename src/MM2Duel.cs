@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -108,7 +109,7 @@ namespace Moonmail2
                 return MM2Ballistics.SweepTerrain(from, to, heightAt, out fraction);
             MM2LayeredTerrain.Hit hit;
             bool impact = LayeredModel.Sweep(from.x, from.y, to.x, to.y,
-                0.19411765f, out hit);
+                MM2BodyGeometry.ParcelRadius, out hit);
             fraction = hit.Fraction;
             return impact;
         }
@@ -183,7 +184,7 @@ namespace Moonmail2
                     throw new InvalidOperationException("Suite " + cell + " spawn " + i + " is outside the arena");
                 var supported = false;
                 foreach (var floor in LayeredModel.Floors(s.X,
-                    0.9f, 2.2f))
+                    MM2LayeredBody.HalfWidth, MM2LayeredBody.Height))
                     supported = supported || Mathf.Abs(floor - s.Y) <= 0.001f;
                 if (!supported)
                     throw new InvalidOperationException("Suite " + cell + " spawn " + i + " has no supporting floor");
@@ -200,10 +201,10 @@ namespace Moonmail2
         public Vector3 ClampLayeredMuzzle(Vector3 feet, Vector3 nominal)
         {
             if (LayeredModel == null) return nominal;
-            var start = feet + Vector3.up * 1.1f;
+            var start = feet + Vector3.up * MM2BodyGeometry.CenterHeight;
             MM2LayeredTerrain.Hit hit;
             return LayeredModel.Sweep(start.x, start.y, nominal.x, nominal.y,
-                0.19411765f, out hit) ?
+                MM2BodyGeometry.ParcelRadius, out hit) ?
                 new Vector3(hit.X, hit.Y, nominal.z) :
                 nominal;
         }
@@ -219,12 +220,12 @@ namespace Moonmail2
             return LayeredModel.Sweep(from.x, from.y, to.x, to.y, 0f, out hit) &&
                    hit.Fraction < 0.9999f;
         }
-/// <summary>
-/// The request is clamped to the budget. Blockers within 2.2 vertically stop the walk 2.1 short.
-/// For example, a blocker 3.0 ahead cuts a 2.0 walk to 0.9, and one already within 2.1 stops
-/// forward walking entirely.
-/// </summary>
-private void MoveLayered(float distance)
+        /// <summary>
+        /// The request is clamped to the budget. Blockers within 2.2 vertically stop the walk 2.1 short.
+        /// For example, a blocker 3.0 ahead cuts a 2.0 walk to 0.9, and one already within 2.1 stops
+        /// forward walking entirely.
+        /// </summary>
+        private void MoveLayered(float distance)
         {
             var body = layeredBodies[ActivePlayer];
             var desired = Mathf.Clamp(distance, -MovesRemaining, MovesRemaining);
@@ -262,7 +263,7 @@ private void MoveLayered(float distance)
         internal static float WalkLayeredBody(
             MM2LayeredBody body, MM2LayeredTerrain model, float amount) =>
             Mathf.Abs(amount) < 0.00001f ? 0f : body.Move(model, amount);
-private void CarveLayeredImpact(Vector2 point, int directPlayer)
+        private void CarveLayeredImpact(Vector2 point, int directPlayer)
         {
             // The settle that follows a shot ends the turn, not just the walk.
             settlingAfterWalk = false;
@@ -278,7 +279,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
             // Only a terrain miss re-sweeps. A direct hit or an unobstructed point carves the
             // floor found below the impact instead.
             if (directPlayer < 0 && LayeredModel.Sweep(previous.x, previous.y,
-                    current.x, current.y, 0.19411765f,
+                    current.x, current.y, MM2BodyGeometry.ParcelRadius,
                     out hit))
             {
                 LayeredModel.Carve(hit);
@@ -295,7 +296,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
                     LayeredModel.Carve(new MM2LayeredTerrain.Hit
                     {
                         X = point.x,
-                        Y = support.Y + 0.19411765f,
+                        Y = support.Y + MM2BodyGeometry.ParcelRadius,
                         NormalY = 1f
                     });
             }
@@ -384,7 +385,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
                 return false;
             MM2LayeredTerrain.Hit hit;
             if (!LayeredModel.Sweep(ax, ay, bx, by,
-                    0.19411765f, out hit)) return false;
+                    MM2BodyGeometry.ParcelRadius, out hit)) return false;
             if (LayeredModel.Carve(hit) == 0) return false;
             state = State.Settling;
             settlingAfterWalk = true;
@@ -596,7 +597,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
             if (network == null || networkReplay || networkFrozen) return;
             // Pending walk steps go first, so the receiver walks before it fires.
             FlushMoves();
-            var f = new System.Collections.Generic.List<int>(8 + UnitCount * 3);
+            var f = new List<int>(8 + UnitCount * 3);
             f.Add(MM2OnlineBits.Of(angles[shooter]));
             f.Add(MM2OnlineBits.Of(powers[shooter]));
             f.Add(MM2OnlineBits.Of(dragSpeeds[shooter]));
@@ -621,7 +622,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
             // there is no following frame, so the receiver compares against
             // its own last one instead.
             var resolved = IsFinished ? TurnNumber : TurnNumber - 1;
-            var f = new System.Collections.Generic.List<int>(UnitCount * 3);
+            var f = new List<int>(UnitCount * 3);
             AppendUnits(f);
             // Int layout, read by index in ApplyEnd: next unit, wind, winner or -2 while running,
             // alive mask, terrain hash, shot count. It is followed by next turn, next side and the
@@ -905,7 +906,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
             return 1;
         }
 
-        private void AppendUnits(System.Collections.Generic.List<int> f)
+        private void AppendUnits(List<int> f)
         {
             for (int u = 0; u < UnitCount; u++)
             {
@@ -1009,7 +1010,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
             {
                 // Sample the surface every 1/8 unit; carving changes its height.
                 for (int s = 0; s <= 384; s++)
-                    h = (h ^ (uint)MM2OnlineBits.Of(heightAt(s * (48f / 384f)))) * 16777619u;
+                    h = (h ^ (uint)MM2OnlineBits.Of(heightAt(s * (MM2HeightfieldTerrain.Width / 384f)))) * 16777619u;
             }
             // The cast keeps the 32 bits unchanged for the int wire field.
             return (int)h;
@@ -1042,7 +1043,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
         private static void ValidateCrew(CarrierKind[] crew, string name)
         {
             if (crew == null || crew.Length != 2)
-                throw new ArgumentException("A crew is exactly " + 2 + " carriers.", name);
+                throw new ArgumentException("A crew is exactly 2 carriers.", name);
             for (int i = 0; i < crew.Length; i++)
             {
                 if (!Enum.IsDefined(typeof(CarrierKind), crew[i]))
@@ -1120,7 +1121,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
                     Vector3 position = CarrierPosition(unit);
                     // Positions outside x 0..48, above 32 or not finite are eliminated.
                     if (!MM2Ballistics.Finite(position.x) || !MM2Ballistics.Finite(position.y) ||
-                        position.x < 0f || position.x > 48f ||
+                        position.x < 0f || position.x > MM2HeightfieldTerrain.Width ||
                         position.y > 32f)
                     {
                         EliminateUnsupported(unit, "lost the route (invalid position)");
@@ -1148,8 +1149,8 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
                         // Constant 9.8 fall. Example: feet at 5 over ground at 4 with v 0 and dt
                         // 0.1 reach 4.951, with v -0.98.
                         float fallen = position.y +
-                            supportVelocity[unit] * dt - 0.5f * 9.8f * dt * dt;
-                        supportVelocity[unit] -= 9.8f * dt;
+                            supportVelocity[unit] * dt - 0.5f * MM2Ballistics.Gravity * dt * dt;
+                        supportVelocity[unit] -= MM2Ballistics.Gravity * dt;
                         // Snaps to the surface when this step would pass through it.
                         if (position.y >= support - 0.001f && fallen <= support)
                         {
@@ -1345,7 +1346,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
         public int GuideFrame { get; private set; } = -1;
         public int GuideVisibleDashes { get; private set; }
         public float Health(int player) { ValidatePlayer(player); return hp[player]; }
-        public UnityEngine.GameObject CarrierObject(int player)
+        public GameObject CarrierObject(int player)
         { ValidatePlayer(player); return carriers[player]; }
         public Vector3 CarrierPosition(int player)
         {
@@ -1359,7 +1360,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
                 Vector2 dir = MM2Ballistics.Direction(AimDegrees, Facing(ActivePlayer));
                 // 1.1 up, one unit toward the facing side, 1.25 along the aim, then pulled back
                 // out of rock.
-                Vector3 nominal = CarrierPosition(ActivePlayer) + new Vector3(Facing(ActivePlayer), 1.1f, 0f) + new Vector3(dir.x, dir.y, 0f) * 1.25f;
+                Vector3 nominal = CarrierPosition(ActivePlayer) + new Vector3(Facing(ActivePlayer), MM2BodyGeometry.CenterHeight, 0f) + new Vector3(dir.x, dir.y, 0f) * 1.25f;
                 return ClampLayeredMuzzle(CarrierPosition(ActivePlayer), nominal);
             }
         }
@@ -1408,29 +1409,29 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
                 throw new ArgumentOutOfRangeException("Unknown carrier kind.");
             // Resolve the selected suite cell before the arena is reloaded,
             // substituting another cell for an offline match where offered.
-            string rejected = null;
+            string cell = null;
             try
             {
                 if (MM2TerrainSelection.SuiteAvailable(
                         scene.SelectedArenaId, scene.SelectedTerrain))
-                    rejected = MM2TerrainSelection.CellId(
+                    cell = MM2TerrainSelection.CellId(
                         scene.SelectedArenaId, scene.SelectedTerrain);
             }
             catch (Exception) { /* no suite for this selection */ }
-            string proposal;
-            MM2TerrainKind proposed;
-            string proposedScene;
-            string readiness;
+            string substitute;
+            MM2TerrainKind substituteTerrain;
+            string substituteArena;
+            string suffix;
             if (!IsNetworkMatch &&
-                MM2Spacing.SubstituteForSelected(rejected, out proposal) &&
-                MM2ArenaSuiteProof.TrySplit(proposal, out proposedScene,
-                    out readiness, out proposed))
+                MM2Spacing.SubstituteForSelected(cell, out substitute) &&
+                MM2ArenaSuiteProof.TrySplit(substitute, out substituteArena,
+                    out suffix, out substituteTerrain))
             {
-                scene.SelectedArenaId = proposedScene;
-                scene.SelectedTerrain = proposed;
-                rejected = proposal;
+                scene.SelectedArenaId = substituteArena;
+                scene.SelectedTerrain = substituteTerrain;
+                cell = substitute;
             }
-            MM2Spacing.BeginArenaLoad(IsNetworkMatch, rejected);
+            MM2Spacing.BeginArenaLoad(IsNetworkMatch, cell);
             string reloadError;
             if (!scene.ReloadArena(out reloadError))
             {
@@ -1508,8 +1509,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
             ShotsFired = 0;
             ImpactsResolved = 0;
             LastImpact = Vector2.zero;
-            // Equal to WalkBudget.
-            MovesRemaining = 3f;
+            MovesRemaining = WalkBudget;
             flightTime = accumulator = settleTime = 0f;
             FaceEachOther();
             state = State.Ready;
@@ -1856,15 +1856,15 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
             Vector2 before = MM2Ballistics.Position(shotOrigin, shotVelocity, flightTime, ShotWind);
             Vector2 after = MM2Ballistics.Position(shotOrigin, shotVelocity, flightTime + dt, ShotWind);
             // A fraction of 2 means no hit. The nearest hit, terrain or carrier, wins.
-            float fraction = 2f; int directPlayer = -1; float terrainFraction;
-            if (SweepGround(before, after, out terrainFraction)) fraction = terrainFraction;
+            float fraction = 2f; int directPlayer = -1; float hitFraction;
+            if (SweepGround(before, after, out hitFraction)) fraction = hitFraction;
             for (int unit = 0; unit < UnitCount; unit++)
                 if (CanShotAffect(shooter, unit) &&
                     MM2BodyGeometry.SweepShot(before, after,
-                        CarrierPosition(unit), unit == shooter, out terrainFraction) &&
-                    terrainFraction < fraction) { fraction = terrainFraction; directPlayer = unit; }
+                        CarrierPosition(unit), unit == shooter, out hitFraction) &&
+                    hitFraction < fraction) { fraction = hitFraction; directPlayer = unit; }
             flightTime += dt;
-            Vector2 velocity = ShotWind == 0f ? shotVelocity + Vector2.down * (9.8f * flightTime) :
+            Vector2 velocity = ShotWind == 0f ? shotVelocity + Vector2.down * (MM2Ballistics.Gravity * flightTime) :
                 MM2Ballistics.Velocity(shotVelocity, flightTime, ShotWind);
             if (fraction <= 1f)
             {
@@ -1903,7 +1903,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
             else
             {
                 var carve = scene.Terrain.CarveMeasured(
-                    new Vector3(Mathf.Clamp(point.x, 0f, 48f), heightAt(Mathf.Clamp(point.x, 0f, 48f)), 0f),
+                    new Vector3(Mathf.Clamp(point.x, 0f, MM2HeightfieldTerrain.Width), heightAt(Mathf.Clamp(point.x, 0f, MM2HeightfieldTerrain.Width)), 0f),
                     2.5f, 1.25f);
                 // The same seed per shot on both seats.
                 if (destruction != null) destruction.OnImpact(carve, Seed + ShotsFired * 7919);
@@ -1950,7 +1950,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
             PointerAimHeld = false; PointerAimArmed = false;
             ActionVersion++;
             WindLevel = MM2SolarWind.LevelForTurn(Seed, TurnNumber);
-            MovesRemaining = 3f; state = State.Ready; Status = WithSupportNotice(PlayerLabel(ActivePlayer) + ", your parcel is ready");
+            MovesRemaining = WalkBudget; state = State.Ready; Status = WithSupportNotice(PlayerLabel(ActivePlayer) + ", your parcel is ready");
             NetworkTurnCompleted();
         }
         private int Facing(int player)
@@ -1967,13 +1967,13 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
                     carriers[unit].transform.rotation = Quaternion.Euler(0f, Facing(unit) > 0 ? 0f : 180f, 0f);
         }
 
-        private System.Collections.Generic.HashSet<int> SnapshotRoots()
+        private HashSet<int> SnapshotRoots()
         {
-            var ids = new System.Collections.Generic.HashSet<int>();
+            var ids = new HashSet<int>();
             foreach (var item in gameObject.scene.GetRootGameObjects()) ids.Add(item.GetInstanceID());
             return ids;
         }
-        private void AdoptNewRoots(System.Collections.Generic.HashSet<int> before)
+        private void AdoptNewRoots(HashSet<int> before)
         {
             foreach (var item in gameObject.scene.GetRootGameObjects())
                 if (!before.Contains(item.GetInstanceID()) && item != effectRoot && effectRoot != null) item.transform.SetParent(effectRoot.transform, true);
@@ -2005,10 +2005,10 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
         /// bit per unit.
         /// </summary>
         private readonly bool[] layeredAlive = new bool[8];
-        private readonly System.Collections.Generic.Queue<MM2OnlineWire> netInbox =
-            new System.Collections.Generic.Queue<MM2OnlineWire>();
-        private readonly System.Collections.Generic.List<float> netMoves =
-            new System.Collections.Generic.List<float>();
+        private readonly Queue<MM2OnlineWire> netInbox =
+            new Queue<MM2OnlineWire>();
+        private readonly List<float> netMoves =
+            new List<float>();
         private float netSentAngle = float.NaN, netSentPower = float.NaN, netSentSpeed = float.NaN;
         public string NetworkEndReason { get; private set; } = "";
         private readonly float[] supportVelocity = new float[8];
@@ -2028,7 +2028,7 @@ private void CarveLayeredImpact(Vector2 point, int directPlayer)
         private readonly float[] dragSpeeds = new float[8];
         private readonly GameObject[] carriers = new GameObject[8];
         private int guideMatch = -1, guideImpacts = -1;
-        private readonly System.Collections.Generic.List<Renderer> anchorRenderers = new System.Collections.Generic.List<Renderer>(8);
+        private readonly List<Renderer> anchorRenderers = new List<Renderer>(8);
         private static readonly Color[] Accents = { new Color(0.4f, 0.85f, 0.81f), new Color(1f, 0.46f, 0.24f) };
 
         internal struct AimSnapshot
