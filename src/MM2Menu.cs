@@ -724,7 +724,7 @@ namespace Moonmail2
                     Texture2D pv = previews[index];
                     if (pv) GUI.DrawTexture(new Rect(x + 8, y + 6, 118, 154), pv, ScaleMode.ScaleToFit);
                     GUI.Label(new Rect(x + 132, y + 35, cardW - 160, 34), kind.ToString(), nameStyle);
-                    String role = P1 == kind && P2 == kind ? (SoloMode ? "You + Computer" : "Both players") :
+                    string role = P1 == kind && P2 == kind ? (SoloMode ? "You + Computer" : "Both players") :
                         P1 == kind ? (SoloMode ? "You" : "Player 1") : P2 == kind ? (SoloMode ? "Computer" : "Player 2") : "";
                     GUI.Label(new Rect(x + 132, y + 73, cardW - 160, 30), role, body);
                     GUI.Label(new Rect(x + 132, y + 112, cardW - 160, 48), !available[index] ? "Unavailable"
@@ -1061,7 +1061,7 @@ namespace Moonmail2
         {
             if (string.IsNullOrEmpty(code)) return "";
             // Keep only letters and digits, upper-cased, up to twelve characters.
-            var builder = new System.Text.StringBuilder();
+            var builder = new StringBuilder();
             string upper = code.ToUpperInvariant();
             for (int i = 0; i < upper.Length; i++)
             {
@@ -1362,10 +1362,10 @@ namespace Moonmail2
             {
                 MM2SpacingOption option = MM2Spacing.Options[i];
                 bool current = option == selectedSpacing;
-                string short_ = option == MM2SpacingOption.Original ? "Original"
+                string shortLabel = option == MM2SpacingOption.Original ? "Original"
                     : MM2Spacing.Short(option);
                 if (MM2MenuWidgets.Button(new Rect(x + i * (spacingEach + spacingGap), y,
-                        spacingEach, swatch), short_, 32, MM2MenuWidgets.Tone.Quiet, false, true, current) && !current)
+                        spacingEach, swatch), shortLabel, 32, MM2MenuWidgets.Tone.Quiet, false, true, current) && !current)
                     MM2Spacing.TrySelectFromUi(option);
             }
             MM2MenuArt.Label(new Rect(x, y + swatch + 12f, panelMax, 64f),
@@ -1615,9 +1615,9 @@ namespace Moonmail2
 
             bool hasCode = !string.IsNullOrEmpty(own);
             float ownW = Mathf.Min(640f, w * 0.46f);
-            Rect own2 = new Rect(40f, 136f, ownW, 270f);
-            MM2MenuWidgets.Surface(own2, 26f, 0.9f);
-            MM2MenuArt.Label(new Rect(own2.x + 30f, own2.y + 18f, 300f, 44f), "Your room",
+            Rect ownCard = new Rect(40f, 136f, ownW, 270f);
+            MM2MenuWidgets.Surface(ownCard, 26f, 0.9f);
+            MM2MenuArt.Label(new Rect(ownCard.x + 30f, ownCard.y + 18f, 300f, 44f), "Your room",
                 MM2MenuArt.Text(30, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
             if (hasCode)
             {
@@ -1625,7 +1625,7 @@ namespace Moonmail2
                 string tag = listed ? "Open room" : "Code only";
                 float tagW = MM2MenuArt.Text(20, TextAnchor.MiddleCenter, false)
                                  .CalcSize(new GUIContent(tag)).x + 26f;
-                MM2MenuWidgets.Chip(own2.xMax - 30f - tagW, own2.y + 22f, tag,
+                MM2MenuWidgets.Chip(ownCard.xMax - 30f - tagW, ownCard.y + 22f, tag,
                     listed ? MM2MenuArt.Orange : new Color(1f, 1f, 1f, 0.16f),
                     listed ? MM2MenuArt.Ink : MM2MenuArt.Cream, 20);
             }
@@ -1634,32 +1634,32 @@ namespace Moonmail2
             // The font shrinks one step at a time until the text fits inside the card's 60 of
             // padding, stopping at 30.
             while (ownSize > 30 && MM2MenuArt.Text(ownSize, TextAnchor.MiddleLeft, false)
-                .CalcSize(new GUIContent(ownText)).x > own2.width - 60f) ownSize--;
-            MM2MenuArt.Label(new Rect(own2.x + 30f, own2.y + 66f, own2.width - 60f, 100f), ownText,
+                .CalcSize(new GUIContent(ownText)).x > ownCard.width - 60f) ownSize--;
+            MM2MenuArt.Label(new Rect(ownCard.x + 30f, ownCard.y + 66f, ownCard.width - 60f, 100f), ownText,
                 MM2MenuArt.Text(ownSize, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
             // Remote focus rings are hidden while the on-screen keyboard is open.
             bool gameRemote = RemoteOwnsInput && !RemoteKeyboardOpen;
             if (hasCode && !RemoteOwnsInput)
             {
-                float half = (own2.width - 60f - 16f) * 0.5f;
-                float by = own2.yMax - 92f;
-                if (MM2MenuWidgets.Button(new Rect(own2.x + 30f, by, half, 68f), "Copy", 30,
+                float half = (ownCard.width - 60f - 16f) * 0.5f;
+                float by = ownCard.yMax - 92f;
+                if (MM2MenuWidgets.Button(new Rect(ownCard.x + 30f, by, half, 68f), "Copy", 30,
                         MM2MenuWidgets.Tone.Cream, false)) online.CopyCode();
-                if (MM2MenuWidgets.Button(new Rect(own2.x + 46f + half, by, half, 68f), "Share", 30,
+                if (MM2MenuWidgets.Button(new Rect(ownCard.x + 46f + half, by, half, 68f), "Share", 30,
                         MM2MenuWidgets.Tone.Cream, false)) online.ShareCode();
             }
             else if (!hasCode && !busy && online != null)
             {
-                if (MM2MenuWidgets.Button(new Rect(own2.x + 30f, own2.yMax - 92f, own2.width - 60f, 68f),
+                if (MM2MenuWidgets.Button(new Rect(ownCard.x + 30f, ownCard.yMax - 92f, ownCard.width - 60f, 68f),
                     "Try again", 30, MM2MenuWidgets.Tone.Cream, gameRemote
                         && RemoteOnlineFocus == MM2RemoteFocus.Online.Retry)) online.CreateRoom(true);
             }
 
             // Join by code, under your own room.
-            float joinY = own2.yMax + 30f;
-            MM2MenuArt.Label(new Rect(own2.x + 4f, joinY, ownW, 40f), "Join with a code",
+            float joinY = ownCard.yMax + 30f;
+            MM2MenuArt.Label(new Rect(ownCard.x + 4f, joinY, ownW, 40f), "Join with a code",
                 MM2MenuArt.Text(30, TextAnchor.MiddleLeft, false), MM2MenuArt.Cream);
-            Rect field = new Rect(own2.x, joinY + 50f, ownW - 196f, 84f);
+            Rect field = new Rect(ownCard.x, joinY + 50f, ownW - 196f, 84f);
             if (gameRemote && RemoteOnlineFocus == MM2RemoteFocus.Online.Field)
                 MM2MenuArt.Round(MM2MenuArt.Inset(field, -7f), MM2MenuArt.Yellow, 24f, 5f);
             MM2MenuArt.Round(field, MM2MenuArt.Cream, 18f);
@@ -1703,7 +1703,7 @@ namespace Moonmail2
                 !busy && online != null))
                 JoinOnline();
 
-            DrawOpenRooms(new Rect(own2.xMax + 36f, 136f, w - (own2.xMax + 36f) - 40f, h - 136f - 40f));
+            DrawOpenRooms(new Rect(ownCard.xMax + 36f, 136f, w - (ownCard.xMax + 36f) - 40f, h - 136f - 40f));
 
             if (touchKeyboard != null)
             {
@@ -1754,7 +1754,7 @@ namespace Moonmail2
                 // One gap is added back because the last row has no gap after it. A list 404 high
                 // fits floor(416 / 104) = 4 rows, and at least one row is always shown.
                 int maxRows = Mathf.Max(1, Mathf.FloorToInt((list.height + gapR) / (rowH + gapR)));
-                bool busy2 = online != null && online.Busy;
+                bool busy = online != null && online.Busy;
                 for (int i = 0; i < rooms.Length && i < maxRows; i++)
                 {
                     MM2OpenRoom o = rooms[i];
@@ -1772,7 +1772,7 @@ namespace Moonmail2
                     // drawn.
                     if (i == 0) LastOpenRoomJoinRect = join;
                     if (MM2MenuWidgets.Button(join, "Join", 28, MM2MenuWidgets.Tone.Orange, false,
-                        !busy2 && online != null)) JoinListedRoom(o.code);
+                        !busy && online != null)) JoinListedRoom(o.code);
                 }
                 return;
             }
@@ -1847,7 +1847,7 @@ namespace Moonmail2
 
         static string Spaced(string code)
         {
-            var b = new System.Text.StringBuilder();
+            var b = new StringBuilder();
             // For example, "AB12" becomes "A B 1 2".
             for (int i = 0; i < code.Length; i++) { if (i > 0) b.Append(' '); b.Append(code[i]); }
             return b.ToString();

@@ -270,7 +270,7 @@ namespace Moonmail2
             // A lossless option fits only cells listed in its bank, and a null cell never fits.
             if (IsLossless(o)) return cellId != null && InBank(o, cellId);   // lossless bank
             // Closer25 fits a null cell and any cell not in Rejected25.
-            if (o == MM2SpacingOption.Closer25) return cellId == null || System.Array.IndexOf(Rejected25, cellId) < 0;
+            if (o == MM2SpacingOption.Closer25) return cellId == null || Array.IndexOf(Rejected25, cellId) < 0;
             return true;                                // Original/15/20 are universal
         }
 
@@ -283,11 +283,11 @@ namespace Moonmail2
             float s = o == MM2SpacingOption.Closer20
                 ? MM2ArenaSuiteData.CurrentScaleFor(cellId) : Scale(o);
             // Keeps one decimal: a scale of 0.80 gives 20, and 0.775 gives 22.5.
-            float pct = UnityEngine.Mathf.Round((1f - s) * 1000f) / 10f;
+            float pct = Mathf.Round((1f - s) * 1000f) / 10f;
             // Values within 0.05 of a whole number print without a decimal, e.g. "20%" rather than
             // "20.0%".
-            return (UnityEngine.Mathf.Abs(pct - UnityEngine.Mathf.Round(pct)) < 0.05f
-                ? UnityEngine.Mathf.RoundToInt(pct).ToString() : pct.ToString("0.0")) + "%";
+            return (Mathf.Abs(pct - Mathf.Round(pct)) < 0.05f
+                ? Mathf.RoundToInt(pct).ToString() : pct.ToString("0.0")) + "%";
         }
 
         public static MM2SpacingOption Effective(string cellId, MM2SpacingOption o)
@@ -330,8 +330,8 @@ namespace Moonmail2
                 float s = MM2ArenaSuiteData.CurrentScaleFor(cellId);
                 // Mentions the distance only when the cell's scale is not 0.8, e.g. 0.75 reads
                 // "25% closer".
-                if (UnityEngine.Mathf.Abs(s - 0.8f) > 0.0001f)
-                    return "This arena is " + (UnityEngine.Mathf.RoundToInt((1f - s) * 1000f) / 10f) + "% closer so its cover stays clear.";
+                if (Mathf.Abs(s - 0.8f) > 0.0001f)
+                    return "This arena is " + (Mathf.RoundToInt((1f - s) * 1000f) / 10f) + "% closer so its cover stays clear.";
             }
             return "";
         }

@@ -336,7 +336,7 @@ namespace Moonmail2
                 return;
             }
             string code = MM2OnlineCode.Normalize(ownCode);
-            Uri uri = MM2OnlineConfig.OpenRooms(service, MM2OnlineProtocol.Build, 1, code);
+            Uri uri = MM2OnlineConfig.OpenRooms(service, MM2OnlineProtocol.Build, MM2OnlineProtocol.Version, code);
             // A Ready list stays Ready during a refetch so the shown rooms do not drop back to
             // loading on every poll.
             if (State != Phase.Ready)
@@ -432,7 +432,7 @@ namespace Moonmail2
             {
                 list = null;
             }
-            if (list == null || !list.ok || list.protocol != 1)
+            if (list == null || !list.ok || list.protocol != MM2OnlineProtocol.Version)
             {
                 Unavailable(list != null && !string.IsNullOrEmpty(list.error) ? list.error : "bad_response");
                 wait = BusyBackoffSeconds;
