@@ -1888,10 +1888,10 @@ namespace Moonmail2
                 if (CanShotAffect(shooter, unit))
                 {
                     float target = Vector2.Distance(point,
-                        MM2BodyGeometry.Center((Vector2)CarrierPosition(unit)));
+                        MM2BodyGeometry.Center(CarrierPosition(unit)));
                     // Cover applies except to the carrier hit directly.
                     if (directPlayer != unit && LayeredCoverBlocks(point,
-                            MM2BodyGeometry.Center((Vector2)CarrierPosition(unit)))) continue;
+                            MM2BodyGeometry.Center(CarrierPosition(unit)))) continue;
                     hp[unit] = Mathf.Max(0f, hp[unit] - MM2Ballistics.SplashDamage(
                         target, directPlayer == unit));
                     if (hp[unit] <= 0f) teams.KnockOut(unit);
