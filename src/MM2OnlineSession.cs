@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
 using UnityEngine;
 
 namespace Moonmail2
@@ -727,8 +728,7 @@ namespace Moonmail2
         private static int RandomInt(int exclusiveMax)
         {
             byte[] bytes = new byte[4];
-            using (System.Security.Cryptography.RandomNumberGenerator rng =
-                   System.Security.Cryptography.RandomNumberGenerator.Create())
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
             {
                 // Rejection sampling avoids modulo bias. With exclusiveMax 5, bound is 4294967295
                 // and only uint.MaxValue is rejected, leaving 4294967295 values, an exact multiple
